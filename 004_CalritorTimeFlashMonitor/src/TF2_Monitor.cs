@@ -110,7 +110,7 @@ namespace Calritor.TimeFlash.Monitor
 								timeFlash.Poll();									// Poll the device
 								if (timeFlash.IsPresent()) {			// It just arrived
 									nextState = MonitorState.msConnected;
-									timeFlash.LEDControl(Device.LEDColor.lcA, Device.LEDState.lsSlowBlinking);
+									timeFlash.LEDControl(Device.LEDColor.Yellow, Device.LEDState.Flash);
 									timeFlash.WriteCommand(Device.Command.SetOscFamily, new byte[1]);
 									// Event ID 1 marks arrival and 2 marks removal.
 									EventLog.WriteEntry("TF2 Connected", System.Diagnostics.EventLogEntryType.Information, 1);
