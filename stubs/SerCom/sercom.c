@@ -5,7 +5,9 @@
  * The box counts as plugged in while the file named by TF2_BOX exists. That file holds the box's
  * answers as "key value" lines:
  *   E status            I firmware serial      B socket code        C raw divisor spare
- *   M frequency in Hz   R address value        (register values of the part in the socket)
+ *   M frequency in Hz   R address value        (register values of the part in the socket;
+ *                                              with no R line the socket is empty and reads fail,
+ *                                              else registers not listed read 0)
  * Commands sent are appended, one a line, to the file named by TF2_BOX_LOG when it is set.
  * Strings cross as BSTRs: UTF-16 text with its byte length in the 4 bytes before it, from malloc.
  */
@@ -76,7 +78,7 @@ static void Answer(const char *cmd)
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
 		snprintf(key, sizeof key, "R %d", a);
 		if (written[a] >= 0) snprintf(reply, sizeof reply, "%d", written[a]);
-		else if (!BoxValue(key, reply, sizeof reply)) strcpy(reply, "0");
+		else if (!BoxValue(key, reply, sizeof reply)) strcpy(reply, BoxValue("R", key, sizeof key) ? "0" : "");
 	} else if (sscanf(cmd, "W %d %d", &a, &d) == 2 && a >= 0 && a < 256) {
 		written[a] = d & 0xFF;
 		strcpy(reply, "0");
