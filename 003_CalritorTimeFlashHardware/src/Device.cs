@@ -691,7 +691,7 @@ namespace Calritor.TimeFlash.Hardware
             {
                 String cmdString = "UpdateFW.cmd";
                 String args = "";
-                String basedir = System.AppDomain.CurrentDomain.BaseDirectory + "Firmware\\";
+                String basedir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Firmware\\");
 
                 cmdString = basedir + cmdString;
                 if (!File.Exists(cmdString)) return false;
