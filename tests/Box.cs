@@ -18,6 +18,9 @@ namespace Calritor.TimeFlash.Tests
 
 		public Box(params string[] lines)
 		{
+			// A Device that an earlier test left closes the link when it is finalized: let that happen now.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 			Directory.CreateDirectory(dir);
 			Environment.SetEnvironmentVariable("TF2_BOX", FilePath);
 			Environment.SetEnvironmentVariable("TF2_BOX_LOG", LogPath);
