@@ -3,7 +3,7 @@ namespace Calritor.TimeFlash.Hardware
 	public static class OscillatorErrorCode
 	{
 		/// <summary>
-		/// NoError is 0 and Unknown is 255; the remaining codes are numbered 1 to 9.
+		/// NoError is 0 and Unknown is 255; the remaining codes are numbered 1 to 10.
 		/// </summary>
 		public const byte NoError = 0;
 		public const byte Unknown = 255;
@@ -16,5 +16,6 @@ namespace Calritor.TimeFlash.Hardware
 		public const byte WrongSocket = 7;
 		public const byte WrongP6Part = 8;
 		public const byte ClockWorksFileError = 9;
+		public const byte ConfigurationError = 10;
 	}
 }

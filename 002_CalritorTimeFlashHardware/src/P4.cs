@@ -629,25 +629,25 @@ namespace Calritor.TimeFlash.Hardware
             // Any tolerance not listed falls back to the 10 ppm code.
             switch (Tolerance)
             {
-                case ToleranceEnum.Tol10Ppm:
+                case ToleranceEnum.t10PPM:
                     {
                         orderNum[3] = Resources.PrdPartNumber10Ppm;
                     }
                     break;
 
-                case ToleranceEnum.Tol20Ppm:
+                case ToleranceEnum.t20PPM:
                     {
                         orderNum[3] = Resources.PrdPartNumber20Ppm;
                     }
                     break;
 
-                case ToleranceEnum.Tol25Ppm:
+                case ToleranceEnum.t25PPM:
                     {
                         orderNum[3] = Resources.PrdPartNumber25Ppm;
                     }
                     break;
 
-                case ToleranceEnum.Tol50Ppm:
+                case ToleranceEnum.t50PPM:
                     {
                         orderNum[3] = Resources.PrdPartNumber50Ppm;
                     }
@@ -663,19 +663,19 @@ namespace Calritor.TimeFlash.Hardware
             // For any other temperature range, slot 2 stays null.
             switch (TempRange)
             {
-                case TempRangeEnum.CommTempRange:
+                case TempRangeEnum.trCommercial:
                     {
                         orderNum[2] = Resources.PrdPartCommercialTempRangeShort;
                     }
                     break;
 
-                case TempRangeEnum.ExtCommTempRange:
+                case TempRangeEnum.trExtCommercial:
                     {
                         orderNum[2] = Resources.PrdPartExtCommercialTempRangeShort;
                     }
                     break;
 
-                case TempRangeEnum.IndTempRange:
+                case TempRangeEnum.trIndustrial:
                     {
                         orderNum[2] = Resources.PrdPartIndustrialTempRangeShort;
                     }

@@ -6,7 +6,7 @@ using Calritor.TimeFlash.Branding.Properties;
 
 namespace Calritor.TimeFlash.Hardware
 {
-	public class P4B : P4
+	public partial class P4B : P4
 	{
 		protected const uint FVcoMax_2 = 320000000;
 		protected const uint FVcoMin_2 = 225000000;
@@ -16,7 +16,7 @@ namespace Calritor.TimeFlash.Hardware
 		private byte[] fRegBuf = null;
 		private bool fCleanupNeeded = false;
 
-		DriveStrengthEnum driveStrength = DriveStrengthEnum.Drive15mA;
+		DriveStrengthEnum driveStrength = DriveStrengthEnum.ds15PF;
 
 		public P4B(Device device, byte socketCode)
 			: base(device, socketCode)
@@ -55,7 +55,7 @@ namespace Calritor.TimeFlash.Hardware
 			// flag.
 			byte rCtrl4 = 0xFF;
 			mosflex = false;
-			DriveStrength = DriveStrengthEnum.Drive15mA;
+			DriveStrength = DriveStrengthEnum.ds15PF;
 			if (ReadRegister(Register.Ctrl0, ref rCtrl4))
 			{
 				// The buffer type is the two bits at position 2 of Ctrl0, giving 0..3. Types 1 and
@@ -75,11 +75,11 @@ namespace Calritor.TimeFlash.Hardware
 					case 1:
 					case 2:
 						variant = Variant.DSC8003;
-						DriveStrength = DriveStrengthEnum.Drive25mA;
+						DriveStrength = DriveStrengthEnum.ds25PF;
 						break;
 					case 3:
 						variant = Variant.DSC8004;
-						DriveStrength = DriveStrengthEnum.Drive40mA;
+						DriveStrength = DriveStrengthEnum.ds40PF;
 						break;
 				}
 			}
@@ -165,19 +165,19 @@ namespace Calritor.TimeFlash.Hardware
 			// Set the package information
 			switch (socketCode)
 			{
-				case (byte)SocketTypes.SOCKET_7050:
+				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U7050C:
 					formatParams[0] = Resources.PrdPartPackage7050Short;
 					formatParams[1] = Resources.PrdPartPackage7050;
 					break;
-				case (byte)SocketTypes.SOCKET_5032:
+				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U5032C:
 					formatParams[0] = Resources.PrdPartPackage5032Short;
 					formatParams[1] = Resources.PrdPartPackage5032;
 					break;
-				case (byte)SocketTypes.SOCKET_3225:
+				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U3225C:
 					formatParams[0] = Resources.PrdPartPackage3225Short;
 					formatParams[1] = Resources.PrdPartPackage3225;
 					break;
-				case (byte)SocketTypes.SOCKET_2520:
+				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U2520C:
 					formatParams[0] = Resources.PrdPartPackage2520Short;
 					formatParams[1] = Resources.PrdPartPackage2520;
 					break;
@@ -200,16 +200,16 @@ namespace Calritor.TimeFlash.Hardware
 			// Set tolerance
 			switch (Tolerance)
 			{
-				case ToleranceEnum.Tolerance10:
+				case ToleranceEnum.t10PPM:
 					formatParams[4] = Resources.PrdPartNumber10Ppm;
 					break;
-				case ToleranceEnum.Tolerance20:
+				case ToleranceEnum.t20PPM:
 					formatParams[4] = Resources.PrdPartNumber20Ppm;
 					break;
-				case ToleranceEnum.Tolerance25:
+				case ToleranceEnum.t25PPM:
 					formatParams[4] = Resources.PrdPartNumber25Ppm;
 					break;
-				case ToleranceEnum.Tolerance50:
+				case ToleranceEnum.t50PPM:
 					formatParams[4] = Resources.PrdPartNumber50Ppm;
 					break;
 				// An unrecognised tolerance is described as 10 ppm.
@@ -221,16 +221,16 @@ namespace Calritor.TimeFlash.Hardware
 			// Set temperature range
 			switch (TempRange)
 			{
-				case TempRangeEnum.Automotive:
+				case TempRangeEnum.trAutomotive:
 					formatParams[6] = Resources.PrdPartAutomotiveTempRangeShort;
 					break;
-				case TempRangeEnum.ExtCommercial:
+				case TempRangeEnum.trExtCommercial:
 					formatParams[6] = Resources.PrdPartExtCommercialTempRangeShort;
 					break;
-				case TempRangeEnum.ExtIndustrial:
+				case TempRangeEnum.trExtIndustrial:
 					formatParams[6] = Resources.PrdPartExtIndustrialTempRangeShort;
 					break;
-				case TempRangeEnum.Industrial:
+				case TempRangeEnum.trIndustrial:
 					formatParams[6] = Resources.PrdPartIndustrialTempRangeShort;
 					break;
 			}
@@ -242,7 +242,7 @@ namespace Calritor.TimeFlash.Hardware
 		public override bool SetFrequency(int idx, uint targetFrequency)
 		{
 			if (!SetOscillatorFamily()) {
-				errorCode = Error.UnspecifiedError;
+				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
 
@@ -268,7 +268,7 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				if (!device.TurnOnVdd(3300, i == 1))
 				{
-					errorCode = Error.DriveVddFailed;
+					errorCode = OscillatorErrorCode.PowerFailure;
 					return false;
 				}
 				Thread.Sleep(50);
@@ -276,7 +276,7 @@ namespace Calritor.TimeFlash.Hardware
 					break;
 				else if (i == 1)
 				{
-					errorCode = Error.MfgCodeCheckFailed;
+					errorCode = OscillatorErrorCode.NoResponse;
 					return false;
 				}
 				device.TurnOffVdd();
@@ -293,13 +293,13 @@ namespace Calritor.TimeFlash.Hardware
 				!ReadRegister(Register.ClkEngCtrlADDR35, ref regBuf[(int)Register.ClkEngCtrlADDR35]) ||
 				!ReadRegister(Register.ClkEngCtrlADDR37, ref regBuf[(int)Register.ClkEngCtrlADDR37]) ||
 				!ReadRegister(Register.ClkEngCtrlADDR30, ref regBuf[(int)Register.ClkEngCtrlADDR30])) {
-					errorCode = Error.UnspecifiedError;
+					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 			}
 
 			// A part that is already programmed is refused before any register is written.
 			if (IsP4Programmed(regBuf)) {
-				errorCode = Error.AlreadyProgrammed;
+				errorCode = OscillatorErrorCode.AlreadyProgrammed;
 				return false;
 			}
 
@@ -322,10 +322,10 @@ namespace Calritor.TimeFlash.Hardware
 
 				switch (DriveStrength)
 				{
-					case DriveStrengthEnum.Drive25mA:
+					case DriveStrengthEnum.ds25PF:
 						regBuf[(int)Register.Ctrl0] |= (byte)ControlRegBitValues.Ctrl0Buffer25mA;
 						break;
-					case DriveStrengthEnum.Drive40mA:
+					case DriveStrengthEnum.ds40PF:
 						regBuf[(int)Register.Ctrl0] |= (byte)ControlRegBitValues.Ctrl0Buffer40mA;
 						break;
 				}
@@ -336,7 +336,7 @@ namespace Calritor.TimeFlash.Hardware
 				!WriteRegister(Register.ClkEngCtrlADDR20, regBuf[(int)Register.ClkEngCtrlADDR20]) || !WriteRegister(Register.Ctrl0, regBuf[(int)Register.Ctrl0]) ||
 				!WriteRegister(Register.ClkEngCtrlADDR26, regBuf[(int)Register.ClkEngCtrlADDR26]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[(int)Register.ClkEngCtrlADDR35]) ||
 				!WriteRegister(Register.ClkEngCtrlADDR30, regBuf[(int)Register.ClkEngCtrlADDR30])) {
-				errorCode = Error.UnspecifiedError;
+				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
 
@@ -353,7 +353,7 @@ namespace Calritor.TimeFlash.Hardware
 				// reported as ConfigurationError.
 				if (!ResetSDI() || !WriteRegister(Register.ClkEngCtrlADDR15, (byte)programmingCodes[i]))
 				{
-					errorCode = Error.ConfigurationError;
+					errorCode = OscillatorErrorCode.ConfigurationError;
 					return false;
 				}
 
@@ -466,7 +466,7 @@ namespace Calritor.TimeFlash.Hardware
 				!WriteRegister(Register.DevID1, regBuf[(int)Register.DevID1]) || !WriteRegister(Register.DevID2, regBuf[(int)Register.DevID2]) ||
 				!WriteRegister(Register.Ctrl0, regBuf[(int)Register.Ctrl0]) ||
 				!WriteRegister(Register.ClkEngCtrlADDR37, regBuf[(int)Register.ClkEngCtrlADDR37]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[(int)Register.ClkEngCtrlADDR35])) {
-				errorCode = Error.UnspecifiedError;
+				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
 
@@ -498,12 +498,12 @@ namespace Calritor.TimeFlash.Hardware
 					ClearBit(ref clkEngCtrl6, (sbyte)ClockEngCtrlADDR35.ProgRegEn);
 					if (!WriteRegister(Register.Ctrl0, ctrl0) || !WriteRegister(Register.ClkEngCtrlADDR35, clkEngCtrl6))
 					{
-						errorCode = Error.UnspecifiedError;
+						errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 						return false;
 					}
 				}
 				else {
-					errorCode = Error.UnspecifiedError;
+					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 				}
 			}
@@ -522,7 +522,7 @@ namespace Calritor.TimeFlash.Hardware
 		public override bool MeasureFrequency(int idx)
 		{
 			if (!SetOscillatorFamily()) {
-				errorCode = Error.UnspecifiedError;
+				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
 
@@ -533,11 +533,11 @@ namespace Calritor.TimeFlash.Hardware
 				Thread.Sleep(10);
 
 				if (!device.WriteCommand(Device.Command.SelectClock, new byte[] { (byte)idx })) {
-					errorCode = Error.UnspecifiedError;
+					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 				}
 				if (!device.WriteCommand(Device.Command.MeasureFrequency)) {
-					errorCode = Error.UnspecifiedError;
+					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 				}
 
@@ -551,7 +551,7 @@ namespace Calritor.TimeFlash.Hardware
 				// Measurements are taking by EasyCount against a 8MHz reference.  References is prescaled by 4 in hardware
 				byte[] results = new byte[4];
 				if (!device.ReadCommand(Device.Command.GetFrequency, results)) {
-					errorCode = Error.UnspecifiedError;
+					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 				}
 				clocks[idx] = ((uint)results[3] << 24) | ((uint)results[2] << 16) | ((uint)results[1] << 8) | results[0];
@@ -670,9 +670,9 @@ namespace Calritor.TimeFlash.Hardware
 				string series = "1235";
 
 				SetUnprogrammedPartData(aPackage, prefix + "0", ei, series, "L", "35");
-				BreakoutPartNumbers(aItems, prefix + "1", DriveStrengthEnum.Drive15mA, OutputStandardEnum.LVCMOS);	// P4B4
-				BreakoutPartNumbers(aItems, prefix + "3", DriveStrengthEnum.Drive25mA, OutputStandardEnum.LVCMOS);	// P4B5
-				BreakoutPartNumbers(aItems, prefix + "4", DriveStrengthEnum.Drive40mA, OutputStandardEnum.LVCMOS);	// P4B8
+				BreakoutPartNumbers(aItems, prefix + "1", DriveStrengthEnum.ds15PF, OutputStandardEnum.osCMOS);	// P4B4
+				BreakoutPartNumbers(aItems, prefix + "3", DriveStrengthEnum.ds25PF, OutputStandardEnum.osCMOS);	// P4B5
+				BreakoutPartNumbers(aItems, prefix + "4", DriveStrengthEnum.ds40PF, OutputStandardEnum.osCMOS);	// P4B8
 			}
 		}
 	}
