@@ -71,7 +71,14 @@ static void Answer(const char *cmd)
 		/* The count DeppGetFreqValue divides by its scale to give the frequency back. */
 		static const double scale[] = { 0, 0.12499968 * 4 * 2, 0.12499968 / 12 * 2, 0.12499968 * 4 / 12 * 2 };
 		char hz[64];
-		double f = BoxValue("M", hz, sizeof hz) ? atof(hz) : 0;
+		double f = BoxValue("M", hz, sizeof hz) ? atof(hz) : 0, step;
+		/* A "G address step" line: the frequency rises by step Hz for each unit of that register. */
+		if (BoxValue("G", hz, sizeof hz) && sscanf(hz, "%d %lf", &a, &step) == 2 && a >= 0 && a < 256) {
+			d = written[a];
+			snprintf(key, sizeof key, "R %d", a);
+			if (d < 0) d = BoxValue(key, hz, sizeof hz) ? atoi(hz) : 0;
+			f += step * d;
+		}
 		snprintf(reply, sizeof reply, "%ld", lround(f * scale[mode]));
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
 		snprintf(key, sizeof key, "R %d", a);
