@@ -95,9 +95,9 @@ namespace Calritor.TimeFlash.Hardware
         protected bool isOldTfPartUnprogrammed = false;
 
         // Output configuration used when programming unprogrammed parts
-        protected InputControlEnum inputControl = InputControlEnum.CLKx_High;
-        protected OutputStandardEnum outputStandard = OutputStandardEnum.LVPECL;
-        protected P5P6DriveStrengthEnum driveStrength = P5P6DriveStrengthEnum.Fastest;
+        protected InputControlEnum inputControl = InputControlEnum.icOutputEnable;
+        protected OutputStandardEnum outputStandard = OutputStandardEnum.osLVPECL;
+        protected P5P6DriveStrengthEnum driveStrength = P5P6DriveStrengthEnum.p5dsFast;
 
         private EnhancedProgrammedP5 progToPart = null;
         public EnhancedProgrammedP5 ProgToPart
@@ -325,17 +325,17 @@ namespace Calritor.TimeFlash.Hardware
                 if (regVal < 3)
                 {
                     fVariant += 3;
-                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.Slowest;
+                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5LPdsSlow;
                 }
                 else if (regVal < 6)
                 {
                     fVariant += 1;
-                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.Medium;
+                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5dsMedium;
                 }
                 else
                 {
                     fVariant += 2;
-                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.Fastest;
+                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5dsFast;
                 }
             }
             else if (this.ioStandard == IOStandard.CMOS)
@@ -348,11 +348,11 @@ namespace Calritor.TimeFlash.Hardware
                 if ((this.isP5A && (regVal & P5ADrvr1Mask) == 0) || (!this.isP5A && (regVal & P5Drvr1Mask) == 0))
                 {
                     fVariant += 4;
-                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.Low;
+                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5dsSlow;
                 }
                 else
                 {
-                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.Fastest;
+                    this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5dsFast;
                 }
 
                 if (freqSel1Val == 17)
@@ -587,12 +587,12 @@ namespace Calritor.TimeFlash.Hardware
             regAddr &= 0x7F;
             if (!this.device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { regAddr }))
             {
-                this.errorCode = ErrorCode.NoResponse;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             if (!this.device.WriteCommand(Device.Command.SDIRegData, new byte[] { regData }))
             {
-                this.errorCode = ErrorCode.NoResponse;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             // This 1 ms pause after each write comes before the next access. Long write sequences
@@ -609,13 +609,13 @@ namespace Calritor.TimeFlash.Hardware
             regAddr &= 0x7F;
             if (!this.device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { regAddr }))
             {
-                this.errorCode = ErrorCode.NoResponse;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             byte[] buffer = new byte[1];
             if (!this.device.ReadCommand(Device.Command.SDIRegData, buffer))
             {
-                this.errorCode = ErrorCode.NoResponse;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             regData = buffer[0];
@@ -630,7 +630,7 @@ namespace Calritor.TimeFlash.Hardware
             // The module numbers dies from zero, while the callers use 1 and 2.
             if (!this.device.WriteCommand(Device.Command.SelectDie, new byte[] { (byte)(die - 1) }))
             {
-                this.errorCode = ErrorCode.NoResponse;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             return true;
@@ -1041,7 +1041,7 @@ namespace Calritor.TimeFlash.Hardware
                 // Busy-waits with no timeout. A module that stays busy hangs the caller.
                 while (status == Device.Status.Busy)
                     status = this.device.GetStatus();
-                if (status != Device.Status.Ready)
+                if (status != Device.Status.OK)
                     return false;
 
                 byte[] readBytes = new byte[4];
@@ -1252,7 +1252,7 @@ namespace Calritor.TimeFlash.Hardware
                 status = this.device.GetStatus();
             }
             while (status == Device.Status.Busy);
-            if (status != Device.Status.Ready)
+            if (status != Device.Status.OK)
                 return -1;
 
             // Read measured frequency
@@ -1641,17 +1641,17 @@ namespace Calritor.TimeFlash.Hardware
         /// </summary>
         private bool SetRegistersForClockWorks()
         {
-            // Missing Clockworks data is reported as NoDevice.
+            // Missing Clockworks data is reported as ClockWorksFileError.
             if (this.ClockWorksData == null || this.ClockWorksData.Count <= 0)
             {
-                this.errorCode = ErrorCode.NoDevice;
+                this.errorCode = OscillatorErrorCode.ClockWorksFileError;
                 return false;
             }
 
             // Load the registers of die 1
             if(!LoadP5Registers(1))
             {
-                this.errorCode = ErrorCode.NoDevice;
+                this.errorCode = OscillatorErrorCode.ClockWorksFileError;
                 return false;
             }
 
@@ -1666,7 +1666,7 @@ namespace Calritor.TimeFlash.Hardware
             {
                 if (!LoadP5Registers(2))
                 {
-                    this.errorCode = ErrorCode.NoDevice;
+                    this.errorCode = OscillatorErrorCode.ClockWorksFileError;
                     return false;
                 }
                 // Force update of register memory to current register values
@@ -1693,7 +1693,7 @@ namespace Calritor.TimeFlash.Hardware
                 this.socketCode != 0x07)
             {
                 // Unsupported socket
-                this.errorCode = ErrorCode.BadTFVariant;
+                this.errorCode = OscillatorErrorCode.WrongSocket;
                 return false;
             }
 
@@ -1706,7 +1706,7 @@ namespace Calritor.TimeFlash.Hardware
             // Turn on VDD
             if (!this.device.TurnOnVdd(3300, true))
             {
-                this.errorCode = ErrorCode.VDDError;
+                this.errorCode = OscillatorErrorCode.PowerFailure;
                 return false;
             }
 
@@ -1741,7 +1741,7 @@ namespace Calritor.TimeFlash.Hardware
             // If all of the identification bytes read zero, the part is rejected as unsupported.
             if (fullMask == 0x00)
             {
-                this.errorCode = ErrorCode.UnsupportedPart;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return false;
             }
             if (this.isP5LP)
@@ -1752,7 +1752,7 @@ namespace Calritor.TimeFlash.Hardware
             // Only parts whose frequency registers are all zero can be programmed.
             if (this.IsP5Programmed())
             {
-                this.errorCode = ErrorCode.ProgrammedPart;
+                this.errorCode = OscillatorErrorCode.AlreadyProgrammed;
                 return false;
             }
 
@@ -1797,7 +1797,7 @@ namespace Calritor.TimeFlash.Hardware
                     {
                         if (!this.ReadRegister(0x00, ref regVal0))
                             return false;
-                        if (this.InputControl == InputControlEnum.CLKx_Low)
+                        if (this.InputControl == InputControlEnum.icStandby)
                             this.SetBit(ref regVal0, 7);
 
                         byte ctrlMask = (byte)driveStrength;
@@ -1815,7 +1815,7 @@ namespace Calritor.TimeFlash.Hardware
                         if (!this.ReadRegister(0x10, ref regVal0))
                             return false;
                         this.SetBit(ref regVal0, 7);
-                        if (this.InputControl == InputControlEnum.CLKx_High)
+                        if (this.InputControl == InputControlEnum.icOutputEnable)
                             this.SetBit(ref regVal0, 6);
                         if (!this.isP5A)
                             this.WriteRegister(0x10, regVal0);
@@ -1841,13 +1841,13 @@ namespace Calritor.TimeFlash.Hardware
                         {
                             switch (this.OutputStandard)
                             {
-                                case OutputStandardEnum.LVPECL:
+                                case OutputStandardEnum.osLVPECL:
                                     regVal0 |= 0b00000010;
                                     break;
-                                case OutputStandardEnum.LVDS:
+                                case OutputStandardEnum.osLVDS:
                                     regVal0 |= 0b00000001;
                                     break;
-                                case OutputStandardEnum.HCSL:
+                                case OutputStandardEnum.osHCSL:
                                     regVal0 |= 0b00000011;
                                     break;
                             }
@@ -1870,7 +1870,7 @@ namespace Calritor.TimeFlash.Hardware
                         regVal0 &= (byte)~driveStrengthMask;
 
                         // Set if full Fmax
-                        if ((this.P5P6DriveStrength == P5P6DriveStrengthEnum.Fastest && this.ioStandard == IOStandard.CMOS))
+                        if ((this.P5P6DriveStrength == P5P6DriveStrengthEnum.p5dsFast && this.ioStandard == IOStandard.CMOS))
                             regVal0 |= driveStrengthMask;
 
                         this.WriteRegister(0x11, regVal0);
@@ -1899,7 +1899,7 @@ namespace Calritor.TimeFlash.Hardware
                 this.WriteRegister((byte)(freqBaseReg + 3), (byte)nc);    
             }  
 
-            this.errorCode = ErrorCode.NoError;
+            this.errorCode = OscillatorErrorCode.NoError;
             return true;
         }
 
@@ -1948,7 +1948,7 @@ namespace Calritor.TimeFlash.Hardware
             if (!this.WriteRegister(0x00, baseRegVal))
                 return false;
             
-            this.errorCode = ErrorCode.NoError;
+            this.errorCode = OscillatorErrorCode.NoError;
             return true;
         }
         
@@ -1966,7 +1966,7 @@ namespace Calritor.TimeFlash.Hardware
                 this.socketCode != 0x07)
             {
                 // Unsupported socket
-                this.errorCode = ErrorCode.BadTFVariant;
+                this.errorCode = OscillatorErrorCode.WrongSocket;
                 return false;
             }
 
@@ -2149,7 +2149,7 @@ namespace Calritor.TimeFlash.Hardware
             if (!this.WriteRegister(tuningCtrlRegAddr, baseRegVal))
                 return false;
 
-            this.errorCode = ErrorCode.NoError;
+            this.errorCode = OscillatorErrorCode.NoError;
             return true;
         }
 
@@ -2231,13 +2231,13 @@ namespace Calritor.TimeFlash.Hardware
             switch (ioStandard)
             {
                 case IOStandard.CMOS:
-                    if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.Slowest)
+                    if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.p5LPdsSlow)
                         args[2] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartCMOSP5LPSlowShort;
-                    else if (this.P5P6DriveStrength == P5P6DriveStrengthEnum.Low)
+                    else if (this.P5P6DriveStrength == P5P6DriveStrengthEnum.p5dsSlow)
                         args[2] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartCMOSSlowShort;
-                    else if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.Medium)
+                    else if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.p5dsMedium)
                         args[2] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartCMOSP5LPMediumShort;
-                    else if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.Fastest)
+                    else if (this.isP5LP && this.P5P6DriveStrength == P5P6DriveStrengthEnum.p5dsFast)
                         args[2] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartCMOSP5LPFastShort;
                     else
                         args[2] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartCMOSShort;
@@ -2342,19 +2342,19 @@ namespace Calritor.TimeFlash.Hardware
 
             switch (this.Tolerance)
             {
-                case ToleranceEnum.ppm10:
+                case ToleranceEnum.t10PPM:
                     args[6] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartNumber10Ppm;
                     break;
 
-                case ToleranceEnum.ppm20:
+                case ToleranceEnum.t20PPM:
                     args[6] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartNumber20Ppm;
                     break;
 
-                case ToleranceEnum.ppm25:
+                case ToleranceEnum.t25PPM:
                     args[6] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartNumber25Ppm;
                     break;
 
-                case ToleranceEnum.ppm50:
+                case ToleranceEnum.t50PPM:
                     args[6] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartNumber50Ppm;
                     break;
 
@@ -2366,19 +2366,19 @@ namespace Calritor.TimeFlash.Hardware
 
             switch(this.TempRange)
             {
-                case Oscillator.TempRangeEnum.AC:
+                case TempRangeEnum.trAutomotive:
                     if (this.p5Type != P5.P5Type.P5)
                         args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartAutomotiveTempRangeShort;
                     else
                         args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartP5AutomotiveTempRangeShort;
                     break;
-                case Oscillator.TempRangeEnum.EC:
+                case TempRangeEnum.trExtCommercial:
                     args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartExtCommercialTempRangeShort;
                     break;
-                case Oscillator.TempRangeEnum.EI:
+                case TempRangeEnum.trExtIndustrial:
                     args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartExtIndustrialTempRangeShort;
                     break;
-                case Oscillator.TempRangeEnum.I:
+                case TempRangeEnum.trIndustrial:
                     args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartIndustrialTempRangeShort;
                     break;
             };
@@ -2443,8 +2443,8 @@ namespace Calritor.TimeFlash.Hardware
         {
             get 
             {
-                return this.isP5A ? (byte)EEPROMSettings.LogicFamilySelectEnum.P5A : 
-                                   (this.isP5LP ? (byte)EEPROMSettings.LogicFamilySelectEnum.P5LP : (byte)EEPROMSettings.LogicFamilySelectEnum.P5); 
+                return this.isP5A ? (byte)DeviceOscFamilyCode.P5A : 
+                                   (this.isP5LP ? (byte)DeviceOscFamilyCode.P5LP : (byte)DeviceOscFamilyCode.P5); 
             }
         }
 
@@ -2472,16 +2472,16 @@ namespace Calritor.TimeFlash.Hardware
         {
             switch (aOutputStandard)
             {
-                case OutputStandardEnum.CMOS:
+                case OutputStandardEnum.osCMOS:
                     this.ioStandard = P5.IOStandard.CMOS;
                     break;
-                case OutputStandardEnum.LVPECL:
+                case OutputStandardEnum.osLVPECL:
                     this.ioStandard = P5.IOStandard.LVPECL;
                     break;
-                case OutputStandardEnum.LVDS:
+                case OutputStandardEnum.osLVDS:
                     this.ioStandard = P5.IOStandard.LVDS;
                     break;
-                case OutputStandardEnum.HCSL:
+                case OutputStandardEnum.osHCSL:
                     this.ioStandard = P5.IOStandard.HCSL;
                     break;
             }
@@ -2498,7 +2498,7 @@ namespace Calritor.TimeFlash.Hardware
             string diffPartNumber = aFamilyNumber + "00";
             string suffix = aFamilyNumber + aOutputNumber;
             string revNum = "";
-            InputControlEnum tempInit = (aOutputNumber == "0") ? InputControlEnum.CLKx_Low : InputControlEnum.CLKx_High;
+            InputControlEnum tempInit = (aOutputNumber == "0") ? InputControlEnum.icStandby : InputControlEnum.icOutputEnable;
 
             // The last letter of the temperature range, e.g. "L" from "EIL".
             string tempSuffix = String.Concat(string.Empty, aTempRange[aTempRange.Length - 1]);
@@ -2513,29 +2513,29 @@ namespace Calritor.TimeFlash.Hardware
             this.SetUnprogrammedPartData(aPackage, partNumber, aTempRange, aStability, tempSuffix, aMasterStability);
             if (this.isP5LP)
             {
-                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.Medium, tempInit, OutputStandardEnum.CMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.CMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.Slowest, tempInit, OutputStandardEnum.CMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.Medium_2, tempInit, OutputStandardEnum.CMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "5", P5P6DriveStrengthEnum.Slowest_2, tempInit, OutputStandardEnum.CMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsMedium, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.p5LPdsSlow, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.p5LPdsFast18, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "5", P5P6DriveStrengthEnum.p5LPdsSlow18, tempInit, OutputStandardEnum.osCMOS, revNum);
             }
             else
             {
-                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.CMOS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
                 if (!this.isP5A)
                 {
                     // Non-P5A parts also get an "M" package entry with fixed values.
                     this.SetUnprogrammedPartData(aPackage, partNumber, "M", "12", "M", "2");
-                    this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.CMOS, revNum);
+                    this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
                 }
             }
             
             if(!this.isP5LP)
             {
                 this.SetUnprogrammedPartData(aPackage, diffPartNumber, aTempRange, aStability, tempSuffix, aMasterStability);
-                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.LVPECL, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.LVDS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.Fastest, tempInit, OutputStandardEnum.HCSL, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osLVPECL, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osLVDS, revNum);
+                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osHCSL, revNum);
             }
         }
 
@@ -2678,7 +2678,7 @@ namespace Calritor.TimeFlash.Hardware
             }
             if (regVal0 == 0)
             {
-                this.errorCode = ErrorCode.UnsupportedPart;
+                this.errorCode = OscillatorErrorCode.NoResponse;
                 return null;
             }
 
@@ -2713,8 +2713,8 @@ namespace Calritor.TimeFlash.Hardware
         }
 
         /// <summary>
-        /// Arguments are ordered as io_pde0, io_pue0, drvr1_of, drvr1_dl, en_polarity and
-        /// en_tristate, based on how BurnPart uses these fields.
+        /// Arguments are ordered as io_pue0, io_pde0, drvr1_of, drvr1_dl, en_polarity and
+        /// en_tristate, the order of EnhancedProgrammedP5's constructor.
         /// </summary>
         public static EnhancedProgrammedP5[] P5VariantList = 
         {
