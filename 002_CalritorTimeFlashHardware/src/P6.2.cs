@@ -3,30 +3,14 @@ using System.Threading;
 namespace Calritor.TimeFlash.Hardware {
     #region Class P6
     public partial class P6 : Oscillator {
-        protected IOStandard ioStandard;
-        protected ClkOutput clkOutput;
-        protected DieRevision dieRev;
-        protected ENPolarity enPolarity;
-        protected ENBehavior enBehavior;
-        protected InputPU inputPU;
-        protected OutputPU outputPU;
-        protected OutputDrive outputDrive;
-        protected DeviceType deviceType;
-        private Variant variant;
-        private bool isP6Programmed;
-        private bool p6r4OutKHz;
-        private byte dividerReg;
-        private byte mDividerSelect;
         private byte r4MosflexOut2Select;
         private byte r4MosflexCtl3Select;
-        private byte r4KHzDividerSelect;
         uint rtcDivider;
 
-        protected InputControlEnum inputControl;
-        protected P5P6DriveStrengthEnum driveStrength;
-
-        private byte[] die1Registers;
         #region P6 Constructor
+        public P6(Device device, byte socketCode) : this(device, socketCode, false) {
+        }
+
         public P6(Device device, byte socketCode, bool fDoIdentify) : base(device, socketCode, 4) {
             if (fDoIdentify) {
                 UpdateVariant();
@@ -344,7 +328,7 @@ namespace Calritor.TimeFlash.Hardware {
         public override P6DeviceTypeEnum P6DeviceType {
             get {
                 // Low drive moves the result two entries further in P6DeviceTypeEnum.
-                P6DeviceTypeEnum p = (deviceType == DeviceType.Type_A) ? P6DeviceTypeEnum.Type_A : P6DeviceTypeEnum.Type_BC;
+                P6DeviceTypeEnum p = (deviceType == DeviceType.Type_A) ? P6DeviceTypeEnum.p6dt6001 : P6DeviceTypeEnum.p6dt6101;
                 if (outputDrive == OutputDrive.LowDrive) {
                     p += 2;
                 }

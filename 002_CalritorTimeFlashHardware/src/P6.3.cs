@@ -2,24 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Calritor.Common;
-using Calritor.TimeFlash.Common;
 
 namespace Calritor.TimeFlash.Hardware
 {
 	public partial class P6 : Oscillator
 	{
-		protected ClkOutput clkOutput;
-		protected DieRevision dieRev;
-		protected ENBehavior enBehavior;
-		protected InputPU inputPU;
-		protected DeviceType deviceType;
-		private int coarseCorrection;
-
-		private Variant variant;
 		private byte dividerReg = 0, divider3Reg = 0, divider5Reg = 0, mDividerSelect = 0xA, r4KHzDividerSelect = 0x14;
-
-		protected InputControlEnum inputControl;
 
 		private byte[] pll1DefaultRev3 = new byte[] { 0xFF, 0xB5, 0xB3 };
 		private byte[] pllConfigRev3 = new byte[] { 0xFF, 0x0E, 0xCC };
@@ -809,12 +797,12 @@ namespace Calritor.TimeFlash.Hardware
 				byte n = 0;
 				uint f = 0;
 				string key = String.Format("{0:G}-fb{1:G}_fcw_n", die, iFib + 1);
-				if (!LookupValue(key, ref n))
+				if (!LookupValue(key, out n))
 				{
 					return false;
 				}
 				key = String.Format("{0:G}-fb{1:G}_fcw_f", die, iFib + 1);
-				if (!LookupValue(key, ref f))
+				if (!LookupValue(key, out f))
 				{
 					return false;
 				}
@@ -880,17 +868,17 @@ namespace Calritor.TimeFlash.Hardware
 			// Sets bit 0 of register 0 in the image that is later burned.
 			die1Registers[0] |= 1;
 			byte out1Enable = 0;
-			if (!LookupValue("1-out1_en_sel", ref out1Enable))
+			if (!LookupValue("1-out1_en_sel", out out1Enable))
 			{
 				return false;
 			}
 			byte out2Enable = 0;
-			if (!LookupValue("1-out2_en_sel", ref out2Enable))
+			if (!LookupValue("1-out2_en_sel", out out2Enable))
 			{
 				return false;
 			}
 			byte ctl3Enable = 0;
-			if (!LookupValue("1-ctl3_en_sel", ref ctl3Enable))
+			if (!LookupValue("1-ctl3_en_sel", out ctl3Enable))
 			{
 				return false;
 			}
@@ -1040,7 +1028,7 @@ namespace Calritor.TimeFlash.Hardware
 				else if (clkOutput == ClkOutput.OUT2)
 				{
 					byte reg0D = 6;
-					if (P5P6DriveStrength == P5P6DriveStrengthEnum.FullStrength)
+					if (P5P6DriveStrength == P5P6DriveStrengthEnum.p6dsHigh)
 					{
 						SetBit(ref reg0D, 7);
 					}
@@ -1076,7 +1064,7 @@ namespace Calritor.TimeFlash.Hardware
 				{
 					return false;
 				}
-				if (inputControl == InputControlEnum.PullUp || inputControl == InputControlEnum.NoControl)
+				if (inputControl == InputControlEnum.icOutputEnable || inputControl == InputControlEnum.icStandby)
 				{
 					inputPU = InputPU.PullUp;
 				}
@@ -1097,13 +1085,13 @@ namespace Calritor.TimeFlash.Hardware
 						return false;
 					}
 				}
-				if (inputControl == InputControlEnum.NoControl || inputControl == InputControlEnum.ActiveHigh)
+				if (inputControl == InputControlEnum.icStandby || inputControl == InputControlEnum.icStandbyNoPU)
 				{
-					enBehavior = ENBehavior.OscillatorOut;
+					enBehavior = ENBehavior.Standby;
 				}
 				else
 				{
-					enBehavior = ENBehavior.HighImpedance;
+					enBehavior = ENBehavior.Tristate;
 				}
 			}
 			// Converts to MHz, since the DCO tables and bounds are in MHz. For example, 25000000

@@ -5,16 +5,8 @@ namespace Calritor.TimeFlash.Hardware
         #region Data fields
         protected IOStandard ioStandard;
         protected ClkOutput clkOutput;
-        protected DieRevision dieRev;
-        protected ENPolarity enPolarity;
-        protected ENBehavior enBehavior;
-        protected InputPU inputPU;
         protected OutputPU outputPU;
-        protected OutputDrive outputDrive;
-        protected DeviceType deviceType;
         int coarseCorrection;
-        private Variant variant;
-        private EnhancedProgrammedP6 progToPart;
         private bool isP6Programmed;
         private bool p6r4OutKHz;
         #endregion

@@ -137,8 +137,6 @@ namespace Calritor.TimeFlash.Hardware {
 
         private EnhancedProgrammedP6 progToPart = null;
 
-        private byte divider3Reg = 0;
-
         protected InputControlEnum inputControl;
 
         protected P5P6DriveStrengthEnum driveStrength;
@@ -146,8 +144,6 @@ namespace Calritor.TimeFlash.Hardware {
         #endregion
 
         #region properties
-
-        private byte[] die1Registers = null;
 
         public string[] partsList = null;
 
@@ -439,11 +435,11 @@ namespace Calritor.TimeFlash.Hardware {
         private string PpmCode {
             get {
                 switch (this.Tolerance) {
-                    case ToleranceEnum.TOL20PPM:
+                    case ToleranceEnum.t20PPM:
                         return Resources.PrdPartNumber20Ppm;
-                    case ToleranceEnum.TOL25PPM:
+                    case ToleranceEnum.t25PPM:
                         return Resources.PrdPartNumber25Ppm;
-                    case ToleranceEnum.TOL50PPM:
+                    case ToleranceEnum.t50PPM:
                         return Resources.PrdPartNumber50Ppm;
                     default:
                         // Tolerances without their own code fall back to the 20 ppm code.
@@ -566,16 +562,16 @@ namespace Calritor.TimeFlash.Hardware {
 
             // An unlisted temperature range leaves slot 11 null, which formats as empty.
             switch (this.TempRange) {
-                case TempRangeEnum.AUTOMOTIVE:
+                case TempRangeEnum.trAutomotive:
                     fmtArgs[11] = Resources.PrdPartAutomotiveTempRangeShort;
                     break;
-                case TempRangeEnum.COMMERCIAL:
+                case TempRangeEnum.trExtCommercial:
                     fmtArgs[11] = Resources.PrdPartExtCommercialTempRangeShort; ;
                     break;
-                case TempRangeEnum.EXTENDED_INDUSTRIAL:
+                case TempRangeEnum.trExtIndustrial:
                     fmtArgs[11] = Resources.PrdPartExtIndustrialTempRangeShort;
                     break;
-                case TempRangeEnum.INDUSTRIAL:
+                case TempRangeEnum.trIndustrial:
                     fmtArgs[11] = Resources.PrdPartIndustrialTempRangeShort;
                     break;
             }
@@ -645,19 +641,19 @@ namespace Calritor.TimeFlash.Hardware {
             // drive strength selects Rev4, any other strength Rev3.
             if (aPartNumber.IndexOf("DSC60") == 0) {
                 //Type A+/Type A
-                if (aPartData.p5P6DriveStrength != P5P6DriveStrengthEnum.FULL) {
-                    p6Type = P6DeviceTypeEnum.Type_A_Rev3;
+                if (aPartData.p5P6DriveStrength != P5P6DriveStrengthEnum.p6dsHigh) {
+                    p6Type = P6DeviceTypeEnum.p6dt6001;
                 }
                 else {
-                    p6Type = P6DeviceTypeEnum.Type_A_Rev4;
+                    p6Type = P6DeviceTypeEnum.p6dt6003;
                 }
             }
             else {
-                if (aPartData.p5P6DriveStrength != P5P6DriveStrengthEnum.FULL) {
-                    p6Type = P6DeviceTypeEnum.Type_C_Rev3;
+                if (aPartData.p5P6DriveStrength != P5P6DriveStrengthEnum.p6dsHigh) {
+                    p6Type = P6DeviceTypeEnum.p6dt6101;
                 }
                 else {
-                    p6Type = P6DeviceTypeEnum.Type_C_Rev4;
+                    p6Type = P6DeviceTypeEnum.p6dt6103;
                 }
             }
 
@@ -675,21 +671,21 @@ namespace Calritor.TimeFlash.Hardware {
 
             // Output number "1" selects no enable pull-up; any other value selects the pull-up
             // variant.
-            curInputCon = (aOutputNumber == "1") ? InputControlEnum.ActiveHighNoPullUpNoShutdown : InputControlEnum.ActiveHighWithPullUpNoShutdown;
+            curInputCon = (aOutputNumber == "1") ? InputControlEnum.icStandby : InputControlEnum.icOutputEnable;
 
             // Each family always adds the low-drive parts first, then the parts for the requested
             // drive option.
             SetUnprogrammedPartData(aPackage, lFamNp, aTempRange, aStability, "A", "3");
-            BreakoutPartNumbers(aItems, fullPartNp, P5P6DriveStrengthEnum.LOW, curInputCon, OutputStandardEnum.CMOS, "B");
+            BreakoutPartNumbers(aItems, fullPartNp, P5P6DriveStrengthEnum.p6dsLow, curInputCon, OutputStandardEnum.osCMOS, "B");
 
             // Drive option "2" maps to standard drive; every other value maps to full drive, and
             // only "3" switches the family suffix to "03".
-            P5P6DriveStrengthEnum tmpDriveOption = (aOutputDriveOption == "2") ? P5P6DriveStrengthEnum.STANDARD : P5P6DriveStrengthEnum.FULL;
+            P5P6DriveStrengthEnum tmpDriveOption = (aOutputDriveOption == "2") ? P5P6DriveStrengthEnum.p6dsStandard : P5P6DriveStrengthEnum.p6dsHigh;
 
             lFamNp = aFamilyNumber + ((aOutputDriveOption == "3") ? "03" : "01");
             fullPartNp = aFamilyNumber + aOutputNumber + aOutputDriveOption;
             SetUnprogrammedPartData(aPackage, lFamNp, aTempRange, aStability, "A", "3");
-            BreakoutPartNumbers(aItems, fullPartNp, tmpDriveOption, curInputCon, OutputStandardEnum.CMOS, "B");
+            BreakoutPartNumbers(aItems, fullPartNp, tmpDriveOption, curInputCon, OutputStandardEnum.osCMOS, "B");
         }
 
         /// <summary>
@@ -815,30 +811,30 @@ namespace Calritor.TimeFlash.Hardware {
                     break;
             }
             switch (this.TempRange) {
-                case TempRangeEnum.AUTOMOTIVE:
+                case TempRangeEnum.trAutomotive:
                     temp_range = "A";
                     break;
-                case TempRangeEnum.COMMERCIAL:
+                case TempRangeEnum.trExtCommercial:
                     temp_range = "E";
                     break;
-                case TempRangeEnum.EXTENDED_INDUSTRIAL:
+                case TempRangeEnum.trExtIndustrial:
                     temp_range = "L";
                     break;
-                case TempRangeEnum.INDUSTRIAL:
+                case TempRangeEnum.trIndustrial:
                     temp_range = "I";
                     break;
             }
             switch (this.Tolerance) {
-                case ToleranceEnum.TOL10PPM:
+                case ToleranceEnum.t10PPM:
                     tolerance = "5";
                     break;
-                case ToleranceEnum.TOL20PPM:
+                case ToleranceEnum.t20PPM:
                     tolerance = "3";
                     break;
-                case ToleranceEnum.TOL25PPM:
+                case ToleranceEnum.t25PPM:
                     tolerance = "2";
                     break;
-                case ToleranceEnum.TOL50PPM:
+                case ToleranceEnum.t50PPM:
                     tolerance = "1";
                     break;
                 default:
@@ -852,16 +848,16 @@ namespace Calritor.TimeFlash.Hardware {
 
             // Only four input/enable combinations have a code; any other leaves variantCode at 0,
             // the same as the first case.
-            if ((this.inputControl == InputControlEnum.ActiveHighWithPullUpNoShutdown) && (this.enBehavior == ENBehavior.Tristate) && (inputPU == InputPU.PullUp)) {
+            if ((this.inputControl == InputControlEnum.icOutputEnable) && (this.enBehavior == ENBehavior.Tristate) && (inputPU == InputPU.PullUp)) {
                 variantCode = 0;
             }
-            else if ((this.inputControl == InputControlEnum.ActiveHighNoPullUpNoShutdown) && (this.enBehavior == ENBehavior.Standby) && (inputPU == InputPU.PullUp)) {
+            else if ((this.inputControl == InputControlEnum.icStandby) && (this.enBehavior == ENBehavior.Standby) && (inputPU == InputPU.PullUp)) {
                 variantCode = 1;
             }
-            else if ((this.inputControl == InputControlEnum.ActiveLowWithPullUp) && (this.enBehavior == ENBehavior.Tristate) && (inputPU == InputPU.None)) {
+            else if ((this.inputControl == InputControlEnum.icOutputEnableNoPU) && (this.enBehavior == ENBehavior.Tristate) && (inputPU == InputPU.None)) {
                 variantCode = 4;
             }
-            else if ((this.inputControl == InputControlEnum.ActiveLowNoPullUp) && (this.enBehavior == ENBehavior.Standby) && (inputPU == InputPU.None)) {
+            else if ((this.inputControl == InputControlEnum.icStandbyNoPU) && (this.enBehavior == ENBehavior.Standby) && (inputPU == InputPU.None)) {
                 variantCode = 5;
             }
 
