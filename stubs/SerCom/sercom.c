@@ -6,6 +6,8 @@
  * answers as "key value" lines:
  *   E status            I firmware serial      B socket code        C raw divisor spare
  *   M frequency in Hz   R address value        (register values of the part in the socket)
+ *   F address value...  a read-only register of the part: W does not change it, and several values
+ *                       answer its reads in turn (the last repeating), counted from Connect or a P
  * Commands sent are appended, one a line, to the file named by TF2_BOX_LOG when it is set.
  * Strings cross as BSTRs: UTF-16 text with its byte length in the 4 bytes before it, from malloc.
  */
@@ -20,6 +22,7 @@ static int linkOpen;
 static char reply[128];
 static int haveReply;
 static int written[256];	/* last value written with W since Connect, or -1 */
+static int reads[256];		/* reads of each F register since Connect or the last P */
 
 static int BoxPresent(void)
 {
@@ -45,6 +48,19 @@ static int BoxValue(const char *key, char *value, size_t size)
 	}
 	fclose(f);
 	return found;
+}
+
+/* The value of read-only register a for this read: its line's value number reads[a], or its last. */
+static int ReadOnlyValue(int a, char *value, size_t size)
+{
+	char key[16], *v = value, *next;
+	int n = reads[a];
+	snprintf(key, sizeof key, "F %d", a);
+	if (!BoxValue(key, value, size)) return 0;
+	while (n-- > 0 && (next = strchr(v, ' ')) != NULL) v = next + 1;
+	memmove(value, v, strlen(v) + 1);
+	value[strcspn(value, " ")] = 0;
+	return 1;
 }
 
 static uint16_t *MakeBstr(const char *text)
@@ -75,12 +91,14 @@ static void Answer(const char *cmd)
 		snprintf(reply, sizeof reply, "%ld", lround(f * scale[mode]));
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
 		snprintf(key, sizeof key, "R %d", a);
-		if (written[a] >= 0) snprintf(reply, sizeof reply, "%d", written[a]);
+		if (ReadOnlyValue(a, reply, sizeof reply)) reads[a]++;
+		else if (written[a] >= 0) snprintf(reply, sizeof reply, "%d", written[a]);
 		else if (!BoxValue(key, reply, sizeof reply)) strcpy(reply, "0");
 	} else if (sscanf(cmd, "W %d %d", &a, &d) == 2 && a >= 0 && a < 256) {
 		written[a] = d & 0xFF;
 		strcpy(reply, "0");
 	} else if (strchr("PVODSLU", cmd[0]) != NULL && cmd[0] != 0) {
+		if (cmd[0] == 'P') memset(reads, 0, sizeof reads);
 		strcpy(reply, "0");
 	}
 	haveReply = 1;
@@ -90,6 +108,7 @@ int Connect(void)
 {
 	linkOpen = BoxPresent();
 	memset(written, -1, sizeof written);
+	memset(reads, 0, sizeof reads);
 	return linkOpen;
 }
 
