@@ -327,7 +327,7 @@ namespace Calritor.TimeFlash.Hardware {
 
         public override P6DeviceTypeEnum P6DeviceType {
             get {
-                // Low drive moves the result two entries further in P6DeviceTypeEnum.
+                // Low drive adds 2, so 6001 becomes 6003 and 6101 becomes 6103.
                 P6DeviceTypeEnum p = (deviceType == DeviceType.Type_A) ? P6DeviceTypeEnum.p6dt6001 : P6DeviceTypeEnum.p6dt6101;
                 if (outputDrive == OutputDrive.LowDrive) {
                     p += 2;

@@ -669,8 +669,7 @@ namespace Calritor.TimeFlash.Hardware {
             lFamNp = aFamilyNumber + "01";
             fullPartNp = aFamilyNumber + aOutputNumber + "1";
 
-            // Output number "1" selects no enable pull-up; any other value selects the pull-up
-            // variant.
+            // Output number "1" selects standby; any other value selects output enable.
             curInputCon = (aOutputNumber == "1") ? InputControlEnum.icStandby : InputControlEnum.icOutputEnable;
 
             // Each family always adds the low-drive parts first, then the parts for the requested
