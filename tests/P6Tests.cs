@@ -9,13 +9,13 @@ namespace Calritor.TimeFlash.Tests
 {
 	/// <summary>
 	/// P6 jobs on the box stand-in. The box holds a blank Rev4 (0x7D) Type A (register 0) P6 in the
-	/// 2520 socket: no output enabled yet, 0x14 at its Type A default, 0x6D reading its power-on
-	/// state (0x0E) and then running and locked (0x29), 20 MHz at the output.
+	/// 2520 socket: no output enabled yet, 0x14 at its Type A default, 0x6D reading its initial state
+	/// (0x0E) until test mode is left (bit 4 of 0x70), then running and locked (0x29), 20 MHz out.
 	/// </summary>
 	public class P6Tests
 	{
 		static readonly string[] Blank = { "E 0", "I 23 TF0001", "B 2", "C 1000 4 0", "M 20000000",
-			"R 0 8", "R 125 4", "F 20 255", "F 109 14 41" };
+			"R 0 8", "R 125 4", "F 20 255", "F 109 14 41 112 4" };
 
 		/// <summary>A box with these lines ahead of the blank part's (the first line of a key wins).</summary>
 		static Box BoxWith(params string[] lines)
@@ -280,7 +280,7 @@ namespace Calritor.TimeFlash.Tests
 			// of 1590 or below, or a listed one (1592), keeps the older divider search.
 			foreach (var code in new[] { Tuple.Create("01UT", "W 57 178", "W 3 192", "W 4 0"),
 				Tuple.Create("01UU", "W 57 64", "W 3 16", "W 4 2"), Tuple.Create("01UV", "W 57 178", "W 3 192", "W 4 0") })
-				using (Box box = new Box("E 0", "I 23 TF0001", "B 2", "M 20000000", "R 125 1", "R 39 2", "R 14 16", "F 20 181", "F 109 14 41"))
+				using (Box box = new Box("E 0", "I 23 TF0001", "B 2", "M 20000000", "R 125 1", "R 39 2", "R 14 16", "F 20 181", "F 109 14 41 112 4"))
 				{
 					P6 p6 = Identify(box);
 					Assert.Equal(new object[] { true, 2d, 999.999, "5 pF" }, new object[] { p6.OutKHz, p6.MinFrequency, p6.MaxFrequency, p6.DriveStrengthStr });

@@ -6,8 +6,8 @@
  * answers as "key value" lines:
  *   E status            I firmware serial      B socket code        C raw divisor spare
  *   M frequency in Hz   R address value        (register values of the part in the socket)
- *   F address value...  a read-only register of the part: W does not change it, and several values
- *                       answer its reads in turn (the last repeating), counted from Connect or a P
+ *   F address value [value2 register bit]      a read-only register of the part (W leaves it);
+ *                       with the last three it reads value2 while that bit of that register is set
  * Commands sent are appended, one a line, to the file named by TF2_BOX_LOG when it is set.
  * Strings cross as BSTRs: UTF-16 text with its byte length in the 4 bytes before it, from malloc.
  */
@@ -22,7 +22,6 @@ static int linkOpen;
 static char reply[128];
 static int haveReply;
 static int written[256];	/* last value written with W since Connect, or -1 */
-static int reads[256];		/* reads of each F register since Connect or the last P */
 
 static int BoxPresent(void)
 {
@@ -50,17 +49,20 @@ static int BoxValue(const char *key, char *value, size_t size)
 	return found;
 }
 
-/* The value of read-only register a for this read: its line's value number reads[a], or its last. */
-static int ReadOnlyValue(int a, char *value, size_t size)
+/* Read-only register a as its F line gives it, or -1 when it has none. */
+static int ReadOnlyValue(int a)
 {
-	char key[16], *v = value, *next;
-	int n = reads[a];
+	char key[16], line[64];
+	int v = 0, v2, b, bit, set = 0;
 	snprintf(key, sizeof key, "F %d", a);
-	if (!BoxValue(key, value, size)) return 0;
-	while (n-- > 0 && (next = strchr(v, ' ')) != NULL) v = next + 1;
-	memmove(value, v, strlen(v) + 1);
-	value[strcspn(value, " ")] = 0;
-	return 1;
+	if (!BoxValue(key, line, sizeof line)) return -1;
+	if (sscanf(line, "%d %d %d %d", &v, &v2, &b, &bit) == 4 && b >= 0 && b < 256) {
+		snprintf(key, sizeof key, "R %d", b);
+		if (written[b] >= 0) set = written[b] >> bit & 1;
+		else if (BoxValue(key, line, sizeof line)) set = atoi(line) >> bit & 1;
+		if (set) v = v2;
+	}
+	return v;
 }
 
 static uint16_t *MakeBstr(const char *text)
@@ -91,14 +93,13 @@ static void Answer(const char *cmd)
 		snprintf(reply, sizeof reply, "%ld", lround(f * scale[mode]));
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
 		snprintf(key, sizeof key, "R %d", a);
-		if (ReadOnlyValue(a, reply, sizeof reply)) reads[a]++;
+		if ((d = ReadOnlyValue(a)) >= 0) snprintf(reply, sizeof reply, "%d", d);
 		else if (written[a] >= 0) snprintf(reply, sizeof reply, "%d", written[a]);
 		else if (!BoxValue(key, reply, sizeof reply)) strcpy(reply, "0");
 	} else if (sscanf(cmd, "W %d %d", &a, &d) == 2 && a >= 0 && a < 256) {
 		written[a] = d & 0xFF;
 		strcpy(reply, "0");
 	} else if (strchr("PVODSLU", cmd[0]) != NULL && cmd[0] != 0) {
-		if (cmd[0] == 'P') memset(reads, 0, sizeof reads);
 		strcpy(reply, "0");
 	}
 	haveReply = 1;
@@ -108,7 +109,6 @@ int Connect(void)
 {
 	linkOpen = BoxPresent();
 	memset(written, -1, sizeof written);
-	memset(reads, 0, sizeof reads);
 	return linkOpen;
 }
 
