@@ -8,6 +8,9 @@
  *   M frequency in Hz   R address value        (register values of the part in the socket;
  *                                              with no R line the socket is empty and reads fail,
  *                                              else registers not listed read 0)
+ *   F address value [value2 register bit]      a read-only register of the part (W leaves it);
+ *                       with the last three it reads value2 while that bit of that register is set
+ *   G address step      the measured frequency rises by step Hz for each unit of that register
  * Commands sent are appended, one a line, to the file named by TF2_BOX_LOG when it is set.
  * Strings cross as BSTRs: UTF-16 text with its byte length in the 4 bytes before it, from malloc.
  */
@@ -49,6 +52,27 @@ static int BoxValue(const char *key, char *value, size_t size)
 	return found;
 }
 
+/* Register a as the part holds it: the value last written since Connect, else its R line, else -1. */
+static int RegisterValue(int a)
+{
+	char key[16], line[64];
+	if (written[a] >= 0) return written[a];
+	snprintf(key, sizeof key, "R %d", a);
+	return BoxValue(key, line, sizeof line) ? atoi(line) : -1;
+}
+
+/* Read-only register a as its F line gives it, or -1 when it has none. */
+static int ReadOnlyValue(int a)
+{
+	char key[16], line[64];
+	int v = 0, v2, b, bit;
+	snprintf(key, sizeof key, "F %d", a);
+	if (!BoxValue(key, line, sizeof line)) return -1;
+	if (sscanf(line, "%d %d %d %d", &v, &v2, &b, &bit) == 4 && b >= 0 && b < 256 && RegisterValue(b) >> bit & 1)
+		v = v2;
+	return v;
+}
+
 static uint16_t *MakeBstr(const char *text)
 {
 	size_t len = strlen(text), i;
@@ -73,12 +97,16 @@ static void Answer(const char *cmd)
 		/* The count DeppGetFreqValue divides by its scale to give the frequency back. */
 		static const double scale[] = { 0, 0.12499968 * 4 * 2, 0.12499968 / 12 * 2, 0.12499968 * 4 / 12 * 2 };
 		char hz[64];
-		double f = BoxValue("M", hz, sizeof hz) ? atof(hz) : 0;
+		double f = BoxValue("M", hz, sizeof hz) ? atof(hz) : 0, step;
+		/* A "G address step" line: the frequency rises by step Hz for each unit of that register. */
+		if (BoxValue("G", hz, sizeof hz) && sscanf(hz, "%d %lf", &a, &step) == 2 && a >= 0 && a < 256) {
+			if ((d = RegisterValue(a)) > 0) f += step * d;
+		}
 		snprintf(reply, sizeof reply, "%ld", lround(f * scale[mode]));
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
-		snprintf(key, sizeof key, "R %d", a);
-		if (written[a] >= 0) snprintf(reply, sizeof reply, "%d", written[a]);
-		else if (!BoxValue(key, reply, sizeof reply)) strcpy(reply, BoxValue("R", key, sizeof key) ? "0" : "");
+		if ((d = ReadOnlyValue(a)) < 0) d = RegisterValue(a);
+		if (d >= 0) snprintf(reply, sizeof reply, "%d", d);
+		else strcpy(reply, BoxValue("R", key, sizeof key) ? "0" : "");
 	} else if (sscanf(cmd, "W %d %d", &a, &d) == 2 && a >= 0 && a < 256) {
 		written[a] = d & 0xFF;
 		strcpy(reply, "0");
