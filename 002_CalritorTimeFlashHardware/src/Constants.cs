@@ -15,7 +15,8 @@ namespace Calritor.TimeFlash.Utilities
         public const double VddOperationVoltage = 3.3;
         // Milliseconds to wait after power-up before the first register read.
         public const int PowerUpSettleTime = 50;
-        public const byte RevisionNumberRegAddress = 0x00;
+        // P4B's Ctrl0, which a P4 lacks: there it reads 0 or 0xFF.
+        public const byte RevisionNumberRegAddress = 0x04;
     }
 
     public static class P5Constants

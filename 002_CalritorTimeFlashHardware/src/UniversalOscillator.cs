@@ -497,7 +497,7 @@ namespace Calritor.TimeFlash.Hardware
 
         public override DriveStrengthEnum DriveStrength
         {
-            get { return ((this.actual != null) ? this.actual.DriveStrength : DriveStrengthEnum.Unknown); }
+            get { return ((this.actual != null) ? this.actual.DriveStrength : Device.Characteristics.DriveStrength); }
             set { if(this.actual != null) { this.actual.DriveStrength = value; } }
         }
 
@@ -508,13 +508,13 @@ namespace Calritor.TimeFlash.Hardware
 
         public override TempRangeEnum TempRange
         {
-            get { return ((this.actual != null) ? this.actual.TempRange : TempRangeEnum.FreqX1); }
+            get { return ((this.actual != null) ? this.actual.TempRange : Device.Characteristics.TempRange); }
             set { if(this.actual != null) { this.actual.TempRange = value; } }
         }
 
         public override ToleranceEnum Tolerance
         {
-            get { return ((this.actual != null) ? this.actual.Tolerance : ToleranceEnum.FiftyPpm); }
+            get { return ((this.actual != null) ? this.actual.Tolerance : Device.Characteristics.Tolerance); }
             set { if (this.actual != null) { this.actual.Tolerance = value; } }
         }
 
@@ -530,25 +530,25 @@ namespace Calritor.TimeFlash.Hardware
 
         public override InputControlEnum InputControl 
         {
-            get { return ((this.actual != null) ? this.actual.InputControl : InputControlEnum.None); }
+            get { return ((this.actual != null) ? this.actual.InputControl : Device.Characteristics.InputControl); }
             set { if(this.actual != null) { this.actual.InputControl = value; } }
         }
 
         public override OutputStandardEnum OutputStandard
         {
-            get { return ((this.actual != null) ? this.actual.OutputStandard : OutputStandardEnum.None); }
+            get { return ((this.actual != null) ? this.actual.OutputStandard : Device.Characteristics.OutputStandard); }
             set { if (this.actual != null) { this.actual.OutputStandard = value; } }
         }
 
         public override P5P6DriveStrengthEnum P5P6DriveStrength
         {
-            get { return ((this.actual != null) ? this.actual.P5P6DriveStrength : P5P6DriveStrengthEnum.None); }
+            get { return ((this.actual != null) ? this.actual.P5P6DriveStrength : Device.Characteristics.P5P6DriveStrength); }
             set { if (this.actual != null) { this.actual.P5P6DriveStrength = value; } }
         }
 
         public override P6DeviceTypeEnum P6DeviceType
         {
-            get { return ((this.actual != null) ? this.actual.P6DeviceType : P6DeviceTypeEnum.Roadrunner); }
+            get { return ((this.actual != null) ? this.actual.P6DeviceType : Device.Characteristics.P6DeviceType); }
         }
 
         public override ushort ClkOutputs

@@ -37,8 +37,7 @@ namespace Calritor.TimeFlash.Example
 			Oscillator oscillator = OscillatorFactory.createOscillator(device, socket);
 			bool ok = true;
 			if (verb == "upgrade") {
-				device.UpgradeFirmware();
-				Console.WriteLine("Firmware: {0}", device.GetFirmwareVersion());
+				device.UpgradeFirmware();		// the result comes as an event
 				return 0;
 			}
 			if (verb == "parts") {
@@ -51,7 +50,7 @@ namespace Calritor.TimeFlash.Example
 			}
 			UniversalOscillator universal = oscillator as UniversalOscillator;
 			bool identified = universal != null && universal.Identify();
-			Console.WriteLine("Part: {0} ({1}){2}", oscillator, oscillator.FamilyName, identified ? "" : ", not identified");
+			Console.WriteLine("Part: {0} ({1}, family code {2}){3}", oscillator, oscillator.FamilyName, oscillator.OscFamily, identified ? "" : ", not identified");
 			Console.WriteLine("Frequency {0} to {1} MHz, {2} to {3} mV, programmed: {4}",
 				oscillator.MinFrequency, oscillator.MaxFrequency, oscillator.MinVoltage, oscillator.MaxVoltage, oscillator.IsProgrammed);
 			int clock = oscillator.DefaultClockIndex;
