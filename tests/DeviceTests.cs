@@ -102,10 +102,10 @@ namespace Calritor.TimeFlash.Tests
 		public void H4_GuiDeviceSetsAndReadsItsFlag()
 		{
 			string made = Registry.CurrentUser.OpenSubKey(@"Software\Microchip") == null ? @"Software\Microchip" : @"Software\Microchip\TimeFlash2";
-			// As an earlier GUI session left it: without the value a GUI takes its flag as already set.
-			RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microchip\TimeFlash2");
-			key.SetValue("GuiIsActive", 0);
+			// A user whose first GUI session this is has no key yet.
+			Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microchip\TimeFlash2", false);
 			Device gui = new Device(1);
+			RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microchip\TimeFlash2");
 			try
 			{
 				Assert.Equal(1, key.GetValue("GuiIsActive"));

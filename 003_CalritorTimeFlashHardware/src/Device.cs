@@ -1303,7 +1303,7 @@ namespace Calritor.TimeFlash.Hardware
                 {
                     string keyName = MicrochipKey + "\\" + TimeFlash2Key;
                     RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName);
-                    return GetKeyValue(key, isGui);
+                    return GetKeyValue(key, 0);
                 }
                 else
                 {
