@@ -27,8 +27,6 @@ namespace Calritor.TimeFlash.Tests
 		/// <summary>Opens the box on a polled Device and closes it again, so no later finalizer closes another test's link.</summary>
 		static void OnBox(string[] lines, Action<Box, Device> body)
 		{
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			using (Box box = new Box(new[] { "E 0", "I 23 TF0001" }.Concat(lines).ToArray()))
 			{
 				Device device = box.Open();

@@ -26,9 +26,6 @@ namespace Calritor.TimeFlash.Tests
 		/// <summary>The P6 as UniversalOscillator.Identify makes it: family P6, supply on, then identified.</summary>
 		static P6 Identify(Box box, byte socket = SocketCode.U2520C)
 		{
-			// A Device left by an earlier test closes the link when it is finalized.
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			Device device = box.Open();
 			device.WriteCommand(Device.Command.SetOscFamily, new byte[] { DeviceOscFamilyCode.P6 });
 			device.TurnOnVdd(2500, true);
