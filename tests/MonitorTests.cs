@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -160,6 +161,32 @@ namespace Calritor.TimeFlash.Tests
 			monitor.Power(PowerBroadcastStatus.ResumeSuspend);
 			monitor.Tick();
 			Assert.Equal(new[] { "1 TF2 Connected" }, TakeEvents());
+		}
+
+		[Fact]
+		public void M5_ServiceHostRunsTheMonitorAndStopsItCleanly()
+		{
+			string bin = AppDomain.CurrentDomain.BaseDirectory, lockFile = events + ".lock";
+			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + lockFile + " -d:" + bin + " TF2_Monitor.exe") { UseShellExecute = false };
+			start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + events;
+			Process host = Process.Start(start);
+			try
+			{
+				string logged = Path.Combine(events, "Application", "1.log");
+				for (int i = 0; i < 100 && !File.Exists(logged); i++) System.Threading.Thread.Sleep(100);
+				System.Threading.Thread.Sleep(200);
+				Assert.Equal(new[] { "1 TF2 Connected" }, TakeEvents());
+				Assert.True(File.Exists(lockFile));
+				// SIGTERM, as a service manager stops it.
+				Process.Start("kill", host.Id.ToString()).WaitForExit();
+				Assert.True(host.WaitForExit(10000));
+				Assert.Equal(0, host.ExitCode);
+				Assert.False(File.Exists(lockFile));
+			}
+			finally
+			{
+				if (!host.HasExited) host.Kill();
+			}
 		}
 	}
 }
