@@ -99,9 +99,8 @@ static void Answer(const char *cmd)
 		char hz[64];
 		double f = BoxValue("M", hz, sizeof hz) ? atof(hz) : 0, step;
 		/* A "G address step" line: the frequency rises by step Hz for each unit of that register. */
-		if (BoxValue("G", hz, sizeof hz) && sscanf(hz, "%d %lf", &a, &step) == 2 && a >= 0 && a < 256) {
-			if ((d = RegisterValue(a)) > 0) f += step * d;
-		}
+		if (BoxValue("G", hz, sizeof hz) && sscanf(hz, "%d %lf", &a, &step) == 2 && a >= 0 && a < 256 && (d = RegisterValue(a)) > 0)
+			f += step * d;
 		snprintf(reply, sizeof reply, "%ld", lround(f * scale[mode]));
 	} else if (sscanf(cmd, "R %d", &a) == 1 && a >= 0 && a < 256) {
 		if ((d = ReadOnlyValue(a)) < 0) d = RegisterValue(a);
