@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Calritor.TimeFlash.Hardware;
 using Xunit;
 
@@ -10,17 +12,22 @@ namespace Calritor.TimeFlash.Tests
 {
 	/// <summary>
 	/// Test helper: a box file for the programmer box stand-in (stubs/SerCom), with TF2_BOX and
-	/// TF2_BOX_LOG pointing at it and at a command log, removed again on Dispose.
+	/// TF2_BOX_LOG pointing at it and at a command log, removed again on Dispose with the Devices
+	/// that the test opened on it.
 	/// </summary>
 	public sealed class Box : IDisposable
 	{
 		readonly string dir = Path.Combine(Path.GetTempPath(), "tf2box-" + Guid.NewGuid().ToString("N"));
+		readonly List<Device> devices = new List<Device>();
 
 		public Box(params string[] lines)
 		{
-			// A Device that an earlier test left closes the link when it is finalized: let that happen now.
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
+			// Device keeps what it last set on any box (power, lights, family) in statics; a new box
+			// starts from the values a newly started program has (power 0x01, the others 0),
+			// whatever an earlier test left on.
+			Type shadows = typeof(Device).GetNestedType("NativeMethods", BindingFlags.NonPublic);
+			foreach (string field in new[] { "powerControl", "ledState", "deviceType" })
+				shadows.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, (byte)(field == "powerControl" ? 1 : 0));
 			Directory.CreateDirectory(dir);
 			Environment.SetEnvironmentVariable("TF2_BOX", FilePath);
 			Environment.SetEnvironmentVariable("TF2_BOX_LOG", LogPath);
@@ -53,13 +60,28 @@ namespace Calritor.TimeFlash.Tests
 		/// <summary>A Device polled once, which opens the box when it is plugged in.</summary>
 		public Device Open(int gui = 0)
 		{
-			Device device = new Device(gui);
+			Device device = Keep(new Device(gui));
 			device.Poll();
+			return device;
+		}
+
+		/// <summary>
+		/// Releases this Device on Dispose. Its finalizer would close the link that all Devices
+		/// share, at any later moment of another test, so it is not left to run.
+		/// </summary>
+		public Device Keep(Device device)
+		{
+			devices.Add(device);
 			return device;
 		}
 
 		public void Dispose()
 		{
+			foreach (Device device in devices)
+			{
+				device.Unload();
+				GC.SuppressFinalize(device);
+			}
 			Environment.SetEnvironmentVariable("TF2_BOX", null);
 			Environment.SetEnvironmentVariable("TF2_BOX_LOG", null);
 			Directory.Delete(dir, true);

@@ -29,7 +29,7 @@ namespace Calritor.TimeFlash.Tests
 		{
 			using (Box box = new Box("E 0", "I 23 TF0001", "B 4"))
 			{
-				Device device = new Device(0);
+				Device device = box.Keep(new Device(0));
 				List<string> seen = Watch(device);
 				device.Poll();
 				Assert.True(device.IsPresent());

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
+using Calritor.TimeFlash.Hardware;
 using Calritor.TimeFlash.Monitor;
 using Microsoft.Win32;
 using Xunit;
@@ -51,6 +52,7 @@ namespace Calritor.TimeFlash.Tests
 			// The event log's kind is fixed when the service's EventLog is made, so this comes first.
 			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + events);
 			monitor = new TestMonitor();
+			box.Keep((Device)typeof(TF2_Monitor).GetField("timeFlash", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(monitor));
 		}
 
 		public void Dispose()

@@ -27,9 +27,6 @@ namespace Calritor.TimeFlash.Tests
 
 		static Device Open(Box box)
 		{
-			// A Device left by an earlier test closes the link when it is finalized.
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			Device device = box.Open();
 			box.TakeCommands();
 			return device;

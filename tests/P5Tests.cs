@@ -24,22 +24,14 @@ namespace Calritor.TimeFlash.Tests
 		// The VCO calibration measures M * 500 = 1.2 GHz, the VCO that 100 MHz needs.
 		static readonly string[] P5LPBlank = { "B 10", "R 28 6", "R 62 90", "M 2400000" };
 
-		/// <summary>Opens the box on a polled Device and closes it again, so no later finalizer closes another test's link.</summary>
+		/// <summary>Opens the box on a polled Device.</summary>
 		static void OnBox(string[] lines, Action<Box, Device> body)
 		{
 			using (Box box = new Box(new[] { "E 0", "I 23 TF0001" }.Concat(lines).ToArray()))
 			{
 				Device device = box.Open();
-				try
-				{
-					box.TakeCommands();
-					body(box, device);
-				}
-				finally
-				{
-					device.Unload();
-					GC.SuppressFinalize(device);
-				}
+				box.TakeCommands();
+				body(box, device);
 			}
 		}
 
