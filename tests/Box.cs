@@ -23,11 +23,12 @@ namespace Calritor.TimeFlash.Tests
 		public Box(params string[] lines)
 		{
 			// Device keeps what it last set on any box (power, lights, family) in statics; a new box
-			// starts from the values a newly started program has (power 0x01, the others 0),
-			// whatever an earlier test left on.
+			// starts from the values a newly started program has, whatever an earlier test left on.
 			Type shadows = typeof(Device).GetNestedType("NativeMethods", BindingFlags.NonPublic);
-			foreach (string field in new[] { "powerControl", "ledState", "deviceType" })
-				shadows.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, (byte)(field == "powerControl" ? 1 : 0));
+			const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+			shadows.GetField("powerControl", Static).SetValue(null, (byte)0x01);
+			shadows.GetField("ledState", Static).SetValue(null, (byte)0x00);
+			shadows.GetField("deviceType", Static).SetValue(null, (byte)0);
 			Directory.CreateDirectory(dir);
 			Environment.SetEnvironmentVariable("TF2_BOX", FilePath);
 			Environment.SetEnvironmentVariable("TF2_BOX_LOG", LogPath);
