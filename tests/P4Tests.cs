@@ -131,11 +131,20 @@ namespace Calritor.TimeFlash.Tests
 				P4 p4 = new P4(Open(box), SocketCode.U7050C);
 				Assert.True(p4.SetFrequency(0, 20000000));
 				// Sweep at IDAC 10, 50, 90 reads 110, 150, 190 MHz (x8). 20 MHz: divO 3, 160 MHz,
-				// 160 / 18 * 4 = 35.556 (0x8E38 fraction); IDAC 30 at 130 MHz, spread (90 - 30) / 2.
+				// 160 / 18 * 4 = 35.556 (0x8E38 fraction); IDAC 30 at 130 MHz, spread (90 - 30) / 2;
+				// the calibration-mode bits put back, bit 4 of register 35 among them.
 				Assert.Equal(new[] {
 					"W 3 11", "W 13 129", "W 14 224", "W 32 0", "W 35 0", "W 41 2",
 					"W 255 255", "W 15 10", "W 35 0", "W 255 255", "W 15 50", "W 35 0", "W 255 255", "W 15 90", "W 35 0",
-					"W 14 254", "W 15 30", "W 13 1", "W 32 128", "W 0 56", "W 1 142", "W 2 227", "W 3 11", "W 35 0" }, Writes(box));
+					"W 14 254", "W 15 30", "W 13 1", "W 32 128", "W 0 56", "W 1 142", "W 2 227", "W 3 11", "W 35 16" }, Writes(box));
+			}
+			using (Box box = new Box(P4Box))
+			{
+				// A measurement of the sweep that fails (a negative count) stops before the part is set.
+				P4 p4 = new P4(Open(box), SocketCode.U7050C);
+				box.Write(new[] { "M -20000000" }.Concat(P4Box).ToArray());
+				Assert.False(p4.SetFrequency(0, 20000000));
+				Assert.DoesNotContain("W 0 56", Writes(box));
 			}
 		}
 

@@ -147,6 +147,15 @@ namespace Calritor.TimeFlash.Tests
 					Assert.Equal(19.966, p5.DutCurrent, 3);
 				});
 			}
+			OnBox(P5ABox, (box, device) =>
+			{
+				// A P5A's default bank 1 is its four bytes at 0x34, copied into bank 0 at 0x12.
+				P5 p5a = Identify(device, P5.P5Type.P5A);
+				p5a.DefaultBank = 1;
+				box.TakeCommands();
+				Assert.True(p5a.MeasureFrequency(0));
+				Assert.Contains("R 52 | W 18 0 | R 53 | W 19 0 | R 54 | W 20 0 | R 55 | W 21 0 | R 26", Sent(box));
+			});
 		}
 
 		[Fact]
@@ -226,6 +235,13 @@ namespace Calritor.TimeFlash.Tests
 				Assert.Contains("S 0 | R 10 | R 0 | W 0 8 | V 1 | W 16 128 | W 17 0 | W 18 0 | W 19 255 | W 20 255 | W 21 132", sent);
 				Assert.Contains("S 1 | R 10 | R 0 | W 0 8 | V 1 | W 16 0 | W 17 0 | W 18 0 | W 19 0 | W 20 0 | W 21 100", sent);
 				Assert.EndsWith("W 76 0 | R 0 | V 0 | W 0 0", sent);
+			});
+			OnBox(new[] { "B 7", "R 10 7", "R 102 192", "R 118 90" }, (box, device) =>
+			{
+				// Die 2 does not answer (0x0A reads 6): the burn fails.
+				P5 p5 = Identify(device, P5.P5Type.P5);
+				box.Write("E 0", "I 23 TF0001", "B 7", "R 10 6", "R 102 192", "R 118 90");
+				Assert.False(p5.BurnPart());
 			});
 		}
 

@@ -15,7 +15,7 @@ namespace Calritor.TimeFlash.Tests
 	public class P6Tests
 	{
 		static readonly string[] Blank = { "E 0", "I 23 TF0001", "B 2", "C 1000 4 0", "M 20000000",
-			"R 0 8", "R 125 4", "F 20 255", "F 109 14 41 112 4" };
+			"R 0 8", "R 125 4", "R 20 255", "F 109 14 41 112 4" };
 
 		/// <summary>A box with these lines ahead of the blank part's (the first line of a key wins).</summary>
 		static Box BoxWith(params string[] lines)
@@ -68,6 +68,7 @@ namespace Calritor.TimeFlash.Tests
 			data["1-fb1_fcw_f"] = "699051";
 			data["1-fb1_m1"] = "6";
 			data["1-out2_en_sel"] = "1";
+			data["1-ctl1_mode"] = "2";
 			return data;
 		}
 
@@ -173,8 +174,9 @@ namespace Calritor.TimeFlash.Tests
 
 				Assert.True(p6.BurnPart());
 				Assert.Equal(OscillatorErrorCode.NoError, p6.ErrorCode);
-				// The register image is burned with bit 0 of register 0 set, then the lock register.
-				AssertSent(box.TakeCommands(), "W 8 135", "W 0 9", "W 43 104", "W 57 6", "W 8 124", "W 8 135", "W 38 0", "W 8 124");
+				// The register image is burned with bit 0 of register 0 set, ctl1_mode in bits 1..2 of 0x09
+				// and OUT2's enable in bits 1..3 of 0x0D (no other field over them), then the lock register.
+				AssertSent(box.TakeCommands(), "W 8 135", "W 0 9", "W 9 4", "W 13 2", "W 43 104", "W 57 6", "W 8 124", "W 8 135", "W 38 0", "W 8 124");
 			}
 		}
 
@@ -193,7 +195,7 @@ namespace Calritor.TimeFlash.Tests
 				Assert.Equal(OscillatorErrorCode.NoError, p6.ErrorCode);
 				// Loop word and dividers kept, then the Mosflex set-up for standby and its second burn.
 				AssertSent(box.TakeCommands(), "W 8 135", "W 43 72", "W 44 85", "W 45 85", "W 46 1", "W 57 6",
-					"W 0 9", "W 14 3", "W 19 16", "W 8 124", "W 19 8", "W 8 135", "W 38 247", "W 8 124");
+					"W 0 9", "W 14 3", "W 19 16", "W 8 124", "W 19 32", "W 8 135", "W 38 247", "W 8 124");
 				// Identified again: now programmed, OUT2 enabled.
 				Assert.Equal(Resources.PrdPartNumberP6Format, p6.ToString());
 				Assert.True(p6.IsProgrammed);
@@ -216,6 +218,16 @@ namespace Calritor.TimeFlash.Tests
 				P6 p6 = Identify(box);
 				Assert.Equal(new object[] { false, "15 pF", P6DeviceTypeEnum.p6dt6001 }, new object[] { p6.Mosflex, p6.DriveStrengthStr, p6.P6DeviceType });
 			}
+			// OUT1 (0x0C) with OUT2 (0x0D) or CTL3 (0x0B): OUT2's divider selector is bits 3..5 of 0x10 (3),
+			// OUT1's bits 0..2 of 0x10 (2), not CTL3's in 0x11 (3); calibration sets that divider to 10.
+			foreach (var output in new[] { Tuple.Create("R 13 14", "W 59 10"), Tuple.Create("R 11 1", "W 58 10") })
+				using (Box box = BoxWith("R 12 28", output.Item1, "R 16 26", "R 17 48"))
+				{
+					P6 p6 = Identify(box);
+					p6.ProgramFrequency = 25;
+					Assert.True(p6.SetFrequency(0, 25000000));
+					AssertSent(box.TakeCommands(), output.Item2);
+				}
 			using (Box box = BoxWith("R 0 4"))
 			{
 				// Type C: higher limits.

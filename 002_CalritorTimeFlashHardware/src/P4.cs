@@ -430,7 +430,8 @@ namespace Calritor.TimeFlash.Hardware
 
                 Thread.Sleep(1);
 
-                MeasureFrequency(0);
+                if (!MeasureFrequency(0))
+                    return false;
 
                 freqCalc[i] = (float) clocks[0] / 1000000 * 8;
             }
@@ -480,7 +481,7 @@ namespace Calritor.TimeFlash.Hardware
             regMap[0x0f] = (byte) idacG;
 
             // These three steps undo the calibration-mode bit changes made before the sweep.
-            ClearBit(ref regMap[0x17], 0x04);
+            SetBit(ref regMap[0x17], 0x04);
 
             ClearBit(ref regMap[0x0d], 0x07);
 
@@ -537,10 +538,11 @@ namespace Calritor.TimeFlash.Hardware
                     Thread.Sleep(1);
                 }
 
-                if (status != 0x00)
-                    return false;
+                // A failed burn still restores the control bits below, without the NVM reload.
+                var burned = status == 0x00;
 
-                ExecuteSDI(new byte[] {0x83, 0x80});
+                if (burned)
+                    ExecuteSDI(new byte[] {0x83, 0x80});
 
                 Thread.Sleep(1);
 
@@ -557,7 +559,7 @@ namespace Calritor.TimeFlash.Hardware
                 ClearBit(ref buffer[0x20], 0x07);
                 WriteRegister(0x2C, buffer[0x20]);
 
-                return true;
+                return burned;
             }
 
             return false;

@@ -608,8 +608,8 @@ namespace Calritor.TimeFlash.Hardware
 				{
 					Thread.Sleep(1);
 				}
-				if (status != (byte)Device.Status.OK)
-					return false;
+				// A failed burn still restores the burn-mode bits below, without the NVM reload.
+				bool burned = status == (byte)Device.Status.OK;
 
 				// Make sure Ck_ref_en_wr is not set before clearing pwrNoBurn
 				if ((regBuf[(int)Register.ClkEngCtrlADDR22] & (1 << (int)ClockEngCtrlADDR22.RefWriteEn)) != 0)
@@ -619,7 +619,8 @@ namespace Calritor.TimeFlash.Hardware
 				}
 
 				// Reload NVM into the device
-				ExecuteSDI(new byte[] { (byte)ClockEngCtrlADDR0WriteReg.Ctrl, (byte)ClockEngCtrlADDR0CtrlBitMask.WriteNVConfigRegExec | (byte)ClockEngCtrlADDR0CtrlBitMask.WriteEEPROMToRegister }); // Unlock Override Registers | Reload NVRAM
+				if (burned)
+					ExecuteSDI(new byte[] { (byte)ClockEngCtrlADDR0WriteReg.Ctrl, (byte)ClockEngCtrlADDR0CtrlBitMask.WriteNVConfigRegExec | (byte)ClockEngCtrlADDR0CtrlBitMask.WriteEEPROMToRegister }); // Unlock Override Registers | Reload NVRAM
 
 				// Wait for NVM Reload
 				Thread.Sleep(1);
@@ -642,7 +643,7 @@ namespace Calritor.TimeFlash.Hardware
 				ClearBit(ref regBuf[(int)Register.Ctrl1], (sbyte)ControlRegBits.NoBurnVddOTPCtrl);
 				WriteRegister(Register.Ctrl1, regBuf[(int)Register.Ctrl1]);
 
-				return true;
+				return burned;
 			}
 			return false;
 		}

@@ -686,11 +686,12 @@ namespace Calritor.TimeFlash.Hardware
             // Update default frequency for banks other than bank 0
             if (this.DefaultBank != 0)
             {
-                // Bank n's five frequency bytes start at 37 + 5n and are copied into the bank 0
-                // slot at 19. Example: DefaultBank 2 copies registers 47 to 51 into 19 to 23.
-                byte srcAddr = (byte)(37 + 5 * this.DefaultBank);
-                byte dstAddr = 19;
-                for (int i = 0; i < 5; i++)
+                // Bank n's frequency bytes are copied into the bank 0 slot: on the P5 the five
+                // bytes at 37 + 5n into 19, on the P5A the four at 48 + 4n into 18. Example:
+                // DefaultBank 2 on the P5 copies registers 47 to 51 into 19 to 23.
+                byte srcAddr = (byte)(this.isP5A ? 48 + 4 * this.DefaultBank : 37 + 5 * this.DefaultBank);
+                byte dstAddr = this.GetFreqBaseReg();
+                for (int i = 0; i < (this.isP5A ? 4 : 5); i++)
                 {
                     // MOSFLEX parts take the values from the shadow array of the current die
                     // instead of reading them from the part.
@@ -800,12 +801,12 @@ namespace Calritor.TimeFlash.Hardware
             {
                 if (this.variant == Variant.DSC400)
                 {
-                    // The return values of the die and bank selection are ignored. Measurement
-                    // goes on even if these fail.
-                    this.SelectDieForOutput(idx + 1);
+                    if (!this.SelectDieForOutput(idx + 1))
+                        return false;
                 }
 
-                this.SelectBank0();
+                if (!this.SelectBank0())
+                    return false;
 
                 if (!this.isP5LP)
                 {
@@ -1231,8 +1232,7 @@ namespace Calritor.TimeFlash.Hardware
             // targetFrequency.
             vcoMeasured = (uint) System.Math.Round(check * osc);
 
-            // The outcome of the calibration becomes the return value. SetFrequency ignores that
-            // value.
+            // The outcome of the calibration becomes the return value.
             if (!this.CalibrateVCO(vcoMeasured))
                 return false;
             return true;
@@ -1325,7 +1325,7 @@ namespace Calritor.TimeFlash.Hardware
                 // bound halves. The search ends by picking the closer of the two bracketing codes.
                 while ((bmax > bmin + 1))
                 {
-                    fMaxVco = (UInt32)((UInt64)this.InternalMeasureFrequency(0, 1) * oscillatorRangeKhz);
+                    fMaxVco = (UInt32)((UInt64)Math.Max(0, this.InternalMeasureFrequency(0, 1)) * oscillatorRangeKhz);
                     if (fMaxVco == 0)
                         return false;
                     if (targetFrequency <= fMaxVco)
@@ -1769,7 +1769,10 @@ namespace Calritor.TimeFlash.Hardware
                 if (this.isP5A)
                     this.GetP5AValues(targetFrequency, ref n31, ref nf, ref nc);
                 else if (this.isP5LP)
-                    this.GetP5LPValues(targetFrequency, ref n31, ref nf, ref nc); // Also calibrates VCO for LP devices
+                {
+                    if (!this.GetP5LPValues(targetFrequency, ref n31, ref nf, ref nc)) // Also calibrates VCO for LP devices
+                        return false;
+                }
                 else
                     this.GetP5Values(targetFrequency, ref n31, ref nf, ref nc);
 
@@ -1905,8 +1908,8 @@ namespace Calritor.TimeFlash.Hardware
 
         private bool BurnClockWorksRegisters(byte die, byte[] registers)
         {
-            // Failures in the die switch here are ignored.
-            this.SwitchDie(die);
+            if (!this.SwitchDie(die))
+                return false;
 
             // Enable tuning mode
             byte tuningCtrlRegAddr = 0x00;
@@ -1975,14 +1978,14 @@ namespace Calritor.TimeFlash.Hardware
 
             if (MosflexClockWorks)
             {
-                // Burn results are ignored. True is returned even if a die fails.
-                BurnClockWorksRegisters(1, this.die1Registers);
-                if (this.variant == Variant.DSC400)
-                    BurnClockWorksRegisters(2, this.die2Registers);
+                // A die that fails ends the burn with false.
+                bool burned = BurnClockWorksRegisters(1, this.die1Registers);
+                if (burned && this.variant == Variant.DSC400)
+                    burned = BurnClockWorksRegisters(2, this.die2Registers);
 
                 // Reset variant to force to re-indentify
                 this.variant = Variant.Unknown;
-                return true;
+                return burned;
             }
             
             // Reset variant to force to re-indentify

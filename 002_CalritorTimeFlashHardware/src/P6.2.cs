@@ -85,6 +85,7 @@ namespace Calritor.TimeFlash.Hardware {
                 dieRev = DieRevision.Rev4;
 
             ReadRegister((byte)0x10, ref mDividerSelect);
+            byte r10 = mDividerSelect;
             if (dieRev == DieRevision.Rev4 && ReadRegister((byte)0x0B, ref b)) {
                 byte k2 = 0xFF;
                 ReadRegister((byte)0x0A, ref k2);
@@ -117,7 +118,7 @@ namespace Calritor.TimeFlash.Hardware {
                     }
                     // For OUT1 the selector uses bits 0..2 of 0x10; for OUT2 it uses bits 3..5 of
                     // 0x10.
-                    mDividerSelect &= 0x07;
+                    mDividerSelect = (byte)(r10 & 0x07);
                 }
             }
             if (ReadRegister((byte)0x0D, ref b)) {
@@ -130,7 +131,7 @@ namespace Calritor.TimeFlash.Hardware {
                     else {
                         outputDrive = OutputDrive.Standard;
                     }
-                    mDividerSelect = (byte)((mDividerSelect >> 3) & 0x07);
+                    mDividerSelect = (byte)((r10 >> 3) & 0x07);
                 }
             }
             if (ReadRegister((byte)0x27, ref b)) {
@@ -597,7 +598,7 @@ namespace Calritor.TimeFlash.Hardware {
                 return false;
             if (!WriteKeyByteValue(die, "ctl1_inversion", (byte)0x06, (byte)0x01, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_mode", (byte)0x09, (byte)0x03, 2))
+            if (!WriteKeyByteValue(die, "ctl1_mode", (byte)0x09, (byte)0x03, 1))
                 return false;
             if (!WriteKeyByteValue(die, "ctl1_pll_sel", (byte)0x05, (byte)0x01, 6))
                 return false;
@@ -708,7 +709,7 @@ namespace Calritor.TimeFlash.Hardware {
                 return false;
             if (!WriteKeyByteValue(die, "out2_en_sel", (byte)0x0D, (byte)0x07, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_inversion", (byte)0x0D, (byte)0x01, 1))
+            if (!WriteKeyByteValue(die, "out2_inversion", (byte)0x0D, (byte)0x01, 6))
                 return false;
             if (!WriteKeyByteValue(die, "out2_pll_sel", (byte)0x0C, (byte)0x01, 7))
                 return false;

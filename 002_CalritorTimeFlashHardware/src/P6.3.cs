@@ -279,9 +279,10 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			// Register 0x14 must still hold the expected power-on default for this revision and
-			// device type. Any other value aborts before anything is calibrated.
-			if (rvalue != pll1Default)
+			// The low two bits of register 0x14 must still hold the expected power-on default for
+			// this revision and device type; the Mosflex set-up clears bits 2..3 and ClockWorks data
+			// sets bits 4..7 before calibrating. Any other value aborts before anything is calibrated.
+			if ((rvalue & 0x03) != (pll1Default & 0x03))
 			{
 				return false;
 			}
@@ -787,7 +788,7 @@ namespace Calritor.TimeFlash.Hardware
 			savedReg = rvalue;
 			// Clears bit 4 of 0x14 while the feedback DCOs are calibrated. The saved value is
 			// written back afterwards.
-			rvalue = (byte)(rvalue & 0b1101111);
+			rvalue = (byte)(rvalue & 0b11101111);
 			if (!WriteRegister(0x14, rvalue))
 			{
 				return false;

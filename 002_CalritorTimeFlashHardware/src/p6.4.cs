@@ -410,10 +410,9 @@ namespace Calritor.TimeFlash.Hardware {
                     if (!WriteRegister(8, 0x7C)) return false;
                     byte driverOf = 0xFF;
                     if (!ReadRegister(19, ref driverOf)) return false;
-                    // The mask clears bits 4 and 5, but 0x2 << 2 sets bit 3, outside the cleared
-                    // field.
+                    // The driver field, bits 4 and 5, is set to 2.
                     driverOf &= 0xCF;
-                    driverOf |= (byte)(0x2 << 2);
+                    driverOf |= (byte)(0x2 << 4);
                     if (!WriteRegister(19, driverOf)) return false;
                     //second burn
                     if (!WriteRegister(8, 0x87)) return false;
