@@ -38,9 +38,11 @@ namespace Calritor.TimeFlash.Tests
 				seen.Clear();
 				box.Write("E 0", "I 23 TF0001", "B 15");
 				device.Poll();
+				box.Write("E 0", "I 23 TF0001", "B 7");
+				device.Poll();
 				box.Write("E 0", "I 23 TF0001", "B 12");
 				device.Poll();
-				Assert.Equal(new[] { "DaughterCardDisconnected", "DaughterCardConnected" }, seen);
+				Assert.Equal(new[] { "DaughterCardDisconnected", "DaughterCardConnected", "DaughterCardConnected" }, seen);
 
 				// One failed status after a good one is covered; the second poll finds the box gone.
 				seen.Clear();
@@ -105,13 +107,14 @@ namespace Calritor.TimeFlash.Tests
 			// A user whose first GUI session this is has no key yet.
 			Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microchip\TimeFlash2", false);
 			Device gui = new Device(1);
-			RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microchip\TimeFlash2");
+			// Read as another program reads it: Mono drops what an open key holds when any key of that path closes.
+			Func<object> flag = () => { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microchip\TimeFlash2")) return key.GetValue("GuiIsActive"); };
 			try
 			{
-				Assert.Equal(1, key.GetValue("GuiIsActive"));
+				Assert.Equal(1, flag());
 				Assert.Equal(1, gui.GuiActive);
 				gui.GuiActive = 0;
-				Assert.Equal(0, key.GetValue("GuiIsActive"));
+				Assert.Equal(0, flag());
 				Assert.Equal(0, gui.GuiActive);
 			}
 			finally

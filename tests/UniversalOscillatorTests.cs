@@ -77,6 +77,8 @@ namespace Calritor.TimeFlash.Tests
 				Assert.Equal(new[] { "1 D 36", "2 D 100", "3 D 96", "4 J 120", "5 J 96" },
 					parts.GroupBy(p => p.ValuePartData.partType + " " + p.ValuePartData.partPkg).Select(g => g.Key + " " + g.Count()).OrderBy(k => k).ToArray());
 				oscillator.BuildPartList(null);
+				// A part number cut to its base (package A, grade E, stability 1); a text too short for those gives none.
+				Assert.Equal(new[] { "DSC1001AE1-PROG", "" }, new[] { oscillator.StripPartNumber("DSC1001NI3-PROG-X", true), oscillator.StripPartNumber("DSC100-3", false) });
 			}
 		}
 

@@ -99,9 +99,12 @@ namespace Calritor.TimeFlash.Hardware
                         {
                             comPorts.Add(o.ToString());
                         }
+                        pk.Close();
                     }
+                    sk.Close();
                 }
             }
+            rk.Close();
         }
 
         class NativeTypes
@@ -720,6 +723,10 @@ namespace Calritor.TimeFlash.Hardware
                 catch (Exception) 
                 {  
                 }
+                finally
+                {
+                    p.Dispose();
+                }
                 return false;
             }
 
@@ -1302,8 +1309,8 @@ namespace Calritor.TimeFlash.Hardware
                 if (isGui > 0)
                 {
                     string keyName = MicrochipKey + "\\" + TimeFlash2Key;
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName);
-                    return GetKeyValue(key, 0);
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName))
+                        return GetKeyValue(key, 0);
                 }
                 else
                 {
@@ -1312,8 +1319,8 @@ namespace Calritor.TimeFlash.Hardware
                     foreach (string name in allUsers.GetSubKeyNames())
                     {
                         string keyName = name + "\\" + MicrochipKey + "\\" + TimeFlash2Key;
-                        RegistryKey key = allUsers.OpenSubKey(keyName);
-                        maxActive = Math.Max(GetKeyValue(key, 0), maxActive);
+                        using (RegistryKey key = allUsers.OpenSubKey(keyName))
+                            maxActive = Math.Max(GetKeyValue(key, 0), maxActive);
                     }
                     return maxActive;
                 }
@@ -1327,8 +1334,8 @@ namespace Calritor.TimeFlash.Hardware
                 if (isGui > 0)
                 {
                     string keyName = MicrochipKey + "\\" + TimeFlash2Key;
-                    RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName, true);
-                    SetKeyValue(key, value);
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(keyName, true))
+                        SetKeyValue(key, value);
                 }
                 else
                 {
@@ -1336,8 +1343,8 @@ namespace Calritor.TimeFlash.Hardware
                     foreach (string name in allUsers.GetSubKeyNames())
                     {
                         string keyName = name + "\\" + MicrochipKey + "\\" + TimeFlash2Key;
-                        RegistryKey key = allUsers.OpenSubKey(keyName, true);
-                        if (key != null) SetKeyValue(key, value);
+                        using (RegistryKey key = allUsers.OpenSubKey(keyName, true))
+                            if (key != null) SetKeyValue(key, value);
                     }
                 }
             }
@@ -1707,11 +1714,12 @@ namespace Calritor.TimeFlash.Hardware
                     if (!ReadCommand((byte)Device.Command.GetSocketCode, socketCode)) connectedSocketCode = Device.defaultSocketCode;
                     else
                     {
-                        // Only the low three bits are compared, so taking out an interposer with
-                        // the same socket raises no event.
-                        if ((socketCode[0] & 0x07) != connectedSocketCode)
+                        // Only the low three bits of a card's code are compared, so taking out an
+                        // interposer with the same socket raises no event. No card keeps the default.
+                        byte code = (socketCode[0] == Device.defaultSocketCode) ? Device.defaultSocketCode : (byte)(socketCode[0] & 0x07);
+                        if (code != connectedSocketCode)
                         {
-                            if (socketCode[0] == Device.defaultSocketCode)
+                            if (code == Device.defaultSocketCode)
                             {
                                 OnHardwareEvent(HardwareEventArgs.HardwareEventType.DaughterCardDisconnected);
                             }
@@ -1719,7 +1727,7 @@ namespace Calritor.TimeFlash.Hardware
                             {
                                 OnHardwareEvent(HardwareEventArgs.HardwareEventType.DaughterCardConnected);
                             }
-                            connectedSocketCode = (byte)(socketCode[0] & 0x07);
+                            connectedSocketCode = code;
                         }
                     }
                 }
@@ -1961,9 +1969,8 @@ namespace Calritor.TimeFlash.Hardware
 
         public static bool IsDeviceSupportPresent()
         {
-            // The path is relative, so it depends on the current directory, which UpdateFirmware
-            // changes.
-            return File.Exists("SerCom.dll");
+            // Beside the program, whatever the current directory (UpdateFirmware changes it).
+            return File.Exists(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "SerCom.dll"));
         }
 
 #endregion

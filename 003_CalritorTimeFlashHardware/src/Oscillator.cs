@@ -653,8 +653,9 @@ namespace Calritor.TimeFlash.Hardware {
         firstIndex = aPartNumber.IndexOf("-PROG") + 5;
       else
         firstIndex = aPartNumber.IndexOf("-") + 1;
-      // A missing marker gives index 4 or 0, both below 6, so the result is empty.
-      if (firstIndex >= 6) {
+      // A missing marker gives index 4 or 0, and a kept text shorter than 10 has no characters 7 to
+      // 9, so the result is empty.
+      if (firstIndex >= 10) {
         StringBuilder sb = new StringBuilder(aPartNumber.Substring(0, firstIndex));
         // In the kept text, character 7 changes from N to A, and characters 8 and 9 become 'E' and
         // '1'.
