@@ -59,27 +59,33 @@ namespace Calritor.TimeFlash.Monitor
 		}
 
 		protected override void OnStop() {
-			// Stop the timer and destroy all associated objects
+			// Stop the timer, wait for a tick in progress, and release all associated objects
 			timer.Stop();
-			timer = null;
-			timeFlash = null;
+			lock (timerLock) {
+				timer.Dispose();
+				timer = null;
+				timeFlash.Unload();
+				timeFlash = null;
+			}
 		}
 
 		/// <summary>
 		/// Handles Suspend and Resumption
 		/// </summary>
-		/// <remarks>The mutex is not needed, because the OnTimer function just returns whenever inSuspend=true</remarks>
+		/// <remarks>Suspend waits for a tick in progress; later ticks just return whenever inSuspend=true</remarks>
 		/// <param name="powerStatus">Power information</param>
 		/// <returns>true if the suspend request is handled.</returns>
 
 		protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) {
 			if (powerStatus == PowerBroadcastStatus.Suspend) {
-				inSuspend = true;
-				//Suspend Received. Release device to avoid driver conflict
-				timeFlash.Unload();
-				// Starting over from msNoDevice after wake re-polls the device and logs arrival
-				// again.
-				state = MonitorState.msNoDevice;
+				lock (timerLock) {
+					inSuspend = true;
+					//Suspend Received. Release device to avoid driver conflict
+					timeFlash.Unload();
+					// Starting over from msNoDevice after wake re-polls the device and logs arrival
+					// again.
+					state = MonitorState.msNoDevice;
+				}
 			}
 			if (powerStatus == PowerBroadcastStatus.ResumeAutomatic || powerStatus == PowerBroadcastStatus.ResumeSuspend){
 				inSuspend = false;
