@@ -19,12 +19,12 @@ namespace Calritor.TimeFlash.Hardware
     public class Device
     {
         private static List<string> comPorts;
-        internal const byte defaultSocketCode = (byte)15;
+        internal const byte defaultSocketCode = 15;
         private const ushort TimeFlashProductId = 0x0F02;
         private const ushort TimeFlashVariant = 0x0001;
         private const ushort TimeFlashFirmwareId = 42;
         private const string FPGAJTAGName = "XC3S50A";
-        private const byte FirmwareVersion = (byte)23;
+        private const byte FirmwareVersion = 23;
         /// <summary>
         /// dvc and hif are read under the read or upgradeable lock and replaced only under the
         /// write lock, so readers never see one set without the other.
@@ -44,7 +44,7 @@ namespace Calritor.TimeFlash.Hardware
         /// <summary>
         /// Starts as Unknown, so a first GetStatus that fails is not replaced by a remembered OK.
         /// </summary>
-        private byte lastStatus = (byte)255;
+        private byte lastStatus = Device.Status.Unknown;
         /// <summary>
         /// Holds only the low three bits of the socket code, or defaultSocketCode when nothing can
         /// be read.
@@ -242,8 +242,8 @@ namespace Calritor.TimeFlash.Hardware
 
             public static class LEDValues
             {
-                public const byte LED_Connected = (byte)0x30;
-                public const byte LED_Error = (byte)0x03;
+                public const byte LED_Connected = 0x30;
+                public const byte LED_Error = 0x03;
             }
 
             private static UsbDeviceFinder AtmelUsbFinder = new UsbDeviceFinder(0x03EB, 0x2FC9);
@@ -586,7 +586,7 @@ namespace Calritor.TimeFlash.Hardware
                 if (DeppGetResult(freqBytes))
                 {
                     frequency = (uint)freqBytes[3] << 24 | (uint)freqBytes[2] << 16 | (uint)freqBytes[1] << 8 | (uint)freqBytes[0];
-                    frequency = (uint)Math.Round((double)frequency / scale);
+                    frequency = (uint)Math.Round(frequency / scale);
                     freqBytes[3] = (byte)((frequency >> 24) & 0xFF);
                     freqBytes[2] = (byte)((frequency >> 16) & 0xFF);
                     freqBytes[1] = (byte)((frequency >> 8) & 0xFF);
@@ -717,7 +717,7 @@ namespace Calritor.TimeFlash.Hardware
                     p.Start();
                     if (p.WaitForExit(5000))
                     {
-                        return (p.ExitCode == 0) ? true : false;
+                        return p.ExitCode == 0;
                     }
                 }
                 catch (Exception) 
@@ -973,7 +973,7 @@ namespace Calritor.TimeFlash.Hardware
                             return false;
                         }
                         return DeppGetResult(pbData);
-                    case (byte)(0x51): // FPGA register read
+                    case 0x51: // FPGA register read
                         if (!SendCommand("R " + regSDIAddr.ToString()))
                         {
                             return false;
@@ -987,13 +987,13 @@ namespace Calritor.TimeFlash.Hardware
                         }
                         return DeppGetInfo(pbData);
 
-                    case (byte)(0x80): // DMGR_PARAM DMGRPARAMCURRENTMEASURE
+                    case 0x80: // DMGR_PARAM DMGRPARAMCURRENTMEASURE
                         if (!SendCommand("C"))
                         {
                             return false;
                         }
                         return DeppGetCurrent(pbData); // get 3 byte value
-                    case (byte)(0x81):
+                    case 0x81:
                         for (int ii = 0; ii < 4; ii++)
                         {
                             pbData[ii] = freqBytes[ii];
@@ -1111,7 +1111,7 @@ namespace Calritor.TimeFlash.Hardware
                 // gives 23.
                 if (voltage < 1000) voltage = 1000;
                 else if (voltage > 3500) voltage = 3500;
-                return ((byte)Math.Round(((double)voltage - 1000.0) / 100.0));
+                return ((byte)Math.Round((voltage - 1000.0) / 100.0));
             }
         }
 
@@ -1231,7 +1231,7 @@ namespace Calritor.TimeFlash.Hardware
             rwLock.EnterReadLock();
             try
             {
-                present = dvc.HasValue ? true : false;
+                present = dvc.HasValue;
 
             }
             finally
@@ -1262,8 +1262,8 @@ namespace Calritor.TimeFlash.Hardware
                 object keyOb = key.GetValue(GuiIsActiveName);
                 if (keyOb != null)
                 {
-                    RegistryValueKind T = key.GetValueKind(GuiIsActiveName);
-                    if (T == RegistryValueKind.DWord)
+                    RegistryValueKind valueKind = key.GetValueKind(GuiIsActiveName);
+                    if (valueKind == RegistryValueKind.DWord)
                     {
                         return ((int)keyOb);
                     }
@@ -1353,7 +1353,7 @@ namespace Calritor.TimeFlash.Hardware
         public string GetSN() // returns null if failure occurs, otherwise it will contain a serial number
         {
             byte[] data = new byte[1];
-            if (ReadCommand((byte)Device.Command.GetSerialNumber, data))
+            if (ReadCommand(Device.Command.GetSerialNumber, data))
             {
                 return NativeMethods.SerialNumber();
             }
@@ -1367,8 +1367,8 @@ namespace Calritor.TimeFlash.Hardware
         public byte GetSocketCode()
         {
             byte[] data_in = new byte[1] { Device.defaultSocketCode };
-            ReadCommand((byte)Device.Command.GetSocketCode, data_in);
-            haveInterposer = ((data_in[0] != Device.defaultSocketCode) && (data_in[0] >= 8)) ? true : false;
+            ReadCommand(Device.Command.GetSocketCode, data_in);
+            haveInterposer = (data_in[0] != Device.defaultSocketCode) && (data_in[0] >= 8);
             if (haveInterposer) {
                 return (byte)(data_in[0] & 0x07);
             }
@@ -1386,7 +1386,7 @@ namespace Calritor.TimeFlash.Hardware
         public byte GetStatus()
         {
             byte[] data = new byte[1] { Device.Status.Unknown };
-            ReadCommand((byte)Device.Command.DeviceStatus, data);
+            ReadCommand(Device.Command.DeviceStatus, data);
             if ((data[0] == Device.Status.Unknown)&&(lastStatus == Device.Status.OK)) {
                 data[0] = lastStatus;
                 lastStatus = Device.Status.Unknown;
@@ -1507,7 +1507,7 @@ namespace Calritor.TimeFlash.Hardware
         public byte GetFirmwareVersion()
         {
             byte[] rgbData = new byte[1];
-            ReadCommand((byte)Device.Command.Version, rgbData);
+            ReadCommand(Device.Command.Version, rgbData);
             return rgbData[0];
         }
 
@@ -1523,7 +1523,7 @@ namespace Calritor.TimeFlash.Hardware
                 byte[] rgbData = new byte[1];
                 // The handle is passed in, not taken from the field hif, because Poll calls this
                 // before hif is set.
-                if (!NativeMethods.DeppPutRegRepeat(hif, (byte)Device.Command.UpdateFirmware, rgbData, 1, false))
+                if (!NativeMethods.DeppPutRegRepeat(hif, Device.Command.UpdateFirmware, rgbData, 1, false))
                 {
                     NativeMethods.DeppDisable(hif);
                     NativeMethods.DmgrClose(hif);
@@ -1628,7 +1628,7 @@ namespace Calritor.TimeFlash.Hardware
 
                                     byte[] rgbData = new byte[1] { Device.Status.Unknown };
                                     byte[] rgbFW = new byte[1];
-                                    if (!NativeMethods.DeppGetRegRepeat(thif, (byte)Device.Command.DeviceStatus, rgbData, 1, false) || (Device.Status.OK != rgbData[0]))
+                                    if (!NativeMethods.DeppGetRegRepeat(thif, Device.Command.DeviceStatus, rgbData, 1, false) || (Device.Status.OK != rgbData[0]))
                                     {
                                         NativeMethods.DeppDisable(thif);
                                         NativeMethods.DmgrClose(thif);
@@ -1637,7 +1637,7 @@ namespace Calritor.TimeFlash.Hardware
                                         Thread.Sleep(3000);
                                         return;
                                     }
-                                    if (!NativeMethods.DeppGetRegRepeat(thif, (byte)Device.Command.Version, rgbFW, 1, false))
+                                    if (!NativeMethods.DeppGetRegRepeat(thif, Device.Command.Version, rgbFW, 1, false))
                                     {
                                         NativeMethods.DeppDisable(thif);
                                         NativeMethods.DmgrClose(thif);
@@ -1711,7 +1711,7 @@ namespace Calritor.TimeFlash.Hardware
                     // Runs on every poll, open or not. A failed read resets the socket to the
                     // default without raising an event.
                     byte[] socketCode = new byte[] { Device.defaultSocketCode };
-                    if (!ReadCommand((byte)Device.Command.GetSocketCode, socketCode)) connectedSocketCode = Device.defaultSocketCode;
+                    if (!ReadCommand(Device.Command.GetSocketCode, socketCode)) connectedSocketCode = Device.defaultSocketCode;
                     else
                     {
                         // Only the low three bits of a card's code are compared, so taking out an
@@ -1791,11 +1791,11 @@ namespace Calritor.TimeFlash.Hardware
         public bool TurnOnVprog()
         {
             byte[] rgbData = new byte[1];
-            if (!ReadCommand((byte)Command.PowerControl, rgbData)) return false;
+            if (!ReadCommand(Command.PowerControl, rgbData)) return false;
             if (GetStatus() != Device.Status.OK) return false;
             // Sets only the Vprog bit on the current power byte, so Vdd stays as it is.
             rgbData[0] = (byte)(rgbData[0] | 0x10);
-            if (!WriteCommand((byte)Command.PowerControl, rgbData))
+            if (!WriteCommand(Command.PowerControl, rgbData))
             {
                 return false;
             }
@@ -1813,10 +1813,10 @@ namespace Calritor.TimeFlash.Hardware
         public bool TurnOffVProg()
         {
             byte[] rgbData = new byte[1];
-            if (!ReadCommand((byte)Command.PowerControl, rgbData)) return false;
+            if (!ReadCommand(Command.PowerControl, rgbData)) return false;
             if (GetStatus() != Device.Status.OK) return false;
             rgbData[0] = (byte)(rgbData[0] & 0xEF);
-            if (!WriteCommand((byte)Command.PowerControl, rgbData))
+            if (!WriteCommand(Command.PowerControl, rgbData))
             {
                 return false;
             }
@@ -1833,18 +1833,18 @@ namespace Calritor.TimeFlash.Hardware
         {
             // Both supply levels are set before any switch is turned on.
             byte[] powerAction = new byte[1] { Command.Voltage2Code(voltage) };     // First, set the supply to the desired voltage.  It doesn't actually turn on.
-            if (!WriteCommand((byte)Command.SetVccOscVoltage, powerAction)) return false;
-            if (!WriteCommand((byte)Command.SetVccBankVoltage, powerAction)) return false;
+            if (!WriteCommand(Command.SetVccOscVoltage, powerAction)) return false;
+            if (!WriteCommand(Command.SetVccBankVoltage, powerAction)) return false;
 
             // power on the supplies
-            powerAction[0] = (byte)(0);
-            if (!ReadCommand((byte)Command.PowerControl, powerAction)) return false;
+            powerAction[0] = 0;
+            if (!ReadCommand(Command.PowerControl, powerAction)) return false;
             if (GetStatus() != Device.Status.OK) return false;
             powerAction[0] = (byte)(powerAction[0] | 0x01);
             // 0x84 adds the key bit and bit 2. Setting bit 2 in the same write returns early,
             // after a 100 ms wait, without the second step.
             if (fSendSecurityKey) powerAction[0] = (byte)(powerAction[0] | 0x84);
-            if (!WriteCommand((byte)Command.PowerControl, powerAction))
+            if (!WriteCommand(Command.PowerControl, powerAction))
             {
                 return false;
             }
@@ -1861,7 +1861,7 @@ namespace Calritor.TimeFlash.Hardware
             }
             // Bit 2 is turned on in a second write, only after the Vdd write has reported OK.
             powerAction[0] = (byte)(powerAction[0] | 0x04);
-            if (!WriteCommand((byte)Command.PowerControl, powerAction))
+            if (!WriteCommand(Command.PowerControl, powerAction))
             {
                 return false;
             }
@@ -1878,12 +1878,12 @@ namespace Calritor.TimeFlash.Hardware
         public bool TurnOffVdd()
         {
             byte[] rgbData = new byte[1];
-            if (!ReadCommand((byte)Command.PowerControl, rgbData)) return false;
+            if (!ReadCommand(Command.PowerControl, rgbData)) return false;
             if (GetStatus() != Device.Status.OK) return false;
             // Clears bits 0 and 2 together, which turns off both the supply and the socket; Vprog
             // is left as it is.
             rgbData[0] = (byte)(rgbData[0] & 0xFA);
-            if (!WriteCommand((byte)Command.PowerControl, rgbData))
+            if (!WriteCommand(Command.PowerControl, rgbData))
             {
                 return false;
             }
@@ -1921,7 +1921,7 @@ namespace Calritor.TimeFlash.Hardware
             {
                 return false;
             }
-            if (!ReadCommand((byte)Device.Command.LEDControl, rgbData))
+            if (!ReadCommand(Device.Command.LEDControl, rgbData))
             {
                 return false;
             }
@@ -1958,7 +1958,7 @@ namespace Calritor.TimeFlash.Hardware
             // keep their state.
             rgbData[0] &= (byte)(~(3 << ledShift));
             rgbData[0] |= (byte)(ledVal << ledShift);
-            if (!WriteCommand((byte)Device.Command.LEDControl, rgbData))
+            if (!WriteCommand(Device.Command.LEDControl, rgbData))
             {
                 return false;
             }

@@ -586,7 +586,7 @@ namespace Calritor.TimeFlash.Hardware {
                 // Takes the first masterStability character whose code is not below the ordered
                 // one, so "15" with '2' picks "5". If none matches, it stays empty.
                 for (int stabilityIdx = 0; stabilityIdx < masterStability.Length && masterStability2 == string.Empty; ++stabilityIdx)
-                  if ((int)masterStability[stabilityIdx] >= (int)stability[stabilityIndex])
+                  if (masterStability[stabilityIdx] >= stability[stabilityIndex])
                     masterStability2 = masterStability.Substring(stabilityIdx, 1);
 
                 part = package.Substring(packagesIndex, 1) + tempRangeStr2 + masterStability2 + aRevision;
