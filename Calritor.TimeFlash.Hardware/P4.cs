@@ -89,23 +89,23 @@ namespace Calritor.TimeFlash.Hardware
             if (variant != Variant.Unknown)
                 return;
 
-            var waggle = new byte[4];
+            var regBuf = new byte[4];
 
-            if (!ReadRegister(0x00, ref waggle[0]))
+            if (!ReadRegister(0x00, ref regBuf[0]))
                 return;
 
-            if (!ReadRegister(0x01, ref waggle[1]))
+            if (!ReadRegister(0x01, ref regBuf[1]))
                 return;
 
-            if (!ReadRegister(0x02, ref waggle[2]))
+            if (!ReadRegister(0x02, ref regBuf[2]))
                 return;
 
-            if (!ReadRegister(0x03, ref waggle[3]))
+            if (!ReadRegister(0x03, ref regBuf[3]))
                 return;
 
             // This refreshes the cached programmed flag as a side effect. The flag stays unchanged
             // if any of the four reads fails.
-            IsP4Programmed(waggle);
+            IsP4Programmed(regBuf);
 
             // Any P4 that answers the four reads is reported as DSC8002.
             variant = Variant.DSC8002;
@@ -141,13 +141,13 @@ namespace Calritor.TimeFlash.Hardware
 
             if (!device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { commands[0] }))
             {
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
             if (!device.WriteCommand(Device.Command.SDIRegData, new byte[] { commands[1] }))
             {
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -180,12 +180,12 @@ namespace Calritor.TimeFlash.Hardware
 
             // A status of 0x01 means the programmer is still busy. Any other value ends the wait,
             // and only 0x00 counts as success. The loop has no timeout.
-            while ((status = device.GetStatus()) == 0x01)
+            while ((status = device.GetStatus()) == Device.Status.Busy)
             {
                 Thread.Sleep(1);
             }
 
-            if (status != 0x00)
+            if (status != Device.Status.OK)
                 return false;
 
             return true;
@@ -199,7 +199,7 @@ namespace Calritor.TimeFlash.Hardware
 
             if (!device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { regAddr } ))
             {
-                errorCode = 5;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -207,7 +207,7 @@ namespace Calritor.TimeFlash.Hardware
 
             if (!device.ReadCommand(Device.Command.SDIRegData, buffer))
             {
-                errorCode = 5;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -226,17 +226,17 @@ namespace Calritor.TimeFlash.Hardware
             {
                 byte status;
 
-                while ((status = device.GetStatus()) == 0x01)
+                while ((status = device.GetStatus()) == Device.Status.Busy)
                 {
                     Thread.Sleep(1);
                 }
 
                 // Status 0xA1 is reported to the caller as error code 0x01. The method still
                 // returns false, as it does for any other non-zero status.
-                if (status == 0xA1)
-                    errorCode = 0x01;
+                if (status == Device.Status.FailureSDI)
+                    errorCode = OscillatorErrorCode.NoResponse;
 
-                if (status != 0x00)
+                if (status != Device.Status.OK)
                     return false;
             }
             else
@@ -258,15 +258,15 @@ namespace Calritor.TimeFlash.Hardware
             if (!SetOscillatorFamily())
                 return false;
 
-            var buffer1 = (byte)0;
+            var regValue = (byte)0;
 
-            if (!ReadRegister(0x23, ref buffer1))
+            if (!ReadRegister(0x23, ref regValue))
                 return false;
 
-            // Bit 2 of register 0x23 is cleared before the measurement starts.
-            ClearBit(ref buffer1, 0x04);
+            // Bit 4 of register 0x23 is cleared before the measurement starts.
+            ClearBit(ref regValue, 0x04);
 
-            if (!WriteRegister(0x23, buffer1))
+            if (!WriteRegister(0x23, regValue))
                 return false;
 
             if (!device.WriteCommand(Device.Command.SelectClock, 
@@ -278,25 +278,25 @@ namespace Calritor.TimeFlash.Hardware
 
             byte status;
 
-            while ((status = device.GetStatus()) == 0x01)
+            while ((status = device.GetStatus()) == Device.Status.Busy)
             {
                 Thread.Sleep(1);
             }
 
-            if (status != 0x00)
+            if (status != Device.Status.OK)
                 return false;
 
-            var buffer2 = new byte[4];
+            var results = new byte[4];
 
-            if (!device.ReadCommand(Device.Command.GetFrequency, buffer2))
+            if (!device.ReadCommand(Device.Command.GetFrequency, results))
                 return false;
 
             // The programmer returns the count as a 4-byte little-endian value. For example, bytes
             // 00 E1 F5 05 give 0x05F5E100.
-            clocks[idx] = (uint)buffer2[3] << 24 |
-                          (uint)buffer2[2] << 16 |
-                          (uint)buffer2[1] << 08 |
-                          (uint)buffer2[0] << 00;
+            clocks[idx] = (uint)results[3] << 24 |
+                          (uint)results[2] << 16 |
+                          (uint)results[1] << 08 |
+                          (uint)results[0] << 00;
 
             return true;
         }
@@ -330,7 +330,7 @@ namespace Calritor.TimeFlash.Hardware
         {
             if (!SetOscillatorFamily())
             {
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -347,7 +347,7 @@ namespace Calritor.TimeFlash.Hardware
             {
                 if (!device.TurnOnVdd(3300, (i == 1)))
                 {
-                    errorCode = 0x06;
+                    errorCode = OscillatorErrorCode.PowerFailure;
                     return false;
                 }
 
@@ -358,7 +358,7 @@ namespace Calritor.TimeFlash.Hardware
 
                 if (i == 1)
                 {
-                    errorCode = 0x01;
+                    errorCode = OscillatorErrorCode.NoResponse;
                     return false;
                 }
 
@@ -377,7 +377,7 @@ namespace Calritor.TimeFlash.Hardware
                 !ReadRegister(0x23, ref regMap[0x17]) ||
                 !ReadRegister(0x29, ref regMap[0x1d]))
             {
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -385,7 +385,7 @@ namespace Calritor.TimeFlash.Hardware
             // this returns error code 0x02.
             if (IsP4Programmed(regMap))
             {
-                errorCode = 0x02;
+                errorCode = OscillatorErrorCode.AlreadyProgrammed;
                 return false;
             }
 
@@ -411,7 +411,7 @@ namespace Calritor.TimeFlash.Hardware
                 !WriteRegister(0x29, regMap[0x1d]))
             {
 
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -443,24 +443,24 @@ namespace Calritor.TimeFlash.Hardware
                          ? (int) Math.Floor(Math.Log(225.0e6/targetFrequency, 2))
                          : 1;
             
-            var buff = (targetFrequency < 112.50e6) ? 4 : 2;
+            var prescale = (targetFrequency < 112.50e6) ? 4 : 2;
 
             var freqWOut = Math.Pow(2, divO) * targetFrequency;
 
             // For example, 160 MHz gives 160/18 * 4 = 35.555. That splits into qInt 35 and qFract
             // 0.555 * 65536 = 36408, a 16-bit fraction.
-            var quotient = (freqWOut/18e6) * buff;
+            var quotient = (freqWOut/18e6) * prescale;
             var qInt = (int) Math.Truncate(quotient);
             var qFract = (int) ((quotient - qInt)*Math.Pow(2, 16));
 
             // The IDAC values forecast at ±30 MHz around the output frequency set the spread in
             // SpreadErrG, which is half their difference rounded up. The lower value becomes the
             // IDAC setting.
-            var calc1 = Forecast(freqCalc, percent, (float) freqWOut/1000000 - 30);
-            var calc2 = Forecast(freqCalc, percent, (float) freqWOut/1000000 + 30);
+            var idacLow = Forecast(freqCalc, percent, (float) freqWOut/1000000 - 30);
+            var idacHigh = Forecast(freqCalc, percent, (float) freqWOut/1000000 + 30);
 
-            var SpreadErrG = (int) Math.Ceiling((calc2 - calc1)/2);
-            var idacG = (int) Math.Round(calc1, 0);
+            var SpreadErrG = (int) Math.Ceiling((idacHigh - idacLow)/2);
+            var idacG = (int) Math.Round(idacLow, 0);
 
             regMap[0x00] = (byte) (qFract);
             regMap[0x01] = (byte) (qFract >> 8);
@@ -469,9 +469,9 @@ namespace Calritor.TimeFlash.Hardware
             regMap[0x02] = (byte) ((regMap[0x02] & 0xC0) | (qInt & 0x3F));
             regMap[0x03] = (byte) ((regMap[0x03] & 0xF8) | (divO & 0x07));
 
-            // Bit 2 of register 3 records which prescale was used. It is set for 2, above 112.5
+            // Bit 4 of register 3 records which prescale was used. It is set for 2, above 112.5
             // MHz, and cleared for 4.
-            if (buff == 2)
+            if (prescale == 2)
                 SetBit(ref regMap[0x03], 0x04);
             else
                 ClearBit(ref regMap[0x03], 0x04);
@@ -497,7 +497,7 @@ namespace Calritor.TimeFlash.Hardware
                 !WriteRegister(0x03, regMap[0x03]) ||
                 !WriteRegister(0x23, regMap[0x17]))
             {
-                errorCode = 0x05;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
 
@@ -533,13 +533,13 @@ namespace Calritor.TimeFlash.Hardware
 
                 Thread.Sleep(50);
 
-                while ((status = device.GetStatus()) == 0x01)
+                while ((status = device.GetStatus()) == Device.Status.Busy)
                 {
                     Thread.Sleep(1);
                 }
 
                 // A failed burn still restores the control bits below, without the NVM reload.
-                var burned = status == 0x00;
+                var burned = status == Device.Status.OK;
 
                 if (burned)
                     ExecuteSDI(new byte[] {0x83, 0x80});
@@ -592,28 +592,28 @@ namespace Calritor.TimeFlash.Hardware
 
             switch (socketCode)
             {
-                case 0x04:
+                case Calritor.TimeFlash.Hardware.SocketCode.U7050C:
                     {
                         orderNum[0] = Resources.PrdPartPackage7050Short;
                         orderNum[1] = Resources.PrdPartPackage7050;
                     }
                     break;
 
-                case 0x05:
+                case Calritor.TimeFlash.Hardware.SocketCode.U5032C:
                     {
                         orderNum[0] = Resources.PrdPartPackage5032Short;
                         orderNum[1] = Resources.PrdPartPackage5032;
                     }
                     break;
 
-                case 0x06:
+                case Calritor.TimeFlash.Hardware.SocketCode.U3225C:
                     {
                         orderNum[0] = Resources.PrdPartPackage3225Short;
                         orderNum[1] = Resources.PrdPartPackage3225;
                     }
                     break;
 
-                case 0x02:
+                case Calritor.TimeFlash.Hardware.SocketCode.U2520C:
                     {
                         orderNum[0] = Resources.PrdPartPackage2520Short;
                         orderNum[1] = Resources.PrdPartPackage2520;
@@ -693,7 +693,7 @@ namespace Calritor.TimeFlash.Hardware
             return String.Format(Resources.PrdPartNumberP4Format, orderNum);
         }
 
-        public override byte OscFamily { get { return 0x00; } }
+        public override byte OscFamily { get { return DeviceOscFamilyCode.P4; } }
 
         public override string FamilyName { get { return "DSC8002"; } }
 

@@ -60,7 +60,7 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				// The buffer type is the two bits at position 2 of Ctrl0, giving 0..3. Types 1 and
 				// 2 both map to the 25 mA variant.
-				switch ((rCtrl4 & (int)ControlRegBitValues.Ctrl0Buffer) >> 2)
+				switch ((rCtrl4 & ControlRegBitValues.Ctrl0Buffer) >> 2)
 				{
 					case 0:
 						// Buffer type 00 means that the OSC is either an unprogrammed test sample or a tunable P4B
@@ -97,7 +97,7 @@ namespace Calritor.TimeFlash.Hardware
 		}
 
 		public override byte OscFamily {
-			get { return 1; }
+			get { return DeviceOscFamilyCode.P4B; }
 		}
 
 		public override DriveStrengthEnum DriveStrength
@@ -165,19 +165,19 @@ namespace Calritor.TimeFlash.Hardware
 			// Set the package information
 			switch (socketCode)
 			{
-				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U7050C:
+				case Calritor.TimeFlash.Hardware.SocketCode.U7050C:
 					formatParams[0] = Resources.PrdPartPackage7050Short;
 					formatParams[1] = Resources.PrdPartPackage7050;
 					break;
-				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U5032C:
+				case Calritor.TimeFlash.Hardware.SocketCode.U5032C:
 					formatParams[0] = Resources.PrdPartPackage5032Short;
 					formatParams[1] = Resources.PrdPartPackage5032;
 					break;
-				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U3225C:
+				case Calritor.TimeFlash.Hardware.SocketCode.U3225C:
 					formatParams[0] = Resources.PrdPartPackage3225Short;
 					formatParams[1] = Resources.PrdPartPackage3225;
 					break;
-				case (byte)Calritor.TimeFlash.Hardware.SocketCode.U2520C:
+				case Calritor.TimeFlash.Hardware.SocketCode.U2520C:
 					formatParams[0] = Resources.PrdPartPackage2520Short;
 					formatParams[1] = Resources.PrdPartPackage2520;
 					break;
@@ -255,11 +255,11 @@ namespace Calritor.TimeFlash.Hardware
 			float[] programmingCodes = new float[3];
 			uint m, fvco;
 			int oPrim, oSec;
-			uint n, Fx;
+			uint n;
 			int u, f;
-			float fn1, fn2, xn1, xn2;
-			double A;
-			int B, C;
+			float highOffset, lowFreq, lowOffset, highFreq;
+			double idacLow;
+			int spread, idac;
 
 			// Power-up takes at most two attempts. The second passes true to TurnOnVdd, and Vdd is
 			// switched off between attempts. An unreadable MfgCode after both attempts fails with
@@ -272,7 +272,7 @@ namespace Calritor.TimeFlash.Hardware
 					return false;
 				}
 				Thread.Sleep(50);
-				if (ReadRegister(Register.MfgCode, ref regBuf[(int)Register.MfgCode]))
+				if (ReadRegister(Register.MfgCode, ref regBuf[Register.MfgCode]))
 					break;
 				else if (i == 1)
 				{
@@ -282,17 +282,17 @@ namespace Calritor.TimeFlash.Hardware
 				device.TurnOffVdd();
 			}
 
-			if (!ReadRegister(Register.DevID0, ref regBuf[(int)Register.DevID0]) ||
-				!ReadRegister(Register.DevID1, ref regBuf[(int)Register.DevID1]) ||
-				!ReadRegister(Register.DevID2, ref regBuf[(int)Register.DevID2]) ||
-				!ReadRegister(Register.LowPowerMode, ref regBuf[(int)Register.LowPowerMode]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR20, ref regBuf[(int)Register.ClkEngCtrlADDR20]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR15, ref regBuf[(int)Register.ClkEngCtrlADDR15]) ||
-				!ReadRegister(Register.Ctrl0, ref regBuf[(int)Register.Ctrl0]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR26, ref regBuf[(int)Register.ClkEngCtrlADDR26]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR35, ref regBuf[(int)Register.ClkEngCtrlADDR35]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR37, ref regBuf[(int)Register.ClkEngCtrlADDR37]) ||
-				!ReadRegister(Register.ClkEngCtrlADDR30, ref regBuf[(int)Register.ClkEngCtrlADDR30])) {
+			if (!ReadRegister(Register.DevID0, ref regBuf[Register.DevID0]) ||
+				!ReadRegister(Register.DevID1, ref regBuf[Register.DevID1]) ||
+				!ReadRegister(Register.DevID2, ref regBuf[Register.DevID2]) ||
+				!ReadRegister(Register.LowPowerMode, ref regBuf[Register.LowPowerMode]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR20, ref regBuf[Register.ClkEngCtrlADDR20]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR15, ref regBuf[Register.ClkEngCtrlADDR15]) ||
+				!ReadRegister(Register.Ctrl0, ref regBuf[Register.Ctrl0]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR26, ref regBuf[Register.ClkEngCtrlADDR26]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR35, ref regBuf[Register.ClkEngCtrlADDR35]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR37, ref regBuf[Register.ClkEngCtrlADDR37]) ||
+				!ReadRegister(Register.ClkEngCtrlADDR30, ref regBuf[Register.ClkEngCtrlADDR30])) {
 					errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 					return false;
 			}
@@ -303,39 +303,39 @@ namespace Calritor.TimeFlash.Hardware
 				return false;
 			}
 
-			ClearBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.RegSelPullupDisable);
-			ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR35], (sbyte)ClockEngCtrlADDR35.ProgRegEn);
-			SetBit(ref regBuf[(int)Register.LowPowerMode], (sbyte)LowPowerModeBits.MitchondriaP4Enable);
-			ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR26], (sbyte)DevID2Bits.MitochondriaP4ProgDisable);
-			SetBit(ref regBuf[(int)Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
-			SetBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.MitochondriaP4Control);
+			ClearBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.RegSelPullupDisable);
+			ClearBit(ref regBuf[Register.ClkEngCtrlADDR35], (sbyte)ClockEngCtrlADDR35.ProgRegEn);
+			SetBit(ref regBuf[Register.LowPowerMode], (sbyte)LowPowerModeBits.MitchondriaP4Enable);
+			ClearBit(ref regBuf[Register.ClkEngCtrlADDR26], (sbyte)DevID2Bits.MitochondriaP4ProgDisable);
+			SetBit(ref regBuf[Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
+			SetBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.MitochondriaP4Control);
 			
 			// Preset the divider field and clear the PFD field
-			regBuf[(int)Register.DevID2] = (byte)((regBuf[(int)Register.DevID2] & (~(sbyte)(OscConfigBits.OscConfigBitsMask))) | 3);
-			regBuf[(int)Register.ClkEngCtrlADDR20] &= (byte)~(int)ClockEngCtrlADDR20Masks.PFDMask;
+			regBuf[Register.DevID2] = (byte)((regBuf[Register.DevID2] & (~(sbyte)(OscConfigBits.OscConfigBitsMask))) | 3);
+			regBuf[Register.ClkEngCtrlADDR20] &= (byte)~ClockEngCtrlADDR20Masks.PFDMask;
 			// Only a tunable part has its buffer bits rewritten. DriveStrength is 15 mA by default
 			// and leaves the buffer field at zero.
 			if (Mosflex)
 			{
 				// Set the control register to set the proper drive strength
-				regBuf[(int)Register.Ctrl0] &= (byte)~((int)ControlRegBitValues.Ctrl0Buffer);
+				regBuf[Register.Ctrl0] &= (byte)~ControlRegBitValues.Ctrl0Buffer;
 
 				switch (DriveStrength)
 				{
 					case DriveStrengthEnum.ds25PF:
-						regBuf[(int)Register.Ctrl0] |= (byte)ControlRegBitValues.Ctrl0Buffer25mA;
+						regBuf[Register.Ctrl0] |= ControlRegBitValues.Ctrl0Buffer25mA;
 						break;
 					case DriveStrengthEnum.ds40PF:
-						regBuf[(int)Register.Ctrl0] |= (byte)ControlRegBitValues.Ctrl0Buffer40mA;
+						regBuf[Register.Ctrl0] |= ControlRegBitValues.Ctrl0Buffer40mA;
 						break;
 				}
 			}
 
 			// Set the initial control registers
-			if (!WriteRegister(Register.DevID2, regBuf[(int)Register.DevID2]) || !WriteRegister(Register.LowPowerMode, regBuf[(int)Register.LowPowerMode]) ||
-				!WriteRegister(Register.ClkEngCtrlADDR20, regBuf[(int)Register.ClkEngCtrlADDR20]) || !WriteRegister(Register.Ctrl0, regBuf[(int)Register.Ctrl0]) ||
-				!WriteRegister(Register.ClkEngCtrlADDR26, regBuf[(int)Register.ClkEngCtrlADDR26]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[(int)Register.ClkEngCtrlADDR35]) ||
-				!WriteRegister(Register.ClkEngCtrlADDR30, regBuf[(int)Register.ClkEngCtrlADDR30])) {
+			if (!WriteRegister(Register.DevID2, regBuf[Register.DevID2]) || !WriteRegister(Register.LowPowerMode, regBuf[Register.LowPowerMode]) ||
+				!WriteRegister(Register.ClkEngCtrlADDR20, regBuf[Register.ClkEngCtrlADDR20]) || !WriteRegister(Register.Ctrl0, regBuf[Register.Ctrl0]) ||
+				!WriteRegister(Register.ClkEngCtrlADDR26, regBuf[Register.ClkEngCtrlADDR26]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[Register.ClkEngCtrlADDR35]) ||
+				!WriteRegister(Register.ClkEngCtrlADDR30, regBuf[Register.ClkEngCtrlADDR30])) {
 				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
@@ -365,10 +365,9 @@ namespace Calritor.TimeFlash.Hardware
 					return false;
 
 				byte status;
-				while ((status = device.GetStatus()) == (byte)Device.Status.Busy) {
-					;
+				while ((status = device.GetStatus()) == Device.Status.Busy) {
 				}
-				if (status != (byte)Device.Status.OK)
+				if (status != Device.Status.OK)
 					return false;
 
 				byte[] results = new byte[4];
@@ -396,76 +395,76 @@ namespace Calritor.TimeFlash.Hardware
 				n = 3 * (uint)(Math.Pow(2, m));
 			}
 			oSec = 2;
-			fvco = (uint)(n * targetFrequency);
+			fvco = n * targetFrequency;
 			// u is the integer part and f the 16-bit fraction of fvco * oSec / 18 MHz. For 300 MHz
 			// this is 33.333, so u = 33 and f = 0.333 * 65536 = 21845.
-			double interimCalc = (double)fvco / 18000000.0 * (float)oSec;
+			double interimCalc = fvco / 18000000.0 * oSec;
 			u = (int)Math.Truncate(interimCalc);
 			f = (int)((interimCalc - u) * Math.Pow(2, 16));
 
 			// The VCO band selects the two offsets that bracket fvco. For 300 MHz the last branch
-			// applies, so fn2 = 275 MHz and xn2 = 360 MHz.
+			// applies, so lowFreq = 275 MHz and highFreq = 360 MHz.
 			if (fvco < FVcoMin_2) 
 			{
-				fn1 = 36000000;
-				xn1 = -15000000;
+				highOffset = 36000000;
+				lowOffset = -15000000;
 			}
 			else if (fvco < 300000000)
 			{
-				fn1 = 45000000;
-				xn1 = -25000000;
+				highOffset = 45000000;
+				lowOffset = -25000000;
 			}
 			else
 			{
-				fn1 = 60000000;
-				xn1 = -25000000;
+				highOffset = 60000000;
+				lowOffset = -25000000;
 			}
 
-			fn2 = (float)(fvco + xn1);
-			xn2 = (float)(fvco + fn1);
+			lowFreq = (float)(fvco + lowOffset);
+			highFreq = (float)(fvco + highOffset);
 
 			// Forecast receives the three (measured MHz, probe code) pairs and a frequency in MHz.
-			// A is the value at fn2, B is half the rise from fn2 to xn2 rounded up, and C is A
-			// rounded to the code written to ADDR15.
-			A = Forecast(measuredClocks, programmingCodes, fn2 / 1000000);
-			B = (int)Math.Ceiling((Forecast(measuredClocks, programmingCodes, xn2 / 1000000) - A) / 2);
-			C = (int)Math.Round(A);
+			// idacLow is the value at lowFreq, spread is half the rise from lowFreq to highFreq rounded
+			// up, and idac is idacLow rounded to the code written to ADDR15.
+			idacLow = Forecast(measuredClocks, programmingCodes, lowFreq / 1000000);
+			spread = (int)Math.Ceiling((Forecast(measuredClocks, programmingCodes, highFreq / 1000000) - idacLow) / 2);
+			idac = (int)Math.Round(idacLow);
 
 			//Update regmap with new frequency values
-			regBuf[(int)Register.MfgCode] = (byte)(f & 255);
-			regBuf[(int)Register.DevID0] = (byte)(f >> 8);
-			regBuf[(int)Register.DevID1] = (byte)((regBuf[(int)Register.DevID1] & 0xC0) | (u & 63));
+			regBuf[Register.MfgCode] = (byte)(f & 255);
+			regBuf[Register.DevID0] = (byte)(f >> 8);
+			regBuf[Register.DevID1] = (byte)((regBuf[Register.DevID1] & 0xC0) | (u & 63));
 			// Only the OscConfigBitsMask field of DevID2 is replaced, with m limited to 0..7.
-			regBuf[(int)Register.DevID2] = (byte)((regBuf[(int)Register.DevID2] & (~(sbyte)(OscConfigBits.OscConfigBitsMask))) | ((byte)m & 7));
+			regBuf[Register.DevID2] = (byte)((regBuf[Register.DevID2] & (~(sbyte)(OscConfigBits.OscConfigBitsMask))) | ((byte)m & 7));
 
 			if (oSec == 2)
-				SetBit(ref regBuf[(int)Register.DevID2], (sbyte)OscConfigBits.Osec);
+				SetBit(ref regBuf[Register.DevID2], (sbyte)OscConfigBits.Osec);
 			else
-				ClearBit(ref regBuf[(int)Register.DevID2], (sbyte)OscConfigBits.Osec);
+				ClearBit(ref regBuf[Register.DevID2], (sbyte)OscConfigBits.Osec);
 
-			// B is masked into the PFD field so the other bits of ADDR20 are left as read.
-			regBuf[(int)Register.ClkEngCtrlADDR20] = (byte)((regBuf[(int)Register.ClkEngCtrlADDR20] & ((~(sbyte)(ClockEngCtrlADDR20Masks.PFDMask)))) | ((byte)(B & (int)ClockEngCtrlADDR20Masks.PFDMask)));
-			regBuf[(int)Register.ClkEngCtrlADDR15] = (byte)C;
+			// spread is masked into the PFD field so the other bits of ADDR20 are left as read.
+			regBuf[Register.ClkEngCtrlADDR20] = (byte)((regBuf[Register.ClkEngCtrlADDR20] & ~ClockEngCtrlADDR20Masks.PFDMask) | (spread & ClockEngCtrlADDR20Masks.PFDMask));
+			regBuf[Register.ClkEngCtrlADDR15] = (byte)idac;
 			
-			ClearBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.RegSelToP4);
+			ClearBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.RegSelToP4);
 			if (oPrim == 0)
-				ClearBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.SelP4FracN);
+				ClearBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.SelP4FracN);
 			else
-				SetBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.SelP4FracN);
+				SetBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.SelP4FracN);
 
-			ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR35], (sbyte)ClockEngCtrlADDR35.ProgRegEn);
-			ClearBit(ref regBuf[(int)Register.LowPowerMode], (sbyte)LowPowerModeBits.MitchondriaP4Enable);
-			SetBit(ref regBuf[(int)Register.ClkEngCtrlADDR26], (sbyte)DevID2Bits.MitochondriaP4ProgDisable);
-			ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR37], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
-			SetBit(ref regBuf[(int)Register.Ctrl0], (sbyte)ControlRegBits.BufferSelectP4);
+			ClearBit(ref regBuf[Register.ClkEngCtrlADDR35], (sbyte)ClockEngCtrlADDR35.ProgRegEn);
+			ClearBit(ref regBuf[Register.LowPowerMode], (sbyte)LowPowerModeBits.MitchondriaP4Enable);
+			SetBit(ref regBuf[Register.ClkEngCtrlADDR26], (sbyte)DevID2Bits.MitochondriaP4ProgDisable);
+			ClearBit(ref regBuf[Register.ClkEngCtrlADDR37], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
+			SetBit(ref regBuf[Register.Ctrl0], (sbyte)ControlRegBits.BufferSelectP4);
 
 			// Write the frequency's register's values to the oscillator
-			if (!WriteRegister(Register.ClkEngCtrlADDR20, regBuf[(int)Register.ClkEngCtrlADDR20]) || !WriteRegister(Register.ClkEngCtrlADDR15, regBuf[(int)Register.ClkEngCtrlADDR15]) ||
-				!WriteRegister(Register.LowPowerMode, regBuf[(int)Register.LowPowerMode]) || !WriteRegister(Register.ClkEngCtrlADDR26, regBuf[(int)Register.ClkEngCtrlADDR26]) ||
-				!WriteRegister(Register.MfgCode, regBuf[(int)Register.MfgCode]) || !WriteRegister(Register.DevID0, regBuf[(int)Register.DevID0]) ||
-				!WriteRegister(Register.DevID1, regBuf[(int)Register.DevID1]) || !WriteRegister(Register.DevID2, regBuf[(int)Register.DevID2]) ||
-				!WriteRegister(Register.Ctrl0, regBuf[(int)Register.Ctrl0]) ||
-				!WriteRegister(Register.ClkEngCtrlADDR37, regBuf[(int)Register.ClkEngCtrlADDR37]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[(int)Register.ClkEngCtrlADDR35])) {
+			if (!WriteRegister(Register.ClkEngCtrlADDR20, regBuf[Register.ClkEngCtrlADDR20]) || !WriteRegister(Register.ClkEngCtrlADDR15, regBuf[Register.ClkEngCtrlADDR15]) ||
+				!WriteRegister(Register.LowPowerMode, regBuf[Register.LowPowerMode]) || !WriteRegister(Register.ClkEngCtrlADDR26, regBuf[Register.ClkEngCtrlADDR26]) ||
+				!WriteRegister(Register.MfgCode, regBuf[Register.MfgCode]) || !WriteRegister(Register.DevID0, regBuf[Register.DevID0]) ||
+				!WriteRegister(Register.DevID1, regBuf[Register.DevID1]) || !WriteRegister(Register.DevID2, regBuf[Register.DevID2]) ||
+				!WriteRegister(Register.Ctrl0, regBuf[Register.Ctrl0]) ||
+				!WriteRegister(Register.ClkEngCtrlADDR37, regBuf[Register.ClkEngCtrlADDR37]) || !WriteRegister(Register.ClkEngCtrlADDR35, regBuf[Register.ClkEngCtrlADDR35])) {
 				errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 				return false;
 			}
@@ -488,13 +487,13 @@ namespace Calritor.TimeFlash.Hardware
 
 			if (enable)
 			{
-				if (ReadRegister(Register.Ctrl0, ref fRegBuf[(int)Register.Ctrl0]) &&
-					ReadRegister(Register.ClkEngCtrlADDR35, ref fRegBuf[(int)Register.ClkEngCtrlADDR35]))
+				if (ReadRegister(Register.Ctrl0, ref fRegBuf[Register.Ctrl0]) &&
+					ReadRegister(Register.ClkEngCtrlADDR35, ref fRegBuf[Register.ClkEngCtrlADDR35]))
 				{
 					fCleanupNeeded = true; // bool used to track if the start/stop (enable/disable) has ever been called before
-					byte ctrl0 = fRegBuf[(int)Register.Ctrl0];
+					byte ctrl0 = fRegBuf[Register.Ctrl0];
 					ClearBit(ref ctrl0, (sbyte)ControlRegBits.RegSelPullupDisable);
-					byte clkEngCtrl6 = fRegBuf[(int)Register.ClkEngCtrlADDR35];
+					byte clkEngCtrl6 = fRegBuf[Register.ClkEngCtrlADDR35];
 					ClearBit(ref clkEngCtrl6, (sbyte)ClockEngCtrlADDR35.ProgRegEn);
 					if (!WriteRegister(Register.Ctrl0, ctrl0) || !WriteRegister(Register.ClkEngCtrlADDR35, clkEngCtrl6))
 					{
@@ -510,8 +509,8 @@ namespace Calritor.TimeFlash.Hardware
 			else
 			{
 				if (fCleanupNeeded) {
-					WriteRegister(Register.Ctrl0, fRegBuf[(int)Register.Ctrl0]);
-					WriteRegister(Register.ClkEngCtrlADDR35, fRegBuf[(int)Register.ClkEngCtrlADDR35]);
+					WriteRegister(Register.Ctrl0, fRegBuf[Register.Ctrl0]);
+					WriteRegister(Register.ClkEngCtrlADDR35, fRegBuf[Register.ClkEngCtrlADDR35]);
 					fRegBuf = null;
 					fCleanupNeeded = false;
 				}
@@ -542,10 +541,10 @@ namespace Calritor.TimeFlash.Hardware
 				}
 
 				byte status;
-				while ((status = device.GetStatus()) == (byte)Device.Status.Busy) {
+				while ((status = device.GetStatus()) == Device.Status.Busy) {
 					Thread.Sleep(1);
 				}
-				if (status != (byte)Device.Status.OK)
+				if (status != Device.Status.OK)
 					return false;
 
 				// Measurements are taking by EasyCount against a 8MHz reference.  References is prescaled by 4 in hardware
@@ -577,25 +576,25 @@ namespace Calritor.TimeFlash.Hardware
 			
 			// The burn sequence runs only if all four registers can be read, otherwise it returns
 			// false without writing anything.
-			if (ReadRegister(Register.Ctrl1, ref regBuf[(int)Register.Ctrl1]) &&
-				ReadRegister(Register.ClkEngCtrlADDR30, ref regBuf[(int)Register.ClkEngCtrlADDR30]) &&
-				ReadRegister(Register.ClkEngCtrlADDR36, ref regBuf[(int)Register.ClkEngCtrlADDR36]) &&
-				ReadRegister(Register.ClkEngCtrlADDR22, ref regBuf[(int)Register.ClkEngCtrlADDR22])) {
+			if (ReadRegister(Register.Ctrl1, ref regBuf[Register.Ctrl1]) &&
+				ReadRegister(Register.ClkEngCtrlADDR30, ref regBuf[Register.ClkEngCtrlADDR30]) &&
+				ReadRegister(Register.ClkEngCtrlADDR36, ref regBuf[Register.ClkEngCtrlADDR36]) &&
+				ReadRegister(Register.ClkEngCtrlADDR22, ref regBuf[Register.ClkEngCtrlADDR22])) {
 
 				// Verify that we can write registers
 				ResetSDI();
 
 				// Make sure the no-burn connection to VddOTP is disconnected
-				SetBit(ref regBuf[(int)Register.Ctrl1], (sbyte)ControlRegBits.NoBurnVddOTPCtrl);
-				WriteRegister(Register.Ctrl1, regBuf[(int)Register.Ctrl1]);
+				SetBit(ref regBuf[Register.Ctrl1], (sbyte)ControlRegBits.NoBurnVddOTPCtrl);
+				WriteRegister(Register.Ctrl1, regBuf[Register.Ctrl1]);
 
 				// PLL updates are stopped and the program-bit write is enabled before the burn.
 				// Both are reversed after the NVM reload, in the opposite order.
-				ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
-				WriteRegister(Register.ClkEngCtrlADDR30, regBuf[(int)Register.ClkEngCtrlADDR30]);
+				ClearBit(ref regBuf[Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
+				WriteRegister(Register.ClkEngCtrlADDR30, regBuf[Register.ClkEngCtrlADDR30]);
 
-				SetBit(ref regBuf[(int)Register.ClkEngCtrlADDR36], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
-				WriteRegister(Register.ClkEngCtrlADDR36, regBuf[(int)Register.ClkEngCtrlADDR36]);
+				SetBit(ref regBuf[Register.ClkEngCtrlADDR36], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
+				WriteRegister(Register.ClkEngCtrlADDR36, regBuf[Register.ClkEngCtrlADDR36]);
 
 				Thread.Sleep(1);
 
@@ -604,18 +603,18 @@ namespace Calritor.TimeFlash.Hardware
 
 				// Wait for the burn to complete
 				Thread.Sleep(80);
-				while ((status = device.GetStatus()) == (byte)Device.Status.Busy)
+				while ((status = device.GetStatus()) == Device.Status.Busy)
 				{
 					Thread.Sleep(1);
 				}
 				// A failed burn still restores the burn-mode bits below, without the NVM reload.
-				bool burned = status == (byte)Device.Status.OK;
+				bool burned = status == Device.Status.OK;
 
 				// Make sure Ck_ref_en_wr is not set before clearing pwrNoBurn
-				if ((regBuf[(int)Register.ClkEngCtrlADDR22] & (1 << (int)ClockEngCtrlADDR22.RefWriteEn)) != 0)
+				if ((regBuf[Register.ClkEngCtrlADDR22] & (1 << (int)ClockEngCtrlADDR22.RefWriteEn)) != 0)
 				{
-					ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR22], (sbyte)ClockEngCtrlADDR22.RefWriteEn);
-					WriteRegister(Register.ClkEngCtrlADDR22, regBuf[(int)Register.ClkEngCtrlADDR22]);
+					ClearBit(ref regBuf[Register.ClkEngCtrlADDR22], (sbyte)ClockEngCtrlADDR22.RefWriteEn);
+					WriteRegister(Register.ClkEngCtrlADDR22, regBuf[Register.ClkEngCtrlADDR22]);
 				}
 
 				// Reload NVM into the device
@@ -629,19 +628,19 @@ namespace Calritor.TimeFlash.Hardware
 				// Restore initial register contents from mfg_code and distribution  lock to initial state if it was already set.
 				//-------------------------------------------//
 
-				ClearBit(ref regBuf[(int)Register.ClkEngCtrlADDR36], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
-				WriteRegister(Register.ClkEngCtrlADDR36, regBuf[(int)Register.ClkEngCtrlADDR36]);
+				ClearBit(ref regBuf[Register.ClkEngCtrlADDR36], (sbyte)ClockEngCtrlADDR37.ProgBitWriteEn);
+				WriteRegister(Register.ClkEngCtrlADDR36, regBuf[Register.ClkEngCtrlADDR36]);
 
 				// Wait
 				Thread.Sleep(1);
 
-				SetBit(ref regBuf[(int)Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
-				WriteRegister(Register.ClkEngCtrlADDR30, regBuf[(int)Register.ClkEngCtrlADDR30]);
+				SetBit(ref regBuf[Register.ClkEngCtrlADDR30], (sbyte)ClockEngCtrlADDR30.PLLUpdateEn);
+				WriteRegister(Register.ClkEngCtrlADDR30, regBuf[Register.ClkEngCtrlADDR30]);
 
 				// NoBurnVddOTPCtrl is cleared last, after every other burn-mode bit has been
 				// restored.
-				ClearBit(ref regBuf[(int)Register.Ctrl1], (sbyte)ControlRegBits.NoBurnVddOTPCtrl);
-				WriteRegister(Register.Ctrl1, regBuf[(int)Register.Ctrl1]);
+				ClearBit(ref regBuf[Register.Ctrl1], (sbyte)ControlRegBits.NoBurnVddOTPCtrl);
+				WriteRegister(Register.Ctrl1, regBuf[Register.Ctrl1]);
 
 				return burned;
 			}
@@ -667,10 +666,10 @@ namespace Calritor.TimeFlash.Hardware
 			if (aPackage.Length > 0)
 			{
 				string prefix = "DSC100";
-				string ei = "EIL";
-				string series = "1235";
+				string tempRanges = "EIL";
+				string stabilities = "1235";
 
-				SetUnprogrammedPartData(aPackage, prefix + "0", ei, series, "L", "35");
+				SetUnprogrammedPartData(aPackage, prefix + "0", tempRanges, stabilities, "L", "35");
 				BreakoutPartNumbers(aItems, prefix + "1", DriveStrengthEnum.ds15PF, OutputStandardEnum.osCMOS);	// P4B4
 				BreakoutPartNumbers(aItems, prefix + "3", DriveStrengthEnum.ds25PF, OutputStandardEnum.osCMOS);	// P4B5
 				BreakoutPartNumbers(aItems, prefix + "4", DriveStrengthEnum.ds40PF, OutputStandardEnum.osCMOS);	// P4B8
