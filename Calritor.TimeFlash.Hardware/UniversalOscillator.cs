@@ -44,7 +44,6 @@ namespace Calritor.TimeFlash.Hardware
 	        // An unmatched socket leaves the suffix empty, and it is passed to LoadPartNumbers
 	        // that way.
 	        string partSuffix = string.Empty;
-	        ComboBoxItemPart item;
 	        Oscillator oscillator;
 
 	        // P4B
@@ -242,19 +241,19 @@ namespace Calritor.TimeFlash.Hardware
 			        if ((regValue & 0x0F) == P5Constants.P5RevNumberValue || (regValue & 0x0F) == P5Constants.P5ARevNumberValue)
 			        {
                         const byte unlockRegAddr = P5Constants.UnlockRegAddress;
-                        byte unlockReg0Data = 0;
+                        byte unlockRegData = 0;
                         byte unlockCompositeData = 0;
 				        // Every unlock register is ORed together, so the composite is zero only if
 				        // all of them read zero.
 				        for (byte i = unlockRegAddr; i <= (unlockRegAddr + P5Constants.NoOfUnlockRegs - 1); i++)
 				        {
-					        if (!this.ReadRegister(i, ref unlockReg0Data))
+					        if (!this.ReadRegister(i, ref unlockRegData))
 					        {
 						        // A failed read here returns false without setting errorCode,
 						        // unlike the other failure paths.
 						        return false;
 					        }
-					        unlockCompositeData |= unlockReg0Data;
+					        unlockCompositeData |= unlockRegData;
 				        }
                         if (!this.ReadRegister(P5Constants.SrFlagsRegAddress, ref regValue))
                         {
@@ -353,16 +352,16 @@ namespace Calritor.TimeFlash.Hardware
 	        byte status;
 	        // A status of 1 means busy; the loop polls every millisecond and has no timeout, so a
 	        // device stuck at 1 blocks this call forever.
-	        while ((status = this.device.GetStatus()) == 1)
+	        while ((status = this.device.GetStatus()) == Device.Status.Busy)
 	        {
 		        // yield and retry
 		        Thread.Sleep(1);
 	        }
-	        if ((status != 0))
+	        if (status != Device.Status.OK)
 	        {
 		        // Status 161 is reported as NoResponse; any other nonzero status is reported as
 		        // Unknown.
-		        this.errorCode = (status == 161) ? OscillatorErrorCode.NoResponse : OscillatorErrorCode.Unknown;
+		        this.errorCode = (status == Device.Status.FailureSDI) ? OscillatorErrorCode.NoResponse : OscillatorErrorCode.Unknown;
 		        return false;
 	        }
 	        byte[] result = new byte[1];
@@ -371,14 +370,14 @@ namespace Calritor.TimeFlash.Hardware
 		        this.errorCode = OscillatorErrorCode.EPPCommunicationFailure;
 		        return false;
 	        }
-	        while ((status = this.device.GetStatus()) == 1)
+	        while ((status = this.device.GetStatus()) == Device.Status.Busy)
 	        {
 		        // yield and retry
 		        Thread.Sleep(1);
 	        }
-	        if ((status != 0))
+	        if (status != Device.Status.OK)
 	        {
-		        this.errorCode = (status == 161) ? OscillatorErrorCode.NoResponse : OscillatorErrorCode.Unknown;
+		        this.errorCode = (status == Device.Status.FailureSDI) ? OscillatorErrorCode.NoResponse : OscillatorErrorCode.Unknown;
 		        return false;
 	        }
 	        regData = result[0];
@@ -409,37 +408,37 @@ namespace Calritor.TimeFlash.Hardware
         {
             // Fallback supply limits of 3500 and 1000 apply while no family has been identified,
             // which assumes these values are in millivolts.
-            get { return ((this.actual != null) ? this.actual.MaxVoltage : 3500); }
+            get { return ((this.actual != null) ? this.actual.MaxVoltage : Device.Characteristics.MaxDUTVoltage); }
         }
 
         public override uint MinVoltage
         {
-            get { return ((this.actual != null) ? this.actual.MinVoltage : 1000); }
+            get { return ((this.actual != null) ? this.actual.MinVoltage : Device.Characteristics.MinDUTVoltage); }
         }
 
         public override uint MaxCurrent
         {
-            get { return ((this.actual != null) ? this.actual.MaxCurrent : 0); }
+            get { return ((this.actual != null) ? this.actual.MaxCurrent : Device.Characteristics.MaxDUTCurrent); }
         }
 
         public override uint MinCurrent 
         {
-            get { return ((this.actual != null) ? this.actual.MinCurrent : 0); }
+            get { return ((this.actual != null) ? this.actual.MinCurrent : Device.Characteristics.MinDUTCurrent); }
         }
 
         public override double MinFrequency 
         {
-            get { return ((this.actual != null) ? this.actual.MinFrequency : 0D); }
+            get { return ((this.actual != null) ? this.actual.MinFrequency : Device.Characteristics.MinDUTFrequency); }
         }
 
         public override double MaxFrequency 
         {
-            get { return ((this.actual != null) ? this.actual.MaxFrequency : 460D); }
+            get { return ((this.actual != null) ? this.actual.MaxFrequency : Device.Characteristics.MaxDUTFrequency); }
         }
 
         public override bool NeedInterposer 
         {
-            get { return ((this.actual != null) ? this.actual.NeedInterposer : false); }
+            get { return ((this.actual != null) ? this.actual.NeedInterposer : Device.Characteristics.NeedInterposer); }
         }
 
         public override byte OscFamily
@@ -451,7 +450,7 @@ namespace Calritor.TimeFlash.Hardware
 
         public override bool OutKHz
         {
-            get { return ((this.actual != null) ? this.actual.OutKHz : true); }
+            get { return ((this.actual != null) ? this.actual.OutKHz : Device.Characteristics.OutKHz); }
             // Setters do nothing while no part has been identified, so the value is silently
             // dropped.
             set { if(this.actual != null) { this.actual.OutKHz = value; } }
@@ -459,12 +458,12 @@ namespace Calritor.TimeFlash.Hardware
 
         public override bool Mosflex
         {
-            get { return ((this.actual != null) ? this.actual.Mosflex : false); }
+            get { return ((this.actual != null) ? this.actual.Mosflex : Device.Characteristics.Mosflex); }
         }
 
         public override bool MosflexClockWorks
         {
-            get { return ((this.actual != null) ? this.actual.MosflexClockWorks : false); }
+            get { return ((this.actual != null) ? this.actual.MosflexClockWorks : Device.Characteristics.MosflexClockWorks); }
         }
 
         public override bool MosflexP4B
@@ -520,12 +519,12 @@ namespace Calritor.TimeFlash.Hardware
 
         public override bool IsDiffOutput
         {
-            get { return ((this.actual != null) ? this.actual.IsDiffOutput : false); }
+            get { return ((this.actual != null) ? this.actual.IsDiffOutput : Device.Characteristics.IsDiffOutput); }
         }
 
         public override bool IsProgrammed
         {
-            get { return ((this.actual != null) ? this.actual.IsProgrammed : false); }
+            get { return ((this.actual != null) ? this.actual.IsProgrammed : Device.Characteristics.IsProgrammed); }
         }
 
         public override InputControlEnum InputControl 
@@ -553,36 +552,36 @@ namespace Calritor.TimeFlash.Hardware
 
         public override ushort ClkOutputs
         {
-            get { return ((this.actual != null) ? this.actual.ClkOutputs : (ushort)1); }
+            get { return ((this.actual != null) ? this.actual.ClkOutputs : Device.Characteristics.ClkOutputs); }
         }
 
         public override string PartDatasheetUrl
         {
-            get { return ((this.actual != null) ? this.actual.PartDatasheetUrl : ""); }
+            get { return ((this.actual != null) ? this.actual.PartDatasheetUrl : Device.Characteristics.PartDatasheetUrl); }
         }
 
         public override double ProgramFrequency 
         {
-            get { return ((this.actual != null) ? this.actual.ProgramFrequency : 0D); }
+            get { return ((this.actual != null) ? this.actual.ProgramFrequency : Device.Characteristics.ProgramFrequency); }
             set { if (this.actual != null) { this.actual.ProgramFrequency = value; } }
         }
 
         public override Dictionary<string, string> ClockWorksData
         {
-            get { return ((this.actual != null) ? this.actual.ClockWorksData : null); }
+            get { return ((this.actual != null) ? this.actual.ClockWorksData : Device.Characteristics.ClockWorksData); }
             set { if (this.actual != null) { this.actual.ClockWorksData = value; } }
         }
 
 	    public override int DefaultBank
 	    {
-            get { return ((this.actual != null) ? this.actual.DefaultBank : 0); }
+            get { return ((this.actual != null) ? this.actual.DefaultBank : Device.Characteristics.DefaultBank); }
             set { if (this.actual != null) { this.actual.DefaultBank = value; } }
 	    }
 
         public override double PpmError 
         {
             // -1 stands for "no measurement" while no part has been identified.
-            get { return ((this.actual != null) ? this.actual.PpmError : -1.0D); }
+            get { return ((this.actual != null) ? this.actual.PpmError : Device.Characteristics.PpmError); }
             set { if (this.actual != null) { this.actual.PpmError = value; } }
         }
 
@@ -635,15 +634,13 @@ namespace Calritor.TimeFlash.Hardware
 		        return false;
 	        }
 	        // wait for the device to finish the operation
-	        byte result;
 	        byte status;
             do
             {
                 status = this.device.GetStatus();
             }
-	        while ((status == 1));
-	        result = status;
-	        if (result != 0)
+	        while (status == Device.Status.Busy);
+	        if (status != Device.Status.OK)
 	        {
 		        // frequency measurement failed
 		        return false;
@@ -656,7 +653,7 @@ namespace Calritor.TimeFlash.Hardware
 	        }
 
 	        // buffer[0] = FrequencyLSB, buffer[1] = FrequencyMSB1, buffer[2] = FrequencyMSB2, buffer[3] = FrequencyMSB3
-	        uint freq = (((uint)buffer[3] << 24) | ((uint)buffer[2] << 16) | ((uint)buffer[1] << 8) | ((uint)(buffer[0])));
+	        uint freq = (((uint)buffer[3] << 24) | ((uint)buffer[2] << 16) | ((uint)buffer[1] << 8) | buffer[0]);
 	        // Stored before the zero check, so a zero reading still overwrites the slot.
 	        this.clocks[idx] = freq;
 	        // A reading of zero is treated as a part that is not oscillating.
