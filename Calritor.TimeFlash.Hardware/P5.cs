@@ -157,7 +157,7 @@ namespace Calritor.TimeFlash.Hardware
             this.isDiffOutput = false;
             byte regVal = 0xC0;
             byte drvr1Config = 0;
-            byte freqSel1Val = 17;
+            byte drvrEnBits = 17;
             bool isDrvr3En = false;
 
             if (this.isP5A)
@@ -344,7 +344,7 @@ namespace Calritor.TimeFlash.Hardware
                     return;
                 // Keeps bits 0 and 4 only. The value 17 (0b00010001) means both are set, and on
                 // sockets 2, 4, 5 and 6 this marks the two-output DSC2311.
-                freqSel1Val = (byte)(regVal & 0b00010001);
+                drvrEnBits = (byte)(regVal & 0b00010001);
                 if ((this.isP5A && (regVal & P5ADrvr1Mask) == 0) || (!this.isP5A && (regVal & P5Drvr1Mask) == 0))
                 {
                     fVariant += 4;
@@ -355,7 +355,7 @@ namespace Calritor.TimeFlash.Hardware
                     this.P5P6DriveStrength = P5P6DriveStrengthEnum.p5dsFast;
                 }
 
-                if (freqSel1Val == 17)
+                if (drvrEnBits == 17)
                 {
                     if( this.socketCode == 4
                      || this.socketCode == 5
@@ -385,9 +385,9 @@ namespace Calritor.TimeFlash.Hardware
                     switch (drvr1Config)
                     {
                         case 0x00:
-                            if (freqSel1Val == 0b00000001)
+                            if (drvrEnBits == 0b00000001)
                                 fVariant += 10;
-                            else if (freqSel1Val == 0b00010001)
+                            else if (drvrEnBits == 0b00010001)
                                 fVariant += 11;
                             break;
                         case 0x05:
@@ -548,7 +548,7 @@ namespace Calritor.TimeFlash.Hardware
             get
             {
                 return (this.variant == Variant.DSC400 || 
-                    (int)this.variant >= (int)Variant.DSC2000 && (int)this.variant <= (int)Variant.DSC2311 );
+                    this.variant >= Variant.DSC2000 && this.variant <= Variant.DSC2311 );
             }
         }
 
@@ -572,8 +572,7 @@ namespace Calritor.TimeFlash.Hardware
         {
             get
             {
-                int retVal = 0;
-                return retVal;
+                return 0;
             }
         }
 
@@ -789,13 +788,13 @@ namespace Calritor.TimeFlash.Hardware
             byte f23ConfigAddr = 0x11;
             byte n31ConfigAddr = 0x1A;
             byte freqSelAddr = 0x16;
-            byte regVal0 = 0, regVal1 = 0, regVal2 = 0, regVal3 = 0, regVal3Save = 0;
+            byte n31ConfigVal = 0, f23ConfigVal = 0, freqSelVal = 0, reg32Val = 0, reg32SaveVal = 0;
             byte fsel1 = 0;
             byte shift = 0;
             byte driveMask = 0x0F;
             byte driveBits = 0;
-            bool isP5ATempConfigSet = false;
-            bool isDelaySet = false;
+            bool isTempConfigSet = false;
+            bool isFreqSelSet = false;
             
             try
             {
@@ -823,11 +822,11 @@ namespace Calritor.TimeFlash.Hardware
                             if (!this.WriteRegister(0x1A, regVal))
                                 return false;
 
-                            if (!this.ReadRegister(0x32, ref regVal3))
+                            if (!this.ReadRegister(0x32, ref reg32Val))
                                 return false;
-                            regVal3Save = regVal3;
-                            this.SetBit(ref regVal3, 0);
-                            if (!this.WriteRegister(0x32, regVal3))
+                            reg32SaveVal = reg32Val;
+                            this.SetBit(ref reg32Val, 0);
+                            if (!this.WriteRegister(0x32, reg32Val))
                                 return false;
                         }
                         else
@@ -857,11 +856,11 @@ namespace Calritor.TimeFlash.Hardware
                     case 6:
                     case 7:
                         fMeasurementType = IOStandard.CMOS;
-                        coarse = (byte)(0);
+                        coarse = 0;
                         break;
                     default:
                         fMeasurementType = IOStandard.CMOS;
-                        coarse = (byte)(0);
+                        coarse = 0;
                         break;
                 }
                 
@@ -914,9 +913,9 @@ namespace Calritor.TimeFlash.Hardware
                     }
                 }
 
-                if (!this.ReadRegister(f23ConfigAddr, ref regVal1) ||
-                    !this.ReadRegister(n31ConfigAddr, ref regVal0) ||   
-                    !this.ReadRegister(freqSelAddr, ref regVal2))
+                if (!this.ReadRegister(f23ConfigAddr, ref f23ConfigVal) ||
+                    !this.ReadRegister(n31ConfigAddr, ref n31ConfigVal) ||   
+                    !this.ReadRegister(freqSelAddr, ref freqSelVal))
                     return false;
 
                 if (fMeasurementType == IOStandard.CMOS)
@@ -926,25 +925,25 @@ namespace Calritor.TimeFlash.Hardware
                         // The drive field is set for measurement. On non-LP parts the enable bit
                         // (bit 0) is forced on, and with driveBits 0 the other drive bits are
                         // cleared.
-                        regVal = (byte)((regVal1 & ~driveMask) | (driveBits << shift));
+                        regVal = (byte)((f23ConfigVal & ~driveMask) | (driveBits << shift));
                     }
                     else
                     {
-                        regVal = (byte)((regVal1 & ~driveMask) | (((driveBits << 1) | 1) << shift));
+                        regVal = (byte)((f23ConfigVal & ~driveMask) | (((driveBits << 1) | 1) << shift));
                     }
                     if (!this.WriteRegister(f23ConfigAddr, regVal))
                         return false;
-                    isP5ATempConfigSet = true;
+                    isTempConfigSet = true;
                 }
 
                 // The divider is only overridden when the measurement type differs from the part's
                 // standard, or a CMOS part has a divider code of 0x14 or less. In every other case
                 // the measured count is used as it stands.
                 if ((fMeasurementType != this.ioStandard) ||
-                    ((this.ioStandard == IOStandard.CMOS) && (regVal2 <= 0x14)))
+                    ((this.ioStandard == IOStandard.CMOS) && (freqSelVal <= 0x14)))
                 {
-                    byte n31Val = (byte)((regVal0 & 0b11110000) | coarse);
-                    isP5ATempConfigSet = true;
+                    byte n31Val = (byte)((n31ConfigVal & 0b11110000) | coarse);
+                    isTempConfigSet = true;
                     if (!this.isP5LP)
                     {
                         if (!this.WriteRegister(n31ConfigAddr, n31Val))
@@ -954,7 +953,7 @@ namespace Calritor.TimeFlash.Hardware
                     if (fMeasurementType == IOStandard.CMOS)
                     {
                         fsel1 = 0x0A;
-                        isDelaySet = true;
+                        isFreqSelSet = true;
                         if (!this.WriteRegister(freqSelAddr, fsel1))
                             return false;
                     }
@@ -1020,8 +1019,8 @@ namespace Calritor.TimeFlash.Hardware
                     regVal = 0xFF;
                     if (!this.ReadRegister(0x01, ref regVal))
                         return false;
-                    regVal &= (byte)0b00110011;
-                    regVal |= (byte)0b00000100;
+                    regVal &= 0b00110011;
+                    regVal |= 0b00000100;
                     if (!this.WriteRegister(0x01, regVal))
                         return false;
                     Thread.Sleep(10);
@@ -1052,17 +1051,17 @@ namespace Calritor.TimeFlash.Hardware
                 // Assembles the little-endian 32-bit count from the module: byte 0 is the least
                 // significant.
                 this.clocks[idx] = ((uint)readBytes[3] << 24) | ((uint)readBytes[2] << 16) | ((uint)readBytes[1] << 8) | readBytes[0];
-                if (isDelaySet)
+                if (isFreqSelSet)
                 {
                     uint diviser;
-                    if (regVal2 == 0)
+                    if (freqSelVal == 0)
                         diviser = 512;
-                    else if (regVal2 == 1)
+                    else if (freqSelVal == 1)
                         diviser = 514;
                     else
-                        diviser = (uint)(regVal2 * 2);
+                        diviser = (uint)(freqSelVal * 2);
                     // When the divider was temporarily replaced by 0x0A, the count is rescaled to
-                    // the configured divider. Example: regVal2 = 0x05 gives a divider of 10, so a
+                    // the configured divider. Example: freqSelVal = 0x05 gives a divider of 10, so a
                     // reading of 10 000 000 becomes 10 000 000 * 10 * 2 / 10 = 20 000 000. Divider
                     // codes 0 and 1 stand for 512 and 514.
                     this.clocks[idx] = (uint)System.Math.Round(this.clocks[idx] * fsel1 * 2.0 / diviser);
@@ -1078,18 +1077,18 @@ namespace Calritor.TimeFlash.Hardware
                     // Reset temporary clocks back to original frequencies
                     this.WriteRegister(0x1A, saveVal);
                     if (this.isP5A)
-                        this.WriteRegister(0x32, regVal3Save);
+                        this.WriteRegister(0x32, reg32SaveVal);
                 }
-                if (isP5ATempConfigSet)
+                if (isTempConfigSet)
                 {
                     // Reset temporary value back to original frequencies
-                    this.WriteRegister(f23ConfigAddr, regVal1);
+                    this.WriteRegister(f23ConfigAddr, f23ConfigVal);
                     if (this.isP5A)
-                        this.WriteRegister(n31ConfigAddr, regVal0);
+                        this.WriteRegister(n31ConfigAddr, n31ConfigVal);
                     // The frequency-select register is only written back when it was overwritten,
-                    // which happens only when isDelaySet is true.
-                    if (isDelaySet)
-                        this.WriteRegister(freqSelAddr, regVal2);
+                    // which happens only when isFreqSelSet is true.
+                    if (isFreqSelSet)
+                        this.WriteRegister(freqSelAddr, freqSelVal);
                 }
             }
 
@@ -1189,7 +1188,7 @@ namespace Calritor.TimeFlash.Hardware
             // target. Example: 100 MHz gives ceil(1152/100/2) = 6, so check = 6 * 2 * 100e6 / 18e6
             // = 66.67. That gives n31 = 66 and nf = 0.667 * 131071 ≈ 87380.
             nc = (int)Math.Ceiling(vcoFreq / (double)targetFrequency / 2.0);
-            check = (double)((double)(nc) * 2.0 * (Int64)targetFrequency / 18000000.0);
+            check = nc * 2.0 * targetFrequency / 18000000.0;
             n31 = (int)System.Math.Truncate(check);
             nf = (int)(((check - n31) * (System.Math.Pow(2.0, 17.0) - 1.0)));
             return true;
@@ -1197,13 +1196,12 @@ namespace Calritor.TimeFlash.Hardware
 
         private bool GetP5AValues(uint targetFrequency, ref int n31, ref int nf, ref int nc)
         {
-            uint vcoFreq;
-            vcoFreq = 1200000000;
+            uint vcoFreq = 1200000000;
             double check;
             // P5A: 1.2 GHz VCO with a 64 MHz reference and an 18-bit fraction. Example: 100 MHz
             // gives nc = 6 and check = 18.75, so n31 = 18 and nf = 0.75 * 262143 ≈ 196607.
             nc = (int)Math.Ceiling(vcoFreq / (double)targetFrequency / 2.0);
-            check = (double)((double)(nc) * 2.0 * (Int64)targetFrequency / 64000000.0);
+            check = nc * 2.0 * targetFrequency / 64000000.0;
             n31 = (int)System.Math.Truncate(check);
             nf = (int)(((check - n31) * (System.Math.Pow(2.0, 18.0) - 1.0)));
             return true;
@@ -1222,18 +1220,18 @@ namespace Calritor.TimeFlash.Hardware
             if (nc > 0xFF)
                 nc = 0xFF;
 
-            UInt32 vcoMeasured;
-            check = (double)((double)(nc) * 2.0 * (Int64)targetFrequency / osc); 
+            UInt32 vcoTarget;
+            check = nc * 2.0 * targetFrequency / osc;
             n31 = (int)System.Math.Truncate(check);
             // Unlike the other families, the fraction is scaled by 2^16 rather than 2^n - 1.
             nf = (int)(((check - n31) * (System.Math.Pow(2.0, 16.0))));
 
             // The VCO frequency wanted for calibration is check * 64 MHz, which equals nc * 2 *
             // targetFrequency.
-            vcoMeasured = (uint) System.Math.Round(check * osc);
+            vcoTarget = (uint) System.Math.Round(check * osc);
 
             // The outcome of the calibration becomes the return value.
-            if (!this.CalibrateVCO(vcoMeasured))
+            if (!this.CalibrateVCO(vcoTarget))
                 return false;
             return true;
         }
@@ -1262,7 +1260,7 @@ namespace Calritor.TimeFlash.Hardware
 
             // Returns -1 on any failure. The caller multiplies this by 500 in an unsigned
             // conversion, so a failure does not read as 0 there.
-            return ((int)(readBytes[3] << 24) | (int)(readBytes[2] << 16) | (int)(readBytes[1] << 8) | readBytes[0]);
+            return ((readBytes[3] << 24) | (readBytes[2] << 16) | (readBytes[1] << 8) | readBytes[0]);
         }
 
         // Calibrate the VCO based on the specified target frequency
@@ -1297,26 +1295,24 @@ namespace Calritor.TimeFlash.Hardware
                 return false;
             try
             {
-                UInt32 fMaxVco, fMinVco = 0;
-                uint diffmax = 2000000000;
+                UInt32 fVco, fMinVco = 0;
+                uint fMaxVco = 2000000000;
                 byte res = 0;
                 byte bmin = 0;
                 byte bmax = 0x3F;
-                byte bdef;
+                byte nextTrim;
 
-                const byte BitVcoFinesse = 5;
+                const byte VcoFinesseRegAddr = 5;
                 const byte BitsVcoFinesseMask = 0x3F;
 
                 // Save default VCO calibration settings
-                byte vcoCalibrRegAddr = BitVcoFinesse;
-                byte vcoCalibrRegMask = BitsVcoFinesseMask;
                 byte vcoCalibrRegValDef = 0xFF;
 
-                if (!this.ReadRegister(vcoCalibrRegAddr, ref vcoCalibrRegValDef))
+                if (!this.ReadRegister(VcoFinesseRegAddr, ref vcoCalibrRegValDef))
                     return false;
                 // Calibration only starts when the 6-bit trim field in register 5 is zero. The
                 // trim is then written as the register value plus the offset.
-                if ((vcoCalibrRegValDef & vcoCalibrRegMask) != 0x00)
+                if ((vcoCalibrRegValDef & BitsVcoFinesseMask) != 0x00)
                     return false;
                 Thread.Sleep(100);  // Wait 100 ms before changing calibration registers
 
@@ -1325,37 +1321,37 @@ namespace Calritor.TimeFlash.Hardware
                 // bound halves. The search ends by picking the closer of the two bracketing codes.
                 while ((bmax > bmin + 1))
                 {
-                    fMaxVco = (UInt32)((UInt64)Math.Max(0, this.InternalMeasureFrequency(0, 1)) * oscillatorRangeKhz);
-                    if (fMaxVco == 0)
+                    fVco = (UInt32)((UInt64)Math.Max(0, this.InternalMeasureFrequency(0, 1)) * oscillatorRangeKhz);
+                    if (fVco == 0)
                         return false;
-                    if (targetFrequency <= fMaxVco)
+                    if (targetFrequency <= fVco)
                     {
-                        diffmax = fMaxVco;
+                        fMaxVco = fVco;
                         bmin = res;
-                        bdef = (byte)(bmin + Math.Min(10, ((bmax - bmin) / 2)));
+                        nextTrim = (byte)(bmin + Math.Min(10, ((bmax - bmin) / 2)));
                     }
                     else
                     {
-                        fMinVco = fMaxVco;
+                        fMinVco = fVco;
                         bmax = res;
-                        bdef = (byte)(bmax - (bmax - bmin) / 2);
+                        nextTrim = (byte)(bmax - (bmax - bmin) / 2);
                     }
 
                     if ((bmax - bmin <= 1))
                     {
                         // Compares target - fMinVco with fMaxVco - target using unsigned
                         // arithmetic. If target is below fMinVco, the left side wraps around.
-                        if ((targetFrequency - fMinVco < (diffmax - targetFrequency)))
+                        if ((targetFrequency - fMinVco < (fMaxVco - targetFrequency)))
                             res = bmax;
                         else
                             res = bmin;
-                        if (!this.WriteRegister(vcoCalibrRegAddr, (byte)(vcoCalibrRegValDef + res)))
+                        if (!this.WriteRegister(VcoFinesseRegAddr, (byte)(vcoCalibrRegValDef + res)))
                             return false;
                         return true;
                     }
 
-                    res = bdef;
-                    if (!this.WriteRegister(vcoCalibrRegAddr, (byte)(vcoCalibrRegValDef + res)))
+                    res = nextTrim;
+                    if (!this.WriteRegister(VcoFinesseRegAddr, (byte)(vcoCalibrRegValDef + res)))
                         return false;
                     Thread.Sleep(10);
                 }
@@ -1428,7 +1424,7 @@ namespace Calritor.TimeFlash.Hardware
         {
             string keyStr, valStr;
             double fVal;
-            int freq;
+            int nf;
             byte m1, m2, n, regData1, regData2, regData3, regData4, regData5;
             byte[] registers;
 
@@ -1454,9 +1450,9 @@ namespace Calritor.TimeFlash.Hardware
             // "_f" holds the fractional part, 0 to less than 1. Example: 0.5 on the P5 gives
             // 65535, split into bytes 0xFF, 0xFF and the top bit 0.
             if (isP5A)
-                freq = (int)(fVal * (Math.Pow(2, isP5A ? 18 : 17) - 1));
+                nf = (int)(fVal * (Math.Pow(2, isP5A ? 18 : 17) - 1));
             else
-                freq = (int)(fVal * (Math.Pow(2, 17) - 1));
+                nf = (int)(fVal * (Math.Pow(2, 17) - 1));
             
 
             keyStr = String.Format("{0:D}-{1:G}_m1", die, frequencyBank);
@@ -1486,14 +1482,14 @@ namespace Calritor.TimeFlash.Hardware
             if (!Byte.TryParse(valStr, out n))
                 return false;
             
-            regData1 = (byte)freq;
-            regData2 = (byte)(freq >> 8);
+            regData1 = (byte)nf;
+            regData2 = (byte)(nf >> 8);
             // The integer n shares a byte with the top fraction bits: n shifted left by 2 plus 2
             // fraction bits on the P5A, or by 1 plus 1 fraction bit on the P5.
             if(isP5A)
-                regData3 = (byte)((n << 2) | ((freq >> 16) & 0b00000011));
+                regData3 = (byte)((n << 2) | ((nf >> 16) & 0b00000011));
             else
-                regData3 = (byte)((n << 1) | ((freq >> 16) & 0b00000001));
+                regData3 = (byte)((n << 1) | ((nf >> 16) & 0b00000001));
             regData4 = m1;
             regData5 = m2;
 
@@ -1731,12 +1727,12 @@ namespace Calritor.TimeFlash.Hardware
             else
                 regAddr = 0x76;
 
-            byte oePolMask = 0x00, fullMask = 0x00; 
+            byte idRegVal = 0x00, fullMask = 0x00; 
             for (byte i = regAddr; i <= regAddr + numRegs - 1; ++i)
             {
-                if (!this.ReadRegister(i, ref oePolMask))
+                if (!this.ReadRegister(i, ref idRegVal))
                     return false;
-                fullMask |= oePolMask;
+                fullMask |= idRegVal;
             }
             // If all of the identification bytes read zero, the part is rejected as unsupported.
             if (fullMask == 0x00)
@@ -1823,24 +1819,24 @@ namespace Calritor.TimeFlash.Hardware
                         if (!this.isP5A)
                             this.WriteRegister(0x10, regVal0);
 
-                        byte drvr1EnReg = 0x10, driveStrengthMask = 0b00000110;
-                        sbyte flipConfigBitAddr = 0;
+                        byte drvr1OfReg = 0x10, driveStrengthMask = 0b00000110;
+                        sbyte pueBit = 0;
                         this.pueRegister = 28;
                         if (!this.isP5A)
                         {
-                            drvr1EnReg = 0x1A;
+                            drvr1OfReg = 0x1A;
                             this.pueRegister = 0x20;
-                            flipConfigBitAddr = 6;
+                            pueBit = 6;
                             driveStrengthMask = 0b00001110;
 
-                            if (!this.ReadRegister(drvr1EnReg, ref regVal0))
+                            if (!this.ReadRegister(drvr1OfReg, ref regVal0))
                                 return false;
                         }
 
                         regVal0 &= 0b11111100;
 
                         // Set drive standard for differential outputs
-                        if (this.IsDiffOutput == true)
+                        if (this.IsDiffOutput)
                         {
                             switch (this.OutputStandard)
                             {
@@ -1856,13 +1852,13 @@ namespace Calritor.TimeFlash.Hardware
                             }
                         }
 
-                        this.WriteRegister(drvr1EnReg, regVal0);
+                        this.WriteRegister(drvr1OfReg, regVal0);
 
                         // Set pull-up enable
                         if (!this.ReadRegister(this.pueRegister, ref regVal0))
                             return false;
                         // On the P5A, bit 0 of register 28 is set, and on the P5 bit 6 of 0x20.
-                        this.SetBit(ref regVal0, flipConfigBitAddr);
+                        this.SetBit(ref regVal0, pueBit);
                         this.WriteRegister(this.pueRegister, regVal0);
 
                         if (!this.ReadRegister(0x11, ref regVal0))
@@ -2000,7 +1996,7 @@ namespace Calritor.TimeFlash.Hardware
             for (byte i = 0; i < numRegs; ++i)
                 if (!this.ReadRegister((byte)(freqBaseAddr + i), ref freqRegs[i]))
                     return false;
-            byte pdeMask = 0xFF, pdeMaskOld = 0xFF, pueMask = 0XFF, driveCtrl = 0xFF, pueSel = 0xFF;
+            byte reg11Val = 0xFF, reg20Val = 0xFF, reg1AVal = 0XFF, driveCtrl = 0xFF, pueSel = 0xFF;
             if (this.Mosflex)
             {
                 if (this.isP5LP)
@@ -2014,10 +2010,10 @@ namespace Calritor.TimeFlash.Hardware
                         return false;
                     if (!this.isP5A)
                     {
-                        if (!this.ReadRegister(0x1A, ref pueMask))
+                        if (!this.ReadRegister(0x1A, ref reg1AVal))
                             return false;
                     }
-                    if (!this.ReadRegister(0x11, ref pdeMask))
+                    if (!this.ReadRegister(0x11, ref reg11Val))
                         return false;
                 }
                 if (!this.ReadRegister(this.pueRegister, ref pueSel))
@@ -2026,20 +2022,20 @@ namespace Calritor.TimeFlash.Hardware
             if (this.progToPart != null)
             {
                 if (!this.ReadRegister(0x10, ref driveCtrl) ||
-                    !this.ReadRegister(0x11, ref pdeMask) ||
-                    !this.ReadRegister(0x1A, ref pueMask) ||
-                    !this.ReadRegister(0x20, ref pdeMaskOld))
+                    !this.ReadRegister(0x11, ref reg11Val) ||
+                    !this.ReadRegister(0x1A, ref reg1AVal) ||
+                    !this.ReadRegister(0x20, ref reg20Val))
                 {
                     return false;
                 }
                 // Old register 0x20 bits 7 and 6 take io_pde0 and io_pue0. The low six bits are
                 // kept.
-                pdeMaskOld = (byte)((pdeMaskOld & 0b00111111) | 
+                reg20Val = (byte)((reg20Val & 0b00111111) | 
                                     ((this.progToPart.io_pde0 & 0b00000001) << 7) | 
                                     ((this.progToPart.io_pue0 & 0b00000001) << 6));
                 // drvr1_dl goes into 0x11 bits 1 to 3 and drvr1_of into 0x1A bits 0 to 1.
-                pdeMask = (byte)((pdeMask & 0b11110001) | ((this.progToPart.drvr1_dl & 0b00000111) << 1));
-                pueMask = (byte)((pueMask & 0b11111100) | (this.progToPart.drvr1_of & 0b00000011));
+                reg11Val = (byte)((reg11Val & 0b11110001) | ((this.progToPart.drvr1_dl & 0b00000111) << 1));
+                reg1AVal = (byte)((reg1AVal & 0b11111100) | (this.progToPart.drvr1_of & 0b00000011));
                 // Enable polarity goes to bit 7 and tristate to bit 6 of 0x10.
                 driveCtrl = (byte)((driveCtrl & 0b00111111) | 
                                     ((this.progToPart.en_polarity & 0b00000001) << 7) | 
@@ -2112,10 +2108,10 @@ namespace Calritor.TimeFlash.Hardware
                             return false;
                         if (!this.isP5A)
                         {
-                            if (!this.WriteRegister(0x1A, pueMask))
+                            if (!this.WriteRegister(0x1A, reg1AVal))
                                 return false;
                         }
-                        if (!this.WriteRegister(0x11, pdeMask))
+                        if (!this.WriteRegister(0x11, reg11Val))
                             return false;
                         if (!this.WriteRegister(this.pueRegister, pueSel))
                             return false;
@@ -2124,9 +2120,9 @@ namespace Calritor.TimeFlash.Hardware
                 if (this.progToPart != null)
                 {
                     if (!this.WriteRegister(0x10, driveCtrl) ||
-                        !this.WriteRegister(0x11, pdeMask) ||
-                        !this.WriteRegister(0x1A, pueMask) ||
-                        !this.WriteRegister(0x20, pdeMaskOld))
+                        !this.WriteRegister(0x11, reg11Val) ||
+                        !this.WriteRegister(0x1A, reg1AVal) ||
+                        !this.WriteRegister(0x20, reg20Val))
                     {
                         return false;
                     }
@@ -2384,7 +2380,7 @@ namespace Calritor.TimeFlash.Hardware
                 case TempRangeEnum.trIndustrial:
                     args[8] = Calritor.TimeFlash.Branding.Properties.Resources.PrdPartIndustrialTempRangeShort;
                     break;
-            };
+            }
 
 
             if (this.isP5LP)
@@ -2446,8 +2442,8 @@ namespace Calritor.TimeFlash.Hardware
         {
             get 
             {
-                return this.isP5A ? (byte)DeviceOscFamilyCode.P5A : 
-                                   (this.isP5LP ? (byte)DeviceOscFamilyCode.P5LP : (byte)DeviceOscFamilyCode.P5); 
+                return this.isP5A ? DeviceOscFamilyCode.P5A : 
+                                   (this.isP5LP ? DeviceOscFamilyCode.P5LP : DeviceOscFamilyCode.P5); 
             }
         }
 
@@ -2499,9 +2495,9 @@ namespace Calritor.TimeFlash.Hardware
         {
             string partNumber = aFamilyNumber + "01";
             string diffPartNumber = aFamilyNumber + "00";
-            string suffix = aFamilyNumber + aOutputNumber;
+            string basePart = aFamilyNumber + aOutputNumber;
             string revNum = "";
-            InputControlEnum tempInit = (aOutputNumber == "0") ? InputControlEnum.icStandby : InputControlEnum.icOutputEnable;
+            InputControlEnum partInputControl = (aOutputNumber == "0") ? InputControlEnum.icStandby : InputControlEnum.icOutputEnable;
 
             // The last letter of the temperature range, e.g. "L" from "EIL".
             string tempSuffix = String.Concat(string.Empty, aTempRange[aTempRange.Length - 1]);
@@ -2516,29 +2512,29 @@ namespace Calritor.TimeFlash.Hardware
             this.SetUnprogrammedPartData(aPackage, partNumber, aTempRange, aStability, tempSuffix, aMasterStability);
             if (this.isP5LP)
             {
-                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsMedium, tempInit, OutputStandardEnum.osCMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.p5LPdsSlow, tempInit, OutputStandardEnum.osCMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.p5LPdsFast18, tempInit, OutputStandardEnum.osCMOS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "5", P5P6DriveStrengthEnum.p5LPdsSlow18, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "1", P5P6DriveStrengthEnum.p5dsMedium, partInputControl, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "2", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "3", P5P6DriveStrengthEnum.p5LPdsSlow, partInputControl, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "4", P5P6DriveStrengthEnum.p5LPdsFast18, partInputControl, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "5", P5P6DriveStrengthEnum.p5LPdsSlow18, partInputControl, OutputStandardEnum.osCMOS, revNum);
             }
             else
             {
-                this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "1", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osCMOS, revNum);
                 if (!this.isP5A)
                 {
                     // Non-P5A parts also get an "M" package entry with fixed values.
                     this.SetUnprogrammedPartData(aPackage, partNumber, "M", "12", "M", "2");
-                    this.BreakoutPartNumbers(aItems, suffix + "1", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osCMOS, revNum);
+                    this.BreakoutPartNumbers(aItems, basePart + "1", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osCMOS, revNum);
                 }
             }
             
             if(!this.isP5LP)
             {
                 this.SetUnprogrammedPartData(aPackage, diffPartNumber, aTempRange, aStability, tempSuffix, aMasterStability);
-                this.BreakoutPartNumbers(aItems, suffix + "2", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osLVPECL, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "3", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osLVDS, revNum);
-                this.BreakoutPartNumbers(aItems, suffix + "4", P5P6DriveStrengthEnum.p5dsFast, tempInit, OutputStandardEnum.osHCSL, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "2", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osLVPECL, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "3", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osLVDS, revNum);
+                this.BreakoutPartNumbers(aItems, basePart + "4", P5P6DriveStrengthEnum.p5dsFast, partInputControl, OutputStandardEnum.osHCSL, revNum);
             }
         }
 
@@ -2669,7 +2665,7 @@ namespace Calritor.TimeFlash.Hardware
         {
             double[,] bands = new double[27, 2];
             byte regVal = 0;
-            byte regVal0 = 0;
+            byte fullMask = 0;
 
             // Reads identification registers 118 to 123. If all of them are zero, the part is
             // unsupported.
@@ -2677,9 +2673,9 @@ namespace Calritor.TimeFlash.Hardware
             {
                 if (!this.ReadRegister(i, ref regVal))
                     return null;
-                regVal0 |= regVal;
+                fullMask |= regVal;
             }
-            if (regVal0 == 0)
+            if (fullMask == 0)
             {
                 this.errorCode = OscillatorErrorCode.NoResponse;
                 return null;
