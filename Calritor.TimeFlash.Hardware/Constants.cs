@@ -2,7 +2,7 @@ namespace Calritor.TimeFlash.Utilities
 {
     /// <summary>
     /// Values UniversalOscillator's probes use; each family reads the same registers under its own
-    /// names (P4.cs / P4B.cs, P5.cs, P6.2.cs EnableSDI).
+    /// names (P4.cs / P4B.cs, P5.cs, P6.Registers.cs EnableSDI).
     /// </summary>
     public static class Constants
     {
