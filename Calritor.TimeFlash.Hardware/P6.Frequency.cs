@@ -46,17 +46,17 @@ namespace Calritor.TimeFlash.Hardware
 
 		protected virtual bool ExitTestMode()
 		{
-			byte crc = 0xFF;
+			byte value = 0xFF;
 			if (!WriteRegister(0x08, 123))
 			{
 				return false;
 			}
-			if (!ReadRegister(0x13, ref crc))
+			if (!ReadRegister(0x13, ref value))
 			{
 				return false;
 			}
-			crc &= 0xCF;
-			if (!WriteRegister(0x13, crc))
+			value &= 0xCF;
+			if (!WriteRegister(0x13, value))
 			{
 				return false;
 			}
@@ -64,12 +64,12 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			if (!ReadRegister(0x00, ref crc))
+			if (!ReadRegister(0x00, ref value))
 			{
 				return false;
 			}
-			SetBit(ref crc, 0);
-			if (!WriteRegister(0x00, crc))
+			SetBit(ref value, 0);
+			if (!WriteRegister(0x00, value))
 			{
 				return false;
 			}
@@ -79,12 +79,12 @@ namespace Calritor.TimeFlash.Hardware
 			}
 			if (WriteRegister(0x08, 134))
 			{
-				if (!ReadRegister(0x70, ref crc))
+				if (!ReadRegister(0x70, ref value))
 				{
 					return false;
 				}
-				SetBit(ref crc, 4);
-				if (!WriteRegister(0x70, crc))
+				SetBit(ref value, 4);
+				if (!WriteRegister(0x70, value))
 				{
 					return false;
 				}
@@ -97,17 +97,17 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			if (!ReadRegister(0x00, ref crc))
+			if (!ReadRegister(0x00, ref value))
 			{
 				return false;
 			}
-			if ((crc & 0x01) != 1)
+			if ((value & 0x01) != 1)
 			{
 				return false;
 			}
 			if (WriteRegister(0x08, 134))
 			{
-				if (!ReadRegister(0x6D, ref crc))
+				if (!ReadRegister(0x6D, ref value))
 				{
 					return false;
 				}
@@ -116,7 +116,7 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			if ((crc & 0x1F) != 9)
+			if ((value & 0x1F) != 9)
 			{
 				return false;
 			}
@@ -420,8 +420,8 @@ namespace Calritor.TimeFlash.Hardware
 			do
 			{
 				status = device.GetStatus();
-			} while (status == 1);
-			if (status != 0)
+			} while (status == Device.Status.Busy);
+			if (status != Device.Status.OK)
 			{
 				return -1;
 			}
@@ -746,7 +746,7 @@ namespace Calritor.TimeFlash.Hardware
 		{
 			if (ClockWorksData == null || ClockWorksData.Count <= 0)
 			{
-				errorCode = 4;
+				errorCode = OscillatorErrorCode.IncompatibleFrequency;
 				return false;
 			}
 			if (!LoadP6Registers(1))
@@ -809,9 +809,9 @@ namespace Calritor.TimeFlash.Hardware
 				}
 				// Each feedback setting is n + f/2^21 times the 18 MHz base. Only settings above 1
 				// are calibrated; the others keep 0xFF in dac_reg.
-				double faux = n + (f / Math.Pow(2, 21));
-				uint ftarg = (uint)Math.Round(faux * 18000000);
-				if (faux > 1)
+				double fbMultiplier = n + (f / Math.Pow(2, 21));
+				uint ftarg = (uint)Math.Round(fbMultiplier * 18000000);
+				if (fbMultiplier > 1)
 				{
 					if (!CalibPLL1DCO(ftarg))
 					{
@@ -859,7 +859,7 @@ namespace Calritor.TimeFlash.Hardware
 		{
 			if (!SetRegistersForClockWorks())
 			{
-				errorCode = 9;
+				errorCode = OscillatorErrorCode.ClockWorksFileError;
 				return false;
 			}
 			if (!ClockWorksCalibDCO(1))
@@ -962,7 +962,7 @@ namespace Calritor.TimeFlash.Hardware
 			// Only sockets 0..2 and 6 are accepted.
 			if (socket > 2 && socket != 6)
 			{
-				errorCode = 7;
+				errorCode = OscillatorErrorCode.WrongSocket;
 				return false;
 			}
 			if (!SetOscillatorFamily())
@@ -975,7 +975,7 @@ namespace Calritor.TimeFlash.Hardware
 			}
 			if (!device.TurnOnVdd(2500, true))
 			{
-				errorCode = 6;
+				errorCode = OscillatorErrorCode.PowerFailure;
 				return false;
 			}
 			if (!EnableSDI())
@@ -986,26 +986,26 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			byte zero = 0, rvalue = 0;
+			byte regValue = 0, rvalue = 0;
 			// If 0x79..0x7D all read zero, the chip has no trim data and cannot be programmed.
 			for (byte reg = 0x79; reg <= 0x7D; ++reg)
 			{
-				if (!ReadRegister(reg, ref zero))
+				if (!ReadRegister(reg, ref regValue))
 				{
 					return false;
 				}
-				rvalue |= zero;
+				rvalue |= regValue;
 			}
 			if (rvalue == 0)
 			{
-				errorCode = 1;
+				errorCode = OscillatorErrorCode.NoResponse;
 				return false;
 			}
 			// A part that has already been burned is rejected, so the permanent memory is never
 			// programmed twice.
 			if (IsP6Programmed())
 			{
-				errorCode = 2;
+				errorCode = OscillatorErrorCode.AlreadyProgrammed;
 				return false;
 			}
 			if (Mosflex)
@@ -1016,7 +1016,7 @@ namespace Calritor.TimeFlash.Hardware
 				{
 					return false;
 				}
-				byte reg0A = (byte)((1 << 1) );
+				byte reg0A = (1 << 1);
 				if (clkOutput == ClkOutput.CTL3)
 				{
 					reg0A |= (1 << 7);
@@ -1153,7 +1153,7 @@ namespace Calritor.TimeFlash.Hardware
 				{
 					return false;
 				}
-				errorCode = 0;
+				errorCode = OscillatorErrorCode.NoError;
 				return true;
 			}
 			if (OutKHz)
@@ -1176,16 +1176,16 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				return false;
 			}
-			byte divider = dividerReg;
+			byte dividerAddr = dividerReg;
 			if (OutKHz && dieRev == DieRevision.Rev4 && clkOutput == ClkOutput.OUT2)
 			{
-				divider = divider5Reg;
+				dividerAddr = divider5Reg;
 			}
 			if (!OutKHz && variant == Variant.DSC6003)
 			{
-				divider = divider5Reg;
+				dividerAddr = divider5Reg;
 			}
-			if (!WriteRegister(divider, (byte)Convert.ToInt16(dividers)))
+			if (!WriteRegister(dividerAddr, (byte)Convert.ToInt16(dividers)))
 			{
 				return false;
 			}
@@ -1234,7 +1234,7 @@ namespace Calritor.TimeFlash.Hardware
 				return false;
 			}
 			Thread.Sleep(100);
-			errorCode = 0;
+			errorCode = OscillatorErrorCode.NoError;
 			return true;
 		}
 
@@ -1315,7 +1315,7 @@ namespace Calritor.TimeFlash.Hardware
 		private double[] FreqVectorCalcKhz_old(double freq, bool fourPin, byte pll_mode)
 		{
 			int f_pll, max_dco, n1, nres, dres;
-			double fcalc, fres, v2, current;
+			double fcalc, fres, bestError, current;
 
 			double[] minmax;
 			double[] fvectorKhz = new double[3];
@@ -1344,7 +1344,7 @@ namespace Calritor.TimeFlash.Hardware
 			n1 = 255;
 			nres = 254;
 
-			v2 = max_dco;
+			bestError = max_dco;
 			dres = max_dco;
 
 			fcalc = freq * n1 * nres;
@@ -1378,9 +1378,9 @@ namespace Calritor.TimeFlash.Hardware
 					{
 						fres = freq * n2 * nres;
 						current = Math.Abs(dres - fres);
-						if (current < v2)
+						if (current < bestError)
 						{
-							v2 = current;
+							bestError = current;
 							fvectorKhz[0] = fres;
 							fvectorKhz[1] = n2;
 							fvectorKhz[2] = nres;
@@ -1491,7 +1491,7 @@ namespace Calritor.TimeFlash.Hardware
 			{
 				if (!device.TurnOffVdd())
 				{
-					errorCode = 6;
+					errorCode = OscillatorErrorCode.PowerFailure;
 					return false;
 				}
 				if (!InternalSetFrequency(idx, targetFrequency))
@@ -1518,7 +1518,7 @@ namespace Calritor.TimeFlash.Hardware
 				// Increase voltage to Vprog
 				if (!device.TurnOnVprog())
 				{
-					errorCode = 6;
+					errorCode = OscillatorErrorCode.PowerFailure;
 					return false;
 				}
 				Thread.Sleep(100);
@@ -1542,16 +1542,16 @@ namespace Calritor.TimeFlash.Hardware
 				WriteRegister(0x08, 0x7C);
 			}
 			// Enable nonvolatile writes
-			byte crc = 0xFF;
-			if (!ReadRegister(0x13, ref crc))
+			byte value = 0xFF;
+			if (!ReadRegister(0x13, ref value))
 			{
 				return false;
 			}
 			// Clears bits 4 and 5 and sets bit 3 of 0x13 before the lock register 0x26 is burned
 			// as a separate second pass.
-			crc &= 0xCF;
-			crc |= 0x08;
-			if (!WriteRegister(0x13, crc))
+			value &= 0xCF;
+			value |= 0x08;
+			if (!WriteRegister(0x13, value))
 			{
 				return false;
 			}
@@ -1578,7 +1578,7 @@ namespace Calritor.TimeFlash.Hardware
 				// We want to make sure this gets executed no matter what
 				WriteRegister(0x08, 0x7C);
 			}
-			errorCode = 0;
+			errorCode = OscillatorErrorCode.NoError;
 			return true;
 		}
 	}

@@ -9,25 +9,25 @@ namespace Calritor.TimeFlash.Hardware {
     public partial class P6 : Oscillator {
         //this specifies the variants known at the moment
         public static EnhancedProgrammedP6[] P6VariantList = new EnhancedProgrammedP6[] {
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)0, (byte)3, (byte)1, (byte)0, Resources.PrdPartNumberP51101),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)0, (byte)3, (byte)0, (byte)0, Resources.PrdPartNumberP51111),
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)0, (byte)3, (byte)1, (byte)1, Resources.PrdPartNumberP51121),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)0, (byte)3, (byte)0, (byte)1, Resources.PrdPartNumberP51131),
+            new EnhancedProgrammedP6(1, 0, 0, 3, 1, 0, Resources.PrdPartNumberP51101),
+            new EnhancedProgrammedP6(0, 1, 0, 3, 0, 0, Resources.PrdPartNumberP51111),
+            new EnhancedProgrammedP6(1, 0, 0, 3, 1, 1, Resources.PrdPartNumberP51121),
+            new EnhancedProgrammedP6(0, 1, 0, 3, 0, 1, Resources.PrdPartNumberP51131),
 
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)2, (byte)0, (byte)1, (byte)0, Resources.PrdPartNumberP51102),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)2, (byte)0, (byte)0, (byte)0, Resources.PrdPartNumberP51112),
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)2, (byte)0, (byte)1, (byte)1, Resources.PrdPartNumberP51122),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)2, (byte)0, (byte)0, (byte)1, Resources.PrdPartNumberP51132),
+            new EnhancedProgrammedP6(1, 0, 2, 0, 1, 0, Resources.PrdPartNumberP51102),
+            new EnhancedProgrammedP6(0, 1, 2, 0, 0, 0, Resources.PrdPartNumberP51112),
+            new EnhancedProgrammedP6(1, 0, 2, 0, 1, 1, Resources.PrdPartNumberP51122),
+            new EnhancedProgrammedP6(0, 1, 2, 0, 0, 1, Resources.PrdPartNumberP51132),
 
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)1, (byte)0, (byte)1, (byte)0, Resources.PrdPartNumberP51103),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)1, (byte)0, (byte)0, (byte)0, Resources.PrdPartNumberP51113),
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)1, (byte)0, (byte)1, (byte)1, Resources.PrdPartNumberP51123),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)1, (byte)0, (byte)0, (byte)1, Resources.PrdPartNumberP51133),
+            new EnhancedProgrammedP6(1, 0, 1, 0, 1, 0, Resources.PrdPartNumberP51103),
+            new EnhancedProgrammedP6(0, 1, 1, 0, 0, 0, Resources.PrdPartNumberP51113),
+            new EnhancedProgrammedP6(1, 0, 1, 0, 1, 1, Resources.PrdPartNumberP51123),
+            new EnhancedProgrammedP6(0, 1, 1, 0, 0, 1, Resources.PrdPartNumberP51133),
 
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)3, (byte)0, (byte)1, (byte)0, Resources.PrdPartNumberP51104),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)3, (byte)0, (byte)0, (byte)0, Resources.PrdPartNumberP51114),
-            new EnhancedProgrammedP6((byte)1, (byte)0, (byte)3, (byte)0, (byte)1, (byte)1, Resources.PrdPartNumberP51124),
-            new EnhancedProgrammedP6((byte)0, (byte)1, (byte)3, (byte)0, (byte)0, (byte)1, Resources.PrdPartNumberP51134)
+            new EnhancedProgrammedP6(1, 0, 3, 0, 1, 0, Resources.PrdPartNumberP51104),
+            new EnhancedProgrammedP6(0, 1, 3, 0, 0, 0, Resources.PrdPartNumberP51114),
+            new EnhancedProgrammedP6(1, 0, 3, 0, 1, 1, Resources.PrdPartNumberP51124),
+            new EnhancedProgrammedP6(0, 1, 3, 0, 0, 1, Resources.PrdPartNumberP51134)
         };
 
         #region enums and constants
@@ -162,7 +162,7 @@ namespace Calritor.TimeFlash.Hardware {
                 case 1: // 5020
                     break;
                 default:
-                    errorCode = 7;
+                    errorCode = OscillatorErrorCode.WrongSocket;
                     return false;
             }
 
@@ -205,7 +205,7 @@ namespace Calritor.TimeFlash.Hardware {
             byte storedDivider2 = 0, storedDivider3 = 0;
             // For a Rev3 die with kHz output, dividers in registers 3 and 4 are captured now and
             // written back during the burn; the same condition must hold at both points.
-            if ((dieRev == DieRevision.Rev3) && (this.OutKHz == true)) {
+            if ((dieRev == DieRevision.Rev3) && this.OutKHz) {
                 if (!ReadRegister(3, ref storedDivider2)) {
                     return false;
                 }
@@ -342,9 +342,8 @@ namespace Calritor.TimeFlash.Hardware {
             // Vprog cannot be turned on.
             if (!WriteRegister(8, 0x87)) return false;
             try {
-                bool success = device.TurnOnVprog();
-                if (!success) {
-                    errorCode = 6;
+                if (!device.TurnOnVprog()) {
+                    errorCode = OscillatorErrorCode.PowerFailure;
                     return false;
                 }
 
@@ -360,7 +359,7 @@ namespace Calritor.TimeFlash.Hardware {
                     }
                 }
 
-                if ((dieRev == DieRevision.Rev3) && (this.OutKHz == true)) {
+                if ((dieRev == DieRevision.Rev3) && this.OutKHz) {
                     if (!WriteRegister(3, storedDivider2)) return false;
                     if (!WriteRegister(4, storedDivider3)) return false;
                 }
@@ -427,7 +426,7 @@ namespace Calritor.TimeFlash.Hardware {
                 WriteRegister(8, 0x7C);
 
             }
-            this.errorCode = 0;
+            this.errorCode = OscillatorErrorCode.NoError;
             return true;
         }
 
@@ -565,7 +564,7 @@ namespace Calritor.TimeFlash.Hardware {
                     fmtArgs[11] = Resources.PrdPartAutomotiveTempRangeShort;
                     break;
                 case TempRangeEnum.trExtCommercial:
-                    fmtArgs[11] = Resources.PrdPartExtCommercialTempRangeShort; ;
+                    fmtArgs[11] = Resources.PrdPartExtCommercialTempRangeShort;
                     break;
                 case TempRangeEnum.trExtIndustrial:
                     fmtArgs[11] = Resources.PrdPartExtIndustrialTempRangeShort;
@@ -609,7 +608,7 @@ namespace Calritor.TimeFlash.Hardware {
 
         public override byte OscFamily {
             get {
-                return 5;
+                return DeviceOscFamilyCode.P6;
             }
         }
 

@@ -28,17 +28,17 @@ namespace Calritor.TimeFlash.Hardware {
         /// </summary>
         private void DetermineDriver() {
             inputPU = InputPU.PullUp;
-            if (!WriteRegister((byte)0x08, 0x86)) return;
-            if (!WriteRegister((byte)0x70, 0x2C)) return;
-            if (!WriteRegister((byte)0x71, 0x20)) return;
-            if (!WriteRegister((byte)0x08, 0x7B)) return;
-            if (!WriteRegister((byte)0x03, 0x04)) return;
-            if (!WriteRegister((byte)0x38, 0x19)) return;
-            if (!WriteRegister((byte)0x08, 0x86)) return;
-            if (!WriteRegister((byte)0x73, 0x40)) return;
-            if (!WriteRegister((byte)0x08, 0x7B)) return;
-            if (!WriteRegister((byte)0x0D, 0x0E)) return;
-            if (!WriteRegister((byte)0x10, 0x38)) return;
+            if (!WriteRegister(0x08, 0x86)) return;
+            if (!WriteRegister(0x70, 0x2C)) return;
+            if (!WriteRegister(0x71, 0x20)) return;
+            if (!WriteRegister(0x08, 0x7B)) return;
+            if (!WriteRegister(0x03, 0x04)) return;
+            if (!WriteRegister(0x38, 0x19)) return;
+            if (!WriteRegister(0x08, 0x86)) return;
+            if (!WriteRegister(0x73, 0x40)) return;
+            if (!WriteRegister(0x08, 0x7B)) return;
+            if (!WriteRegister(0x0D, 0x0E)) return;
+            if (!WriteRegister(0x10, 0x38)) return;
             int f = InternalMeasureFrequency(0, 1);
             if (f >= 16000000 && f < 21000000) {   //20Mhz
                 clkOutput = ClkOutput.OUT2;
@@ -48,11 +48,11 @@ namespace Calritor.TimeFlash.Hardware {
                 variant += 1;
                 return;
             }
-            if (!WriteRegister((byte)0x0D, 0x00)) return;
-            if (!WriteRegister((byte)0x10, 0x00)) return;
-            if (!WriteRegister((byte)0x0A, 0x80)) return;
-            if (!WriteRegister((byte)0x0B, 0x1F)) return;
-            if (!WriteRegister((byte)0x11, 0x70)) return;
+            if (!WriteRegister(0x0D, 0x00)) return;
+            if (!WriteRegister(0x10, 0x00)) return;
+            if (!WriteRegister(0x0A, 0x80)) return;
+            if (!WriteRegister(0x0B, 0x1F)) return;
+            if (!WriteRegister(0x11, 0x70)) return;
             f = InternalMeasureFrequency(0, 1);
             if (f >= 16000000 && f < 21000000) {   //20Mhz
                 clkOutput = ClkOutput.CTL3;
@@ -69,14 +69,14 @@ namespace Calritor.TimeFlash.Hardware {
         private void UpdateVariant() {
             if (variant != 0) return;
 
-            if (!WriteRegister((byte)0x08, 0x7B)) return;
+            if (!WriteRegister(0x08, 0x7B)) return;
             mosflex = false;
             byte b = 0xFF, k = 0;
-            byte outDrive = 0;
+            byte disableState = 0;
             bool khz = false;
             IsP6Programmed();
             variant = Variant.DSC6000;
-            ReadRegister((byte)0x7D, ref b);
+            ReadRegister(0x7D, ref b);
             // A low nibble of 0x7D below 3 marks Rev3; every other value, including an unread
             // 0xFF, is treated as Rev4.
             if ((b & 0x0F) < 3)
@@ -84,29 +84,29 @@ namespace Calritor.TimeFlash.Hardware {
             else
                 dieRev = DieRevision.Rev4;
 
-            ReadRegister((byte)0x10, ref mDividerSelect);
+            ReadRegister(0x10, ref mDividerSelect);
             byte r10 = mDividerSelect;
-            if (dieRev == DieRevision.Rev4 && ReadRegister((byte)0x0B, ref b)) {
+            if (dieRev == DieRevision.Rev4 && ReadRegister(0x0B, ref b)) {
                 byte k2 = 0xFF;
-                ReadRegister((byte)0x0A, ref k2);
+                ReadRegister(0x0A, ref k2);
                 // On Rev4, CTL3 is taken as the output when bits 0..1 of 0x0B or bit 7 of 0x0A are
                 // set. Its divider selector comes from bits 4..6 of 0x11.
                 if ((b & 0x03) != 0 || (k2 & 0x80) != 0) {
-                    ReadRegister((byte)0x11, ref mDividerSelect);
+                    ReadRegister(0x11, ref mDividerSelect);
                     clkOutput = ClkOutput.CTL3;
-                    outDrive = (byte)((b & 0x0C) >> 2);
+                    disableState = (byte)((b & 0x0C) >> 2);
                     outputDrive = OutputDrive.LowDrive;
                     mDividerSelect = (byte)((mDividerSelect >> 4) & 0x07);
                 }
             }
             // Later checks for OUT1 and OUT2 override earlier ones, so OUT2 wins when several
             // outputs are enabled.
-            if (ReadRegister((byte)0x0C, ref b)) {
+            if (ReadRegister(0x0C, ref b)) {
                 if ((b & 0x1C) != 0) {
                     byte od = 0xFF;
-                    ReadRegister((byte)0x06, ref od);
+                    ReadRegister(0x06, ref od);
                     clkOutput = ClkOutput.OUT1;
-                    outDrive = (byte)((b & 0x60) >> 5);
+                    disableState = (byte)((b & 0x60) >> 5);
                     if (dieRev == DieRevision.Rev3) {
                         outputDrive = OutputDrive.LowDrive;
                     }
@@ -121,10 +121,10 @@ namespace Calritor.TimeFlash.Hardware {
                     mDividerSelect = (byte)(r10 & 0x07);
                 }
             }
-            if (ReadRegister((byte)0x0D, ref b)) {
+            if (ReadRegister(0x0D, ref b)) {
                 if ((b & 0x0E) != 0) {
                     clkOutput = ClkOutput.OUT2;
-                    outDrive = (byte)((b & 0x30) >> 4);
+                    disableState = (byte)((b & 0x30) >> 4);
                     if ((b & 0x80) != 0) {
                         outputDrive = OutputDrive.HighDrive;
                     }
@@ -134,7 +134,7 @@ namespace Calritor.TimeFlash.Hardware {
                     mDividerSelect = (byte)((r10 >> 3) & 0x07);
                 }
             }
-            if (ReadRegister((byte)0x27, ref b)) {
+            if (ReadRegister(0x27, ref b)) {
                 k = (byte)(b & 0x0F);
             }
             if (dieRev == DieRevision.Rev4) {
@@ -152,17 +152,17 @@ namespace Calritor.TimeFlash.Hardware {
                 khz = k == 2;   //Mosflex device may have just had clockworks programmed
                                 //so khz and mDivider have to be determined differently.
                 if (khz) {
-                    if (ReadRegister((byte)0x0E, ref b)) {
+                    if (ReadRegister(0x0E, ref b)) {
                         b >>= 4;
                         if ((b & 0x03) > 0) {
                             mDividerSelect = (byte)(b & 0x03);
-                            ReadRegister((byte)0x11, ref b);
+                            ReadRegister(0x11, ref b);
                             if ((b & 0x80) == 0x80) {
                                 mDividerSelect += 4;
                             }
                         }
                     }
-                    outDrive = 0;
+                    disableState = 0;
                 }
             }
             switch (outputDrive) {
@@ -170,13 +170,13 @@ namespace Calritor.TimeFlash.Hardware {
                 case OutputDrive.Standard: variant += 1; break;
                 case OutputDrive.HighDrive: variant += 2; break;
             }
-            // An outDrive of 2 or 3 leaves outputPU unchanged.
-            if (outDrive == 0)
+            // A disableState of 2 or 3 leaves outputPU unchanged.
+            if (disableState == 0)
                 outputPU = OutputPU.None;
-            else if (outDrive == 1)
+            else if (disableState == 1)
                 outputPU = OutputPU.PullUp;
 
-            if (ReadRegister((byte)0x06, ref b)) {
+            if (ReadRegister(0x06, ref b)) {
                 if ((b & 0x18) == 0) {
                     inputPU = InputPU.None;
                     variant += 40;
@@ -185,7 +185,7 @@ namespace Calritor.TimeFlash.Hardware {
                     inputPU = InputPU.PullUp;
                 }
             }
-            if (ReadRegister((byte)0x26, ref b)) {
+            if (ReadRegister(0x26, ref b)) {
                 // k is reused here; from this point it holds the low two bits of 0x26, not the
                 // 0x27 nibble.
                 k = (byte)(b & 0x03);
@@ -207,14 +207,14 @@ namespace Calritor.TimeFlash.Hardware {
             if (dieRev == DieRevision.Rev4) {
                 // No drive was detected on Rev4, so the identity falls back to base DSC6000 and
                 // the output is found by measurement instead.
-                if (outputDrive == 0)    //What's left of mosflex
+                if (outputDrive == OutputDrive.Unknown)    //What's left of mosflex
                 {
                     mosflex = true;
                     variant = Variant.DSC6000;
                     inputPU = InputPU.PullUp;
                     enBehavior = ENBehavior.Tristate;
                 }
-                if (ReadRegister((byte)0x00, ref b)) {
+                if (ReadRegister(0x00, ref b)) {
 
                     if ((b & 0x0C) == 0x08) {
                         deviceType = DeviceType.Type_A;
@@ -230,7 +230,7 @@ namespace Calritor.TimeFlash.Hardware {
                     else {
                         // Bits 2..3 of register 0 equal to 0x0C is not a known type; errorCode 8
                         // marks it and the variant becomes Unknown.
-                        errorCode = 8;
+                        errorCode = OscillatorErrorCode.WrongP6Part;
                         deviceType = DeviceType.Unknown;
                         variant = Variant.Unknown;
                         mosflex = false;
@@ -246,7 +246,7 @@ namespace Calritor.TimeFlash.Hardware {
             }
             else {
                 // On Rev3 the device type is read from bits 5..6 of 0x14 instead of register 0.
-                if (ReadRegister((byte)0x14, ref b)) {
+                if (ReadRegister(0x14, ref b)) {
                     if ((b & 0x60) == 0x20) {
                         deviceType = DeviceType.Type_A;
                         if (khz) {
@@ -268,7 +268,7 @@ namespace Calritor.TimeFlash.Hardware {
                         variant += 100;
                     }
                     else {
-                        errorCode = 8;
+                        errorCode = OscillatorErrorCode.WrongP6Part;
                         deviceType = DeviceType.Unknown;
                         variant = Variant.Unknown;
                     }
@@ -287,11 +287,11 @@ namespace Calritor.TimeFlash.Hardware {
         }
 
         public bool EnableSDI() {
-            if (!WriteRegister((byte)0x08, 0x86)) return false;
-            if (!WriteRegister((byte)0x70, 0x04)) return false;
+            if (!WriteRegister(0x08, 0x86)) return false;
+            if (!WriteRegister(0x70, 0x04)) return false;
             byte d = 0xFF;
             // Leaves register 0x08 at 0x86. True only when the low five bits of 0x6D read as 0x0E.
-            return ReadRegister((byte)0x6D, ref d) && ((d & 0x1F) == 0x0E);    //P5 and P6 initial value.
+            return ReadRegister(0x6D, ref d) && ((d & 0x1F) == 0x0E);    //P5 and P6 initial value.
         }
         private bool IsCMOS() {
             return ioStandard == IOStandard.CMOS;
@@ -356,21 +356,21 @@ namespace Calritor.TimeFlash.Hardware {
         /// early, isP6Programmed keeps its previous value.
         /// </summary>
         private bool IsP6Programmed() {
-            if (!WriteRegister((byte)0x08, 0x86)) return false;
+            if (!WriteRegister(0x08, 0x86)) return false;
             byte d = 0xFF;
             // Values 0x0E and 0x09 in the low five bits of 0x6D are accepted here. EnableSDI
             // accepts only 0x0E. On rejection, 0x08 is set back to 0x7B so later accesses use the
             // usual register set.
-            if (!ReadRegister((byte)0x6D, ref d) || (((d & 0x1F) != 0x0E) && ((d & 0x1F) != 0x09))) {
-                WriteRegister((byte)0x08, 0x7B);
+            if (!ReadRegister(0x6D, ref d) || (((d & 0x1F) != 0x0E) && ((d & 0x1F) != 0x09))) {
+                WriteRegister(0x08, 0x7B);
                 return false;
             }
-            if (WriteRegister((byte)0x08, 0x7B)) {
+            if (WriteRegister(0x08, 0x7B)) {
                 byte d2 = 0;
                 // The part counts as programmed if any of these reads fails, bit 0 of register 0
                 // is set, any of 0x2B..0x2D is nonzero, or 0x2E has any of bits 0..6 set. An
                 // unreadable part is therefore reported as programmed.
-                isP6Programmed = !ReadRegister((byte)0x00, ref d2) || (d2 & 0x01) != 0 || !ReadRegister((byte)0x2B, ref d2) || d2 != 0 || !ReadRegister((byte)0x2C, ref d2) || d2 != 0 || !ReadRegister((byte)0x2D, ref d2) || d2 != 0 || !ReadRegister((byte)0x2E, ref d2) || (d2 & 0x7F) != 0;
+                isP6Programmed = !ReadRegister(0x00, ref d2) || (d2 & 0x01) != 0 || !ReadRegister(0x2B, ref d2) || d2 != 0 || !ReadRegister(0x2C, ref d2) || d2 != 0 || !ReadRegister(0x2D, ref d2) || d2 != 0 || !ReadRegister(0x2E, ref d2) || (d2 & 0x7F) != 0;
             }
             else
                 isP6Programmed = false;
@@ -423,11 +423,11 @@ namespace Calritor.TimeFlash.Hardware {
             regAddr &= 0x7F;
             if (!device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { regAddr })) {
                 // errorCode 5 marks a failed transfer with the programmer.
-                errorCode = 5;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
             if (!device.WriteCommand(Device.Command.SDIRegData, new byte[] { regData })) {
-                errorCode = 5;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
             // A 1 ms pause follows every successful write before the next command.
@@ -442,15 +442,15 @@ namespace Calritor.TimeFlash.Hardware {
         protected override bool ReadRegister(byte regAddr, ref byte regData) {
             regAddr &= 0x7F;
             if (!device.WriteCommand(Device.Command.SDIRegAddress, new byte[] { regAddr })) {
-                errorCode = 5;
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
-            byte[] d = new byte[1];
-            if (!device.ReadCommand(Device.Command.SDIRegData, d)) {
-                errorCode = 5;
+            byte[] data = new byte[1];
+            if (!device.ReadCommand(Device.Command.SDIRegData, data)) {
+                errorCode = OscillatorErrorCode.EPPCommunicationFailure;
                 return false;
             }
-            regData = d[0];
+            regData = data[0];
             return true;
         }
         #endregion
@@ -520,7 +520,7 @@ namespace Calritor.TimeFlash.Hardware {
             mask = (byte)(mask & ((byte)(0xFF >> (8 - shift))));
             // Moves the word up by shift and merges the preserved low bits. Example: 0x72 with
             // shift=2 becomes 0x1C8, ORed with bits 0..1 of the register.
-            lintNxm = (uint)((lintNxm << shift) | mask);
+            lintNxm = (lintNxm << shift) | mask;
             if (!ReadRegister((byte)(regAddr1 + 3), ref mask))
                 return false;
             // Keeps only the bits of the fourth register at position 2+shift and above. With
@@ -560,81 +560,81 @@ namespace Calritor.TimeFlash.Hardware {
         /// only to Rev4 dies.
         /// </summary>
         private bool LoadP6Registers(byte die) {
-            if (!WriteKeyByteValue(die, "adc_choppen", (byte)0x24, (byte)0x01, 5))
+            if (!WriteKeyByteValue(die, "adc_choppen", 0x24, 0x01, 5))
                 return false;
-            if (dieRev == DieRevision.Rev3 && !WriteKeyWordValue(die, "adc_offset", (byte)0x29, (ushort)0xFFFF, 0))
+            if (dieRev == DieRevision.Rev3 && !WriteKeyWordValue(die, "adc_offset", 0x29, 0xFFFF, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "adc_clk_div", (byte)0x69, (byte)0x03, 6))
+            if (!WriteKeyByteValue(die, "adc_clk_div", 0x69, 0x03, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int1_sel", (byte)0x04, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "ctl_int1_sel", 0x04, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int1_val", (byte)0x05, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "ctl_int1_val", 0x05, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int2_sel", (byte)0x04, (byte)0x03, 6))
+            if (!WriteKeyByteValue(die, "ctl_int2_sel", 0x04, 0x03, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int2_val", (byte)0x05, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "ctl_int2_val", 0x05, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int3_sel", (byte)0x05, (byte)0x03, 0))
+            if (!WriteKeyByteValue(die, "ctl_int3_sel", 0x05, 0x03, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl_int3_val", (byte)0x05, (byte)0x01, 5))
+            if (!WriteKeyByteValue(die, "ctl_int3_val", 0x05, 0x01, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_al", (byte)0x05, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "ctl1_al", 0x05, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_disable_state", (byte)0x06, (byte)0x03, 3))
+            if (!WriteKeyByteValue(die, "ctl1_disable_state", 0x06, 0x03, 3))
                 return false;
             if (dieRev == DieRevision.Rev3) {
-                if (!WriteKeyByteValue(die, "ctl1_drv_type", (byte)0x06, (byte)0x01, 5))
+                if (!WriteKeyByteValue(die, "ctl1_drv_type", 0x06, 0x01, 5))
                     return false;
-                if (!WriteKeyByteValue(die, "ctl1_ds", (byte)0x06, (byte)0x01, 7))
+                if (!WriteKeyByteValue(die, "ctl1_ds", 0x06, 0x01, 7))
                     return false;
             }
-            else if (dieRev == DieRevision.Rev4 && !WriteKeyByteValue(die, "out1_ds", (byte)0x06, (byte)0x01, 7))
+            else if (dieRev == DieRevision.Rev4 && !WriteKeyByteValue(die, "out1_ds", 0x06, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_en_sel", (byte)0x06, (byte)0x07, 0))
+            if (!WriteKeyByteValue(die, "ctl1_en_sel", 0x06, 0x07, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_function", (byte)0x09, (byte)0x01, 0))
+            if (!WriteKeyByteValue(die, "ctl1_function", 0x09, 0x01, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_gpo_src_sel", (byte)0x27, (byte)0x0F, 0))
+            if (!WriteKeyByteValue(die, "ctl1_gpo_src_sel", 0x27, 0x0F, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_inversion", (byte)0x06, (byte)0x01, 6))
+            if (!WriteKeyByteValue(die, "ctl1_inversion", 0x06, 0x01, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_mode", (byte)0x09, (byte)0x03, 1))
+            if (!WriteKeyByteValue(die, "ctl1_mode", 0x09, 0x03, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl1_pll_sel", (byte)0x05, (byte)0x01, 6))
+            if (!WriteKeyByteValue(die, "ctl1_pll_sel", 0x05, 0x01, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_al", (byte)0x09, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "ctl2_al", 0x09, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_disable_state", (byte)0x0A, (byte)0x03, 0))
+            if (!WriteKeyByteValue(die, "ctl2_disable_state", 0x0A, 0x03, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_en_sel", (byte)0x09, (byte)0x07, 5))
+            if (!WriteKeyByteValue(die, "ctl2_en_sel", 0x09, 0x07, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_function", (byte)0x0A, (byte)0x01, 2))
+            if (!WriteKeyByteValue(die, "ctl2_function", 0x0A, 0x01, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_gpo_src_sel", (byte)0x27, (byte)0x0F, 4))
+            if (!WriteKeyByteValue(die, "ctl2_gpo_src_sel", 0x27, 0x0F, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_inversion", (byte)0x0C, (byte)0x01, 1))
+            if (!WriteKeyByteValue(die, "ctl2_inversion", 0x0C, 0x01, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_mode", (byte)0x0A, (byte)0x03, 3))
+            if (!WriteKeyByteValue(die, "ctl2_mode", 0x0A, 0x03, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl2_pll_sel", (byte)0x09, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "ctl2_pll_sel", 0x09, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_al", (byte)0x0A, (byte)0x01, 6))
+            if (!WriteKeyByteValue(die, "ctl3_al", 0x0A, 0x01, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_disable_state", (byte)0x0B, (byte)0x03, 2))
+            if (!WriteKeyByteValue(die, "ctl3_disable_state", 0x0B, 0x03, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_en_sel", (byte)0x0A, (byte)0x07, 7))
+            if (!WriteKeyByteValue(die, "ctl3_en_sel", 0x0A, 0x07, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_en_sel", (byte)0x0B, (byte)0x07, -1))
+            if (!WriteKeyByteValue(die, "ctl3_en_sel", 0x0B, 0x07, -1))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_function", (byte)0x0B, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "ctl3_function", 0x0B, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_gpo_src_sel", (byte)0x22, (byte)0x0F, 0))
+            if (!WriteKeyByteValue(die, "ctl3_gpo_src_sel", 0x22, 0x0F, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_inversion", (byte)0x0D, (byte)0x01, 0))
+            if (!WriteKeyByteValue(die, "ctl3_inversion", 0x0D, 0x01, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_mode", (byte)0x0B, (byte)0x03, 5))
+            if (!WriteKeyByteValue(die, "ctl3_mode", 0x0B, 0x03, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "ctl3_pll_sel", (byte)0x0A, (byte)0x01, 5))
+            if (!WriteKeyByteValue(die, "ctl3_pll_sel", 0x0A, 0x01, 5))
                 return false;
             {
                 byte b = 0xFF;
@@ -643,181 +643,181 @@ namespace Calritor.TimeFlash.Hardware {
                 if (!ReadRegister(0x13, ref b))
                     return false;
                 SetBit(ref b, 3);
-                if (!WriteRegister((byte)0x13, b))
+                if (!WriteRegister(0x13, b))
                     return false;
                 //save the current state of registers 
                 byte bTmp = 0xFF;
-                if (!ReadRegister((byte)0x26, ref bTmp))
+                if (!ReadRegister(0x26, ref bTmp))
                     return false;
                 // Register 0x26 is always restored in finally, even after the disable_state writes
                 // succeed. The chip therefore keeps its previous value while the combined new
                 // value is captured in die1Registers[0x26].
                 try {
-                    if (!WriteKeyByteValue(die, "disable_state0", (byte)0x26, (byte)0x03, 0))
+                    if (!WriteKeyByteValue(die, "disable_state0", 0x26, 0x03, 0))
                         return false;
-                    if (!WriteKeyByteValue(die, "disable_state1", (byte)0x26, (byte)0x03, 2))
+                    if (!WriteKeyByteValue(die, "disable_state1", 0x26, 0x03, 2))
                         return false;
-                    if (!WriteKeyByteValue(die, "disable_state2", (byte)0x26, (byte)0x03, 4))
+                    if (!WriteKeyByteValue(die, "disable_state2", 0x26, 0x03, 4))
                         return false;
-                    if (!WriteKeyByteValue(die, "disable_state3", (byte)0x26, (byte)0x03, 6))
+                    if (!WriteKeyByteValue(die, "disable_state3", 0x26, 0x03, 6))
                         return false;
-                    if (!ReadRegister((byte)0x26, ref b))
+                    if (!ReadRegister(0x26, ref b))
                         return false;
                     die1Registers[0x26] = b;
                 }
                 finally {//force write back register
-                    WriteRegister((byte)0x26, bTmp);
+                    WriteRegister(0x26, bTmp);
                 }
             }
-            if (dieRev == DieRevision.Rev4 && !WriteKeyByteValue(die, "gated_enb", (byte)0x03, (byte)0x01, 2))
+            if (dieRev == DieRevision.Rev4 && !WriteKeyByteValue(die, "gated_enb", 0x03, 0x01, 2))
                 return false;
-            if (!WriteKeyFreqValues(die, "fb1", (byte)0x2B, 0x00, (byte)0x39))
+            if (!WriteKeyFreqValues(die, "fb1", 0x2B, 0x00, 0x39))
                 return false;
-            if (!WriteKeyFreqValues(die, "fb2", (byte)0x2E, 0x02, (byte)0x3F))
+            if (!WriteKeyFreqValues(die, "fb2", 0x2E, 0x02, 0x3F))
                 return false;
-            if (!WriteKeyFreqValues(die, "fb3", (byte)0x31, 0x04, (byte)0x45))
+            if (!WriteKeyFreqValues(die, "fb3", 0x31, 0x04, 0x45))
                 return false;
-            if (!WriteKeyFreqValues(die, "fb4", (byte)0x34, 0x06, (byte)0x4B))
+            if (!WriteKeyFreqValues(die, "fb4", 0x34, 0x06, 0x4B))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_10bit", (byte)0x00, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "i2c_10bit", 0x00, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_chipid", (byte)0x01, (byte)0xFF, 8))
+            if (!WriteKeyByteValue(die, "i2c_chipid", 0x01, 0xFF, 8))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_clk_ctl_sel", (byte)0x02, (byte)0x03, 2))
+            if (!WriteKeyByteValue(die, "i2c_clk_ctl_sel", 0x02, 0x03, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_data_ctl_sel", (byte)0x02, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "i2c_data_ctl_sel", 0x02, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_ignore_chipid", (byte)0x00, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "i2c_ignore_chipid", 0x00, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "i2c_ignore_chipid_sel", (byte)0x00, (byte)0x03, 5))
+            if (!WriteKeyByteValue(die, "i2c_ignore_chipid_sel", 0x00, 0x03, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "ldo1_tdc12_pgood_mask", (byte)0x1A, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "ldo1_tdc12_pgood_mask", 0x1A, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "master_pll", (byte)0x00, (byte)0x01, 1))
+            if (!WriteKeyByteValue(die, "master_pll", 0x00, 0x01, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "out1_disable_state", (byte)0x0C, (byte)0x03, 5))
+            if (!WriteKeyByteValue(die, "out1_disable_state", 0x0C, 0x03, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "out1_en_sel", (byte)0x0C, (byte)0x07, 2))
+            if (!WriteKeyByteValue(die, "out1_en_sel", 0x0C, 0x07, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "out1_inversion", (byte)0x0B, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "out1_inversion", 0x0B, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "out1_pll_sel", (byte)0x0C, (byte)0x01, 0))
+            if (!WriteKeyByteValue(die, "out1_pll_sel", 0x0C, 0x01, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_disable_state", (byte)0x0D, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "out2_disable_state", 0x0D, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_ds", (byte)0x0D, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "out2_ds", 0x0D, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_en_sel", (byte)0x0D, (byte)0x07, 1))
+            if (!WriteKeyByteValue(die, "out2_en_sel", 0x0D, 0x07, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_inversion", (byte)0x0D, (byte)0x01, 6))
+            if (!WriteKeyByteValue(die, "out2_inversion", 0x0D, 0x01, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "out2_pll_sel", (byte)0x0C, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "out2_pll_sel", 0x0C, 0x01, 7))
                 return false;
-            if (dieRev == DieRevision.Rev3 && !WriteKeyByteValue(die, "pll_rtc_clk_sel", (byte)0x0E, (byte)0x03, 4))
+            if (dieRev == DieRevision.Rev3 && !WriteKeyByteValue(die, "pll_rtc_clk_sel", 0x0E, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ctl1_clk_sel", (byte)0x10, (byte)0x07, 6))
+            if (!WriteKeyByteValue(die, "pll1_ctl1_clk_sel", 0x10, 0x07, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ctl1_clk_sel", (byte)0x11, (byte)0x07, -1))
+            if (!WriteKeyByteValue(die, "pll1_ctl1_clk_sel", 0x11, 0x07, -1))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ctl2_clk_sel", (byte)0x11, (byte)0x07, 1))
+            if (!WriteKeyByteValue(die, "pll1_ctl2_clk_sel", 0x11, 0x07, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ctl3_clk_sel", (byte)0x11, (byte)0x07, 4))
+            if (!WriteKeyByteValue(die, "pll1_ctl3_clk_sel", 0x11, 0x07, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_out1_clk_sel", (byte)0x10, (byte)0x07, 0))
+            if (!WriteKeyByteValue(die, "pll1_out1_clk_sel", 0x10, 0x07, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_out2_clk_sel", (byte)0x10, (byte)0x07, 3))
+            if (!WriteKeyByteValue(die, "pll1_out2_clk_sel", 0x10, 0x07, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_dcxo_en", (byte)0x04, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "pll1_dcxo_en", 0x04, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_en", (byte)0x13, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "pll1_en", 0x13, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_en_sel", (byte)0x13, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "pll1_en_sel", 0x13, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_fsel", (byte)0x13, (byte)0x03, 0))
+            if (!WriteKeyByteValue(die, "pll1_fsel", 0x13, 0x03, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_fsel0_ctl_sel", (byte)0x12, (byte)0x03, 2))
+            if (!WriteKeyByteValue(die, "pll1_fsel0_ctl_sel", 0x12, 0x03, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_fsel1_ctl_sel", (byte)0x12, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "pll1_fsel1_ctl_sel", 0x12, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_mode", (byte)0x14, (byte)0x03, 5))
+            if (!WriteKeyByteValue(die, "pll1_mode", 0x14, 0x03, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_dfstep", (byte)0x17, (byte)0xFF, 0))
+            if (!WriteKeyByteValue(die, "pll1_ss_dfstep", 0x17, 0xFF, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_dfstep_mult", (byte)0x16, (byte)0x03, 6))
+            if (!WriteKeyByteValue(die, "pll1_ss_dfstep_mult", 0x16, 0x03, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_en", (byte)0x14, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "pll1_ss_en", 0x14, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_en_sel", (byte)0x14, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "pll1_ss_en_sel", 0x14, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_mode", (byte)0x16, (byte)0x01, 5))
+            if (!WriteKeyByteValue(die, "pll1_ss_mode", 0x16, 0x01, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_ndf_div", (byte)0x16, (byte)0x1F, 0))
+            if (!WriteKeyByteValue(die, "pll1_ss_ndf_div", 0x16, 0x1F, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll1_ss_period", (byte)0x15, (byte)0xFF, 0))
+            if (!WriteKeyByteValue(die, "pll1_ss_period", 0x15, 0xFF, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ctl1_clk_sel", (byte)0x19, (byte)0x07, 6))
+            if (!WriteKeyByteValue(die, "pll2_ctl1_clk_sel", 0x19, 0x07, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ctl1_clk_sel", (byte)0x1A, (byte)0x07, -1))
+            if (!WriteKeyByteValue(die, "pll2_ctl1_clk_sel", 0x1A, 0x07, -1))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ctl2_clk_sel", (byte)0x1A, (byte)0x07, 1))
+            if (!WriteKeyByteValue(die, "pll2_ctl2_clk_sel", 0x1A, 0x07, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ctl3_clk_sel", (byte)0x1A, (byte)0x07, 4))
+            if (!WriteKeyByteValue(die, "pll2_ctl3_clk_sel", 0x1A, 0x07, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_out1_clk_sel", (byte)0x19, (byte)0x07, 0))
+            if (!WriteKeyByteValue(die, "pll2_out1_clk_sel", 0x19, 0x07, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_out2_clk_sel", (byte)0x19, (byte)0x07, 3))
+            if (!WriteKeyByteValue(die, "pll2_out2_clk_sel", 0x19, 0x07, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_dcxo_en", (byte)0x05, (byte)0x01, 2))
+            if (!WriteKeyByteValue(die, "pll2_dcxo_en", 0x05, 0x01, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_en", (byte)0x1C, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "pll2_en", 0x1C, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_en_sel", (byte)0x1C, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "pll2_en_sel", 0x1C, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_fsel", (byte)0x1C, (byte)0x03, 0))
+            if (!WriteKeyByteValue(die, "pll2_fsel", 0x1C, 0x03, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_fsel0_ctl_sel", (byte)0x1B, (byte)0x03, 2))
+            if (!WriteKeyByteValue(die, "pll2_fsel0_ctl_sel", 0x1B, 0x03, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_fsel1_ctl_sel", (byte)0x1B, (byte)0x03, 4))
+            if (!WriteKeyByteValue(die, "pll2_fsel1_ctl_sel", 0x1B, 0x03, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_mode", (byte)0x1D, (byte)0x03, 5))
+            if (!WriteKeyByteValue(die, "pll2_mode", 0x1D, 0x03, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_dfstep", (byte)0x20, (byte)0xFF, 0))
+            if (!WriteKeyByteValue(die, "pll2_ss_dfstep", 0x20, 0xFF, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_dfstep_mult", (byte)0x1F, (byte)0x03, 6))
+            if (!WriteKeyByteValue(die, "pll2_ss_dfstep_mult", 0x1F, 0x03, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_en", (byte)0x1D, (byte)0x01, 7))
+            if (!WriteKeyByteValue(die, "pll2_ss_en", 0x1D, 0x01, 7))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_en_sel", (byte)0x1D, (byte)0x01, 4))
+            if (!WriteKeyByteValue(die, "pll2_ss_en_sel", 0x1D, 0x01, 4))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_mode", (byte)0x1F, (byte)0x01, 5))
+            if (!WriteKeyByteValue(die, "pll2_ss_mode", 0x1F, 0x01, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_ndf_div", (byte)0x1F, (byte)0x1F, 0))
+            if (!WriteKeyByteValue(die, "pll2_ss_ndf_div", 0x1F, 0x1F, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "pll2_ss_period", (byte)0x1E, (byte)0xFF, 0))
+            if (!WriteKeyByteValue(die, "pll2_ss_period", 0x1E, 0xFF, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ref_clk_ctl_src", (byte)0x03, (byte)0x01, 0))
+            if (!WriteKeyByteValue(die, "ref_clk_ctl_src", 0x03, 0x01, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "ref_clk_src", (byte)0x03, (byte)0x01, 1))
+            if (!WriteKeyByteValue(die, "ref_clk_src", 0x03, 0x01, 1))
                 return false;
             if (dieRev == DieRevision.Rev3) {
-                if (!WriteKeyByteValue(die, "rtc_clk_sel", (byte)0x03, (byte)0x01, 2))
+                if (!WriteKeyByteValue(die, "rtc_clk_sel", 0x03, 0x01, 2))
                     return false;
-                if (!WriteKeyByteValue(die, "rtc_div", (byte)0x03, (byte)0x1F, 3))
+                if (!WriteKeyByteValue(die, "rtc_div", 0x03, 0x1F, 3))
                     return false;
             }
-            if (!WriteKeyByteValue(die, "sdi_ctl_sel", (byte)0x02, (byte)0x03, 6))
+            if (!WriteKeyByteValue(die, "sdi_ctl_sel", 0x02, 0x03, 6))
                 return false;
-            if (!WriteKeyByteValue(die, "startup_ctl1_map", (byte)0x0E, (byte)0x01, 1))
+            if (!WriteKeyByteValue(die, "startup_ctl1_map", 0x0E, 0x01, 1))
                 return false;
-            if (!WriteKeyByteValue(die, "startup_ctl2_map", (byte)0x0E, (byte)0x01, 2))
+            if (!WriteKeyByteValue(die, "startup_ctl2_map", 0x0E, 0x01, 2))
                 return false;
-            if (!WriteKeyByteValue(die, "startup_ctl3_map", (byte)0x0E, (byte)0x01, 3))
+            if (!WriteKeyByteValue(die, "startup_ctl3_map", 0x0E, 0x01, 3))
                 return false;
-            if (!WriteKeyByteValue(die, "startup_polarity", (byte)0x0E, (byte)0x01, 0))
+            if (!WriteKeyByteValue(die, "startup_polarity", 0x0E, 0x01, 0))
                 return false;
-            if (!WriteKeyByteValue(die, "temp_filter_mode", (byte)0x25, (byte)0x07, 5))
+            if (!WriteKeyByteValue(die, "temp_filter_mode", 0x25, 0x07, 5))
                 return false;
-            if (!WriteKeyByteValue(die, "use_osc4dig", (byte)0x24, (byte)0x01, 6))
+            if (!WriteKeyByteValue(die, "use_osc4dig", 0x24, 0x01, 6))
                 return false;
 
             return true;
