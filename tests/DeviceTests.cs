@@ -25,7 +25,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H1_PollTracksTheBoxAndItsSocketCard()
+		public void PollTracksTheBoxAndItsSocketCard()
 		{
 			using (Box box = new Box("E 0", "I 23 TF0001", "B 4"))
 			{
@@ -64,7 +64,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H2_StatusSerialFirmwareSocketAndInterposer()
+		public void StatusSerialFirmwareSocketAndInterposer()
 		{
 			using (Box box = new Box("E 0", "I 23 TF0042", "B 13"))
 			{
@@ -78,7 +78,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H3_PowerAndLightsSendTheirCommands()
+		public void PowerAndLightsSendTheirCommands()
 		{
 			using (Box box = new Box())
 			{
@@ -101,7 +101,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H4_GuiDeviceSetsAndReadsItsFlag()
+		public void GuiDeviceSetsAndReadsItsFlag()
 		{
 			string made = Registry.CurrentUser.OpenSubKey(@"Software\Microchip") == null ? @"Software\Microchip" : @"Software\Microchip\TimeFlash2";
 			// A user whose first GUI session this is has no key yet.
@@ -126,7 +126,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H5_FirmwareUpgradeRunsTheUpdater()
+		public void FirmwareUpgradeRunsTheUpdater()
 		{
 			string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Firmware/UpdateFW.cmd");
 			string dir = Environment.CurrentDirectory;

@@ -83,7 +83,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void M1_ArrivingBoxIsOpenedLitSetUpAndLogged()
+		public void ArrivingBoxIsOpenedLitSetUpAndLogged()
 		{
 			box.Unplug();
 			monitor.Tick();
@@ -100,7 +100,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void M2_RemovedBoxIsLoggedAndFoundAgain()
+		public void RemovedBoxIsLoggedAndFoundAgain()
 		{
 			monitor.Tick(2);
 			TakeEvents();
@@ -119,7 +119,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void M3_GuiTakesTheBoxAndTheMonitorWaitsOrTimesOut()
+		public void GuiTakesTheBoxAndTheMonitorWaitsOrTimesOut()
 		{
 			monitor.Tick();
 			GuiFlag = 1;
@@ -150,7 +150,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void M4_SuspendReleasesTheBoxUntilResume()
+		public void SuspendReleasesTheBoxUntilResume()
 		{
 			monitor.Tick();
 			TakeEvents();
@@ -166,7 +166,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void M5_ServiceHostRunsTheMonitorAndStopsItCleanly()
+		public void ServiceHostRunsTheMonitorAndStopsItCleanly()
 		{
 			string bin = AppDomain.CurrentDomain.BaseDirectory, lockFile = events + ".lock";
 			ProcessStartInfo start = new ProcessStartInfo("mono-service", "--no-daemon -l:" + lockFile + " -d:" + bin + " TF2_Monitor.exe") { UseShellExecute = false };

@@ -35,7 +35,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H6_FactoryGivesUniversalForSockets0To7AndInvalidAbove()
+		public void FactoryGivesUniversalForSockets0To7AndInvalidAbove()
 		{
 			for (byte socket = 0; socket <= 7; socket++)
 				Assert.IsType<UniversalOscillator>(OscillatorFactory.createOscillator(null, socket));
@@ -44,7 +44,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H7_IdentifyFindsTheFamilyOfThePart()
+		public void IdentifyFindsTheFamilyOfThePart()
 		{
 			var cases = new[] {
 				Tuple.Create(P6Part, typeof(P6), DeviceOscFamilyCode.P6),
@@ -66,7 +66,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H8_PartListHoldsThePartsMadeForTheSocket()
+		public void PartListHoldsThePartsMadeForTheSocket()
 		{
 			using (Box box = BoxWith(new[] { "B 2" }))
 			{
@@ -83,7 +83,7 @@ namespace Calritor.TimeFlash.Tests
 		}
 
 		[Fact]
-		public void H9_MeasuresTheBareSocketWhenNothingIsIdentified()
+		public void MeasuresTheBareSocketWhenNothingIsIdentified()
 		{
 			using (Box box = BoxWith(new[] { "B 4" }))
 			{
